@@ -1,0 +1,56 @@
+using System.ComponentModel;
+using System.Configuration.Install;
+using System.ServiceProcess;
+
+namespace WinMyDNS
+{
+	/// <summary>
+	/// RunInstaller(true) lets InstallUtil find and run this installer; without it the service is
+	/// never registered.
+	/// </summary>
+	[RunInstaller(true)]
+	public class DnsServiceInstaller : Installer
+	{
+		public DnsServiceInstaller()
+		{
+			//This call is required by the Designer.
+			InitializeComponent();
+		}
+
+		protected override void Dispose(bool disposing)
+		{
+			// components stays null unless the designer adds items, so it is checked before
+			// disposing.
+			if (disposing && components != null) {
+				components.Dispose();
+			}
+			base.Dispose(disposing);
+		}
+
+		//NOTE: The following procedure is required by the Component Designer
+		//It can be modified using the Component Designer.
+		//Do not modify it using the code editor.
+		private ServiceProcessInstaller spi;
+		private ServiceInstaller si;
+		private Container components = null;
+
+		private void InitializeComponent()
+		{
+			// Instantiate installers for process and services.
+			spi = new ServiceProcessInstaller();
+			si = new ServiceInstaller();
+
+			// The service runs under the system account.
+			spi.Account = ServiceAccount.LocalSystem;
+
+			spi.Username = null;
+			spi.Password = null;
+			si.ServiceName = string.Intern("WinMyDNS");
+			si.StartType = ServiceStartMode.Automatic;
+
+			// Add installers to collection. Order is not important.
+			Installers.AddRange(new Installer[] { spi, si });
+		}
+	}
+
+}

@@ -1,0 +1,410 @@
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceProcess;
+using System.Text;
+using System.Threading;
+
+namespace WinMyDNS
+{
+    public partial class DnsSyncService : ServiceBase
+    {
+        private void DecodeRecords(ClientQuery query)
+        {
+            byte[] array = query.buffer;
+            if (array == null || array.Length < 12)
+            {
+                return;
+            }
+            int questionCount = ((array[4] & 0xFF) << 8) | (array[5] & 0xFF);
+            int answerCount = ((array[6] & 0xFF) << 8) | (array[7] & 0xFF);
+            int authorityCount = ((array[8] & 0xFF) << 8) | (array[9] & 0xFF);
+            int i = 0;
+            for (int j = 0; j < questionCount; j++)
+            {
+                string strResult = "";
+                i = ReadDomainName(array, 12, array.Length, out strResult);
+                if (!HasBytes(array, i, 4))
+                {
+                    return;
+                }
+                int queryType = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                int queryClass = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                query.QueryName = strResult.ToString();
+                query.QueryType = queryType;
+                query.QueryClass = queryClass;
+            }
+            for (int j = 0; j < answerCount + authorityCount; j++)
+            {
+                string strResult3 = "";
+                i = ReadDomainName(array, i, array.Length, out strResult3);
+                if (!HasBytes(array, i, 10))
+                {
+                    return;
+                }
+                int recordType = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                i += 2;
+                long ttl = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                int rDLENGTH = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                int preference = -1;
+                string text6 = "";
+                switch (recordType)
+                {
+                    case 15:
+                        {
+                            if (!HasBytes(array, i, 2))
+                            {
+                                return;
+                            }
+                            preference = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            i = ReadDomainName(array, i, array.Length, out text6);
+                            break;
+                        }
+                    case 1:
+                        {
+                            if (!HasBytes(array, i, 4))
+                            {
+                                return;
+                            }
+                            int b5 = array[i++] & 0xFF;
+                            int b6 = array[i++] & 0xFF;
+                            int b7 = array[i++] & 0xFF;
+                            int b8 = array[i++] & 0xFF;
+                            text6 = string.Concat(new string[7]
+                            {
+                                b5.ToString(),
+                                ResourceStrings.DecodeText("", 149702753),
+                                b6.ToString(),
+                                ResourceStrings.DecodeText("", 874596714),
+                                b7.ToString(),
+                                ResourceStrings.DecodeText("", 740078210),
+                                b8.ToString()
+                            });
+                            break;
+                        }
+                    case 2:
+                    case 5:
+                    case 12:
+                        {
+                            i = ReadDomainName(array, i, array.Length, out text6);
+                            break;
+                        }
+                    case 6:
+                        {
+                            i = ReadDomainName(array, i, array.Length, out text6);
+                            string strResult7 = "";
+                            i = ReadDomainName(array, i, array.Length, out strResult7);
+                            text6 = string.Concat(text6, ResourceStrings.DecodeText("", 92890296), strResult7);
+                            if (!HasBytes(array, i, 20))
+                            {
+                                return;
+                            }
+                            long serial = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long refresh = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long retry = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long expire = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long minimum = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            text6 = string.Concat(new string[11]
+                            {
+                                text6,
+                                ResourceStrings.DecodeText("", 1154365867),
+                                serial.ToString(),
+                                ResourceStrings.DecodeText("", 136379994),
+                                refresh.ToString(),
+                                ResourceStrings.DecodeText("", 807238947),
+                                retry.ToString(),
+                                ResourceStrings.DecodeText("", 73513092),
+                                expire.ToString(),
+                                ResourceStrings.DecodeText("", 1412758495),
+                                minimum.ToString()
+                            });
+                            break;
+                        }
+                    default:
+                        {
+                            if (!HasBytes(array, i, rDLENGTH))
+                            {
+                                return;
+                            }
+                            text6 = Encoding.ASCII.GetString(array, i, rDLENGTH);
+                            break;
+                        }
+                }
+                CacheSettings resource = new CacheSettings();
+                resource.Path = strResult3.ToString();
+                resource.Profile = text6.ToString();
+                resource.RetryLimit = preference;
+                resource.Key = ttl.ToString();
+                resource.Server = recordType.ToString();
+                query.buffResource.Add(resource);
+            }
+        }
+
+        private static bool HasBytes(byte[] data, int offset, int count)
+        {
+            return offset >= 0 && count >= 0 && offset <= data.Length - count;
+        }
+
+        public void StartListening()
+        {
+            try
+            {
+                cleanupThread = new Thread(new ThreadStart(StartWorker));
+                cleanupThread.Start();
+                if (ContinuousMode)
+                {
+                    cacheThread = new Thread(new ThreadStart(RunRetryLoop));
+                    cacheThread.Start();
+                }
+                IPHostEntry hostByName = Dns.GetHostByName(Dns.GetHostName());
+                IPAddress[] addressList = hostByName.AddressList;
+                UpstreamServers = new string[addressList.Length];
+                UdpSockets = new Socket[addressList.Length];
+                listenerThreads = new Thread[addressList.Length];
+                TcpListeners = new Socket[addressList.Length];
+                tcpThreads = new Thread[addressList.Length];
+                if (bindAddress == "ALL")
+                {
+                    if (forwarderList == "")
+                    {
+                        forwarderList = defaultServer;
+                    }
+                    ServerHandle = 0;
+                    string[] array = forwarderList.Split(',');
+                    foreach (string text in array)
+                    {
+                        if (text.Length > 0)
+                        {
+                            UpstreamServers[ServerHandle] = text;
+                            IPEndPoint localEP = new IPEndPoint(IPAddress.Parse(text), 53);
+                            UdpSockets[ServerHandle] = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                            UdpSockets[ServerHandle].Bind(localEP);
+                            listenerThreads[ServerHandle] = new Thread(new ThreadStart(ServeDnsQueries));
+                            listenerThreads[ServerHandle].Start();
+                            IPEndPoint tcpEP = new IPEndPoint(IPAddress.Parse(text), 53);
+                            TcpListeners[ServerHandle] = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                            TcpListeners[ServerHandle].Bind(tcpEP);
+                            TcpListeners[ServerHandle].Listen(20);
+                            tcpThreads[ServerHandle] = new Thread(new ThreadStart(ServeDnsQueriesWithFlag));
+                            tcpThreads[ServerHandle].Start();
+                            Thread.Sleep(TimeSpan.FromMilliseconds(100.0));
+                            ServerHandle++;
+                        }
+                    }
+                }
+                else
+                {
+                    ServerHandle = 0;
+                    for (int i = 0; i < addressList.Length; i++)
+                    {
+                        if (defaultServer != "" && addressList[i].ToString() != defaultServer)
+                        {
+                            continue;
+                        }
+                        ServerHandle = i;
+                        UpstreamServers[i] = addressList[i].ToString();
+                        IPEndPoint localEP2 = new IPEndPoint(IPAddress.Parse(addressList[i].ToString()), 53);
+                        UdpSockets[i] = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                        UdpSockets[i].Bind(localEP2);
+                        listenerThreads[i] = new Thread(new ThreadStart(ServeDnsQueries));
+                        listenerThreads[i].Start();
+                        IPEndPoint tcpEP2 = new IPEndPoint(IPAddress.Parse(addressList[i].ToString()), 53);
+                        TcpListeners[i] = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                        TcpListeners[i].Bind(tcpEP2);
+                        TcpListeners[i].Listen(20);
+                        tcpThreads[i] = new Thread(new ThreadStart(ServeDnsQueriesWithFlag));
+                        tcpThreads[i].Start();
+                        Thread.Sleep(TimeSpan.FromMilliseconds(100.0));
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                logger.WriteToSystemLogFile("WinMyDNS :  [WMDNSStart]: " + ex.Message);
+            }
+        }
+
+        public void RunRetryLoop()
+        {
+            if (!ContinuousMode)
+            {
+                logger.WriteToLogFile("TCP-listener started...");
+                return;
+            }
+            if (recordLimit < 29000)
+            {
+                logger.WriteToLogFile(ResourceStrings.DecodeText("", 1041640065));
+                return;
+            }
+            int timeout = 3000;
+            try
+            {
+                timeout = Convert.ToInt32(serverName) * 1000;
+            }
+            catch
+            {
+                timeout = 3000;
+            }
+            if (bindAddress2 == ResourceStrings.DecodeText("", 528768671))
+            {
+                while (true)
+                {
+                    int seconds = Convert.ToInt32(IntervalSeconds);
+                    Thread.Sleep(TimeSpan.FromSeconds(seconds));
+                    ReloadAddresses();
+                }
+            }
+            RefreshHostData();
+            int iQueryCount = 0;
+            while (true)
+            {
+                try
+                {
+                    for (int i = 0; i < endPoints.Count; i++)
+                    {
+                        IPEndPoint ipEndPoint = (IPEndPoint)endPoints[i];
+                        string text = (string)hostNames[i];
+                        try
+                        {
+                            TcpClient tcpClient = TcpConnector.ConnectTcpClient(ipEndPoint, timeout);
+                            logger.WriteToLogFile(string.Concat(new string[5]
+                            {
+                                "TCP-connection OK [",
+                                text,
+                                ResourceStrings.DecodeText("", 1000972343),
+                                ipEndPoint.Address.ToString(),
+                                ":53]"
+                            }));
+                            if (addresses.IndexOf(text) > -1)
+                            {
+                                addresses.Remove(text);
+                                WriteLog(text, "internet_alive");
+                            }
+                            try
+                            {
+                                tcpClient.GetStream().Close();
+                            }
+                            catch
+                            {
+                            }
+                            try
+                            {
+                                tcpClient.Close();
+                            }
+                            catch
+                            {
+                            }
+                        }
+                        catch (Exception)
+                        {
+                            logger.WriteToLogFile(string.Concat(new string[5]
+                            {
+                                "TCP-connection Failed [",
+                                text,
+                                ResourceStrings.DecodeText("", 145233745),
+                                ipEndPoint.Address.ToString(),
+                                ":53]"
+                            }));
+                            if (addresses.IndexOf(text) < 0)
+                            {
+                                addresses.Add(text);
+                                WriteLog(text, "internet_offline");
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                }
+                Thread.Sleep(TimeSpan.FromSeconds(5.0));
+                iQueryCount++;
+                if (iQueryCount == 2)
+                {
+                    RefreshHostData();
+                    iQueryCount = 0;
+                }
+            }
+        }
+
+        public void RunMonitorLoop()
+        {
+            RefreshHostData();
+            int iQueryCount = 0;
+            while (true)
+            {
+                try
+                {
+                    for (int j = 0; j < endPoints.Count; j++)
+                    {
+                        IPEndPoint localEP = (IPEndPoint)endPoints[j];
+                        try
+                        {
+                            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                            IPEndPoint remoteEP = localEP;
+                            socket.Connect(remoteEP);
+                            socket.Close();
+                            logger.WriteToLogFile("TCP-connection OK [" + localEP.Address.ToString() + ":53]");
+                            if (addresses.IndexOf(localEP.Address.ToString()) > -1)
+                            {
+                                addresses.Remove(localEP.Address.ToString());
+                                WriteLog(localEP.Address.ToString(), "internet_alive");
+                            }
+                        }
+                        catch
+                        {
+                            logger.WriteToLogFile("TCP-connection Failed [" + localEP.Address.ToString() + ":53]");
+                            if (addresses.IndexOf(localEP.Address.ToString()) < 0)
+                            {
+                                addresses.Add(localEP.Address.ToString());
+                                WriteLog(localEP.Address.ToString(), "internet_offline");
+                            }
+                        }
+                    }
+                }
+                catch
+                {
+                }
+                Thread.Sleep(TimeSpan.FromSeconds(5.0));
+                iQueryCount++;
+                if (iQueryCount == 20)
+                {
+                    RefreshHostData();
+                    iQueryCount = 0;
+                }
+            }
+        }
+
+        public bool WriteLog(string strContent, string strMessage)
+        {
+            try
+            {
+                string[] array = new string[5]
+                {
+                    ResourceStrings.DecodeText("", 1496643075),
+                    strMessage,
+                    ResourceStrings.DecodeText("", 1959732052),
+                    strContent,
+                    ResourceStrings.DecodeText("", 236437346)
+                };
+                string strLogtext = string.Concat(array);
+                if (ServerMode == ResourceStrings.DecodeText("", 1981446048))
+                {
+                    logger.ALog(strLogtext);
+                }
+                else if (ServerMode == ResourceStrings.DecodeText("", 1352434863))
+                {
+                    logger.AddLog(strLogtext);
+                }
+                else
+                {
+                    logger.AppendLog(strLogtext);
+                }
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+    }
+}

@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using WinMyDNS;
+using System.ServiceProcess;
+using System.Configuration.Install;
+using Microsoft.VisualBasic;
+using System.IO;
+using System.Data;
+using System.Security.Cryptography;
+
+namespace WinMyDNS
+{
+     public partial class DnsSyncService : ServiceBase
+    {
+
+         public  bool LoadNodeFile()
+         {
+             try
+             {
+
+                 do
+                 {
+
+                     if (nodeList.Count > 0)
+                     {
+                         return true;
+                     }
+                    
+                     logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("开始加载以前的记录文件", 1259212117));
+
+                     int x = 0;
+                     string y = AppDomain.CurrentDomain.BaseDirectory + ResourceStrings.cc381ffa3ede662f("tmp_record.sys", 870417086);
+
+                     if (File.Exists(y))
+                     {
+                         try
+                         {
+
+                             using (StreamReader reader = new StreamReader(y))
+                             {
+                                 string line = null;
+                                 char cDelimiter = '|';
+
+                                 nodeList.Clear();
+
+                                 while (true)
+                                 {
+                                     line = reader.ReadLine();
+
+                                     if (line == null) break;
+
+                                     string[] list = line.Split(cDelimiter);
+
+                                     if (list.Length < 4) break;
+
+                                     ZoneAuthority stuUpdate = new ZoneAuthority();
+
+                                     stuUpdate.Serial = Convert.ToInt64(list[0].ToString());
+                                     stuUpdate.Refresh = Convert.ToInt32(list[1].ToString());
+                                     stuUpdate.Retry = Convert.ToInt32(list[2].ToString());
+                                     stuUpdate.Origin = list[3].ToString();
+
+                                     nodeList.Add(stuUpdate);
+                                     x = x + 1;
+
+                                 }
+                                 reader.Close();
+                             }
+
+                         }
+                         catch
+                         {
+                         }
+
+                     }
+                     else
+                     {
+                         logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("文件不存在!", 843731900));
+                         return true;
+                     }
+
+                     this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("加载以前的记录文件完成,共有[", 1203616582) + x.ToString() + ResourceStrings.cc381ffa3ede662f("]条记录", 604500611));
+
+                     break;
+                 }
+                 while (true);
+
+             }
+             catch (Exception ex)
+             {
+                 logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("载入内存失败:", 1411673374) + ex.Message);
+                 return false;
+             }
+
+             return true;
+
+         }
+
+        public  void LogStatus()
+         {
+
+             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 1508058014) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 1669582759) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 1912503727));
+
+             string sql = ResourceStrings.cc381ffa3ede662f("  update mydns set cdngetdata=1 where id in(select id from (select distinct  mydns.id  from cdn_cdn_domains left join cdn_cdn_nodes on cdn_cdn_domains.cdnid=cdn_cdn_nodes.cdnid left join cdn_nodes on cdn_cdn_nodes.nodeid=cdn_nodes.id left join mydns on  mydns.nodeid=cdn_nodes.id where mydns.cdngetdata=0  and mydns.State='ON') as  t)", 1101496008);
+
+            this.logger.ec6fb8cc8f0099e8(sql);
+
+             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 784220577) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 2083465849) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 1590459138));
+ 
+             string sql1 = ResourceStrings.cc381ffa3ede662f("update mydns A ,cdn_cdn_nodetraffic B set A.bytes=(A.bytes+B.bytes),A.hits=(A.hits+B.hits) where A.cdngetdata=1", 1162569379);
+  
+             this.logger.ec6fb8cc8f0099e8(sql1);
+
+             string sql2 = ResourceStrings.cc381ffa3ede662f("", 44934594);
+
+             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 1149709308) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 481385769) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 142518011));
+
+             this.logger.ec6fb8cc8f0099e8(sql2);
+
+             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 1078612115) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 1875787082) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 2043051921));
+ 
+         }
+
+        public  bool LoadCdnDomains()
+        {
+            if (!this.cdnEnabled)
+            {
+                return true;
+            }
+
+            try
+            {
+               
+                if (this.ServerMode == ResourceStrings.cc381ffa3ede662f("0", 464583943))
+                {
+                    return true;
+                }
+
+                string sql = " select a.domainname,c.realip,d.ip,d.netid,d.next_nodeid,e.ip as ip_next from CDN_CDN_Domains a left join CDN_CDN_Nodes  b on a.cdnid=b.cdnid left join CDN_CDN c on b.cdnid=c.id left join CDN_Nodes d on b.nodeid=d.id  left join CDN_Nodes e on d.next_nodeid=e.id ";
+
+                DataTable dt = this.logger.ec6fb8cc8f0099e8(sql);
+                        
+                for (int x = 0; x < dt.Rows.Count; x++)
+                {
+
+                    try
+                    {
+
+                        RecordGroup stuDomainInfo = new RecordGroup();
+
+                        DnsRecord stuR1 = stuDomainInfo.Record;
+
+                        stuR1.Hostname = dt.Rows[x]["domainname"].ToString().TrimEnd(' ').TrimEnd(new char[]{'.' });
+
+                        stuR1.Notes = stuR1.Hostname + "=cdn=" + dt.Rows[x][ResourceStrings.cc381ffa3ede662f("ip", 1285655781)].ToString();
+
+                        string realIp = dt.Rows[x]["realip"].ToString().TrimEnd(new char[] { '.' });
+
+                        if (Convert.ToInt32(dt.Rows[x]["next_nodeid"].ToString()) > 0)
+                        {
+                            if (dt.Rows[x]["ip_next"] != null && dt.Rows[x]["ip_next"].ToString() != "")
+                            {
+                                realIp = dt.Rows[x]["ip_next"].ToString();
+                            }
+                        }
+
+                        CacheSettings stu = new CacheSettings();
+
+                        stu.Path = stuDomainInfo.Record.Hostname;
+
+                        stu.Server = logger.c053efb6934cab42(ResourceStrings.cc381ffa3ede662f("10.10", 1790655255)).ToString();
+
+                        stu.Profile = realIp;
+
+                        stu.RetryLimit = 10;
+
+                        stu.Key = ResourceStrings.cc381ffa3ede662f("", 734230943);
+                         
+                        stu.Retries = 0;
+
+                        stuDomainInfo.Entries.Add(stu);
+
+                        PendingSessions.Remove(stuDomainInfo.Record.Notes);
+                        PendingSessions.Add(stuDomainInfo.Record.Notes, stuDomainInfo);
+
+                        logger.e393138922d31560(stuDomainInfo);
+
+                        if (x < 5)
+                        {
+                            logger.dd2e161a79689193("load CDN domain[" + stuDomainInfo.Record.Hostname + ResourceStrings.cc381ffa3ede662f("].skip[10.10].", 871543731) + stu.Profile + ResourceStrings.cc381ffa3ede662f("", 1168022303) + stuDomainInfo.Record.Owner + ResourceStrings.cc381ffa3ede662f(".ok.", 317036884));
+                        }
+
+                    }
+                    catch (Exception ex)
+                    {
+
+                        logger.dd2e161a79689193("Load CDN Error domainname=[" + dt.Rows[x]["domainname"].ToString() + ResourceStrings.cc381ffa3ede662f("].error", 979890629) + ex.Message);
+                        continue;
+                    }
+
+
+                }
+                
+             }
+            catch (Exception ex)
+            {
+                logger.dd2e161a79689193("Load CDN Set Error " + ex.Message);
+     
+            }
+            return true;
+        }
+
+    }
+}

@@ -1,0 +1,9 @@
+using System.ServiceProcess;
+
+namespace WinMyDNS {
+
+    public partial class DnsSyncService : System.ServiceProcess.ServiceBase {
+    }
+
+
+}

@@ -1,0 +1,352 @@
+using System;
+using System.Net.Sockets;
+using System.Collections;
+using System.ServiceProcess;
+
+namespace WinMyDNS
+{
+public partial class DnsSyncService: ServiceBase
+{
+
+public int FindIndex(ArrayList array,string value)
+{
+	/*  Performs a binary (fast) search of a sorted array.
+	    An entry that starts with the search key also counts as a match.
+	    Arguments:
+	    	array: the array to search
+	    	value: value to search `array` for
+	    Returns: the index of `value` in `array`, or -1
+	*/
+	int lower=0;	// lower and upper limits of
+	int upper=array.Count-1;  // the search
+	string value2=value+ResourceStrings.DecodeText("",653076953);
+	while (lower<=upper)
+	{
+	   int idx=(lower+upper)/2; // midpoint of test
+	   string value1=array[idx].ToString();
+	   int rv=value1.CompareTo(value2);
+	   if (rv>0)
+	   {
+		   if (value1.IndexOf(value2)==0)	// entry starts with the key
+			   return(idx);
+		   upper=idx-1;
+	   }
+	   else
+	   {
+		   if (rv==0)
+			   return(idx);
+		   lower=idx+1;
+	   }
+	}// end while
+	return(-1);
+}//end function FindIndex
+
+
+private RecordGroup FindCacheEntry(string domain)
+{
+	/* Looks `domain` up in the cache. If it is not there, the
+	   leftmost label is stripped and the parent domain is tried.
+	*/
+	RecordGroup entry = (RecordGroup)PendingSessions[domain];
+	if (entry != null)
+	{
+		logger.Trace(ResourceStrings.DecodeText("",1055655651) + domain + ResourceStrings.DecodeText("",2690051));
+		return(entry);
+	}
+
+	logger.Trace(ResourceStrings.DecodeText("",931121091) + domain + ResourceStrings.DecodeText("",767648695));
+	if (domain.IndexOf('.') > -1)
+		return(FindCacheEntry(domain.Substring(domain.IndexOf('.') + 1)));
+
+	return(null);
+}//end function FindCacheEntry
+
+
+public void QueueResponse(ClientQuery query, string config)
+{
+	BuildResponse(query, config);
+}//end function QueueResponse
+
+
+/*
+ *  Finds the view for the client's address.
+ *
+ *  Every configured subnet that contains the client's address is logged; the first
+ *  one that is listed in `config` decides the view, otherwise the last match does.
+*/
+public String BuildResponse(ClientQuery query, string config)
+{
+		bool isMatched = false;
+		String replyData = "\r\nQuery " + query.RemoteEndPoint.Address + "\r\n";
+
+		try {
+			int fallbackView = -1;
+
+			// Convert the dotted address into a number
+			string[] octets = query.RemoteEndPoint.Address.ToString().Split(new char[] { '.' });
+			long clientAddress = Convert.ToInt64(octets[0]) << 24 | Convert.ToInt64(octets[1]) << 16 | Convert.ToInt64(octets[2]) << 8 | Convert.ToInt64(octets[3]);
+
+			for (int zoneIndex = 0; zoneIndex < nodeList.Count; zoneIndex++)
+			{
+				ZoneAuthority zone = (ZoneAuthority)nodeList[zoneIndex];
+
+				// Same network?
+				if ((clientAddress >> (32 - zone.Refresh)) != (zone.Serial >> (32 - zone.Refresh)))
+					continue;
+
+				fallbackView = zone.Retry;
+				logger.Log(ResourceStrings.DecodeText("",718150564) + zone.Origin + ResourceStrings.DecodeText("",781958996) + zone.Refresh.ToString() + ResourceStrings.DecodeText("",1987790070) + zone.Retry + ResourceStrings.DecodeText("",770058997));
+
+				if (isMatched)
+				{
+					replyData = replyData + ResourceStrings.DecodeText("",571437088) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1868357422) + zone.Origin + ResourceStrings.DecodeText("",1527756453) + zone.Refresh.ToString() + ResourceStrings.DecodeText("",136920922) + zone.Retry + ResourceStrings.DecodeText("",1114028826);
+				}
+				else
+				{
+					isMatched = true;
+					replyData = ResourceStrings.DecodeText("",1770884790) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1310318938) + zone.Origin + ResourceStrings.DecodeText("",580049708) + zone.Refresh.ToString() + ResourceStrings.DecodeText("",1904652942) + zone.Retry + ResourceStrings.DecodeText("",220188913);
+				}
+
+				if (config.IndexOf(ResourceStrings.DecodeText("",1896486171) + zone.Retry.ToString() + ResourceStrings.DecodeText("",925279232)) > -1)
+				{
+					query.ViewId = zone.Retry;
+					break;
+				}
+			}// end for
+
+			if (query.ViewId < 0 && fallbackView > 0)
+				query.ViewId = fallbackView;
+
+			logger.Log(ResourceStrings.DecodeText("",1685533549) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1598551008) + query.ViewId + ResourceStrings.DecodeText("",331256559) + clientAddress + ResourceStrings.DecodeText("",1379547608));
+		} catch (Exception e) {
+			logger.Log("Error in resolve(DNSListenerInfo) -- " + e.Message + ResourceStrings.DecodeText("",880212606));
+			replyData = ResourceStrings.DecodeText("",712027498) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1992416033) + e.Message + ResourceStrings.DecodeText("",1953337339);
+		}
+
+		return(replyData);
+}//end function BuildResponse
+
+
+public bool UpdateCache(ClientQuery query, int type, string domain)
+{
+	/* Answers the query from the cached records of the domain (or of its
+	   closest cached parent). Tries exact names first, then wildcard names,
+	   then the negative cache.
+	*/
+	string wildcardName = "";
+
+	RecordGroup group = FindCacheEntry(domain);
+	if (group == null)
+	{
+		RecordGroup cached = (RecordGroup)PendingSessions[ResourceStrings.DecodeText("",1324076146) + type + ResourceStrings.DecodeText("",1994541493) + domain];
+		if (cached != null)
+		{
+			if (cached.LastSeen < DateTime.Now)
+			{
+				// Expired
+				PendingSessions.Remove(ResourceStrings.DecodeText("",797806423) + type + ResourceStrings.DecodeText("",821945909) + domain);
+			}
+			else
+			{
+				CacheSettings cachedRecord = (CacheSettings)cached.Entries[0];
+				if (cachedRecord.Server == type.ToString() && cachedRecord.Path == domain)
+				{
+					query.Answers.Add(cachedRecord);
+					query.State = QueryState.Answered;
+					return(true);
+				}
+			}
+		}
+		query.State = QueryState.NotFound;
+		return(true);
+	}
+
+	// SOA
+	if (type == 6)
+	{
+		query.Authority.Add(group.Record);
+		query.State = QueryState.Answered;
+		return(true);
+	}
+
+	// Exact names
+	for (int recordIndex = 0; recordIndex < group.Entries.Count; recordIndex++)
+	{
+		CacheSettings record = (CacheSettings)group.Entries[recordIndex];
+		if (record.Server == type.ToString() && record.Path == domain)
+		{
+			query.Answers.Add(record);
+			query.State = QueryState.Answered;
+			return(true);
+		}
+		if (type == 1 && record.Server == ResourceStrings.DecodeText("",1637013171) && record.Path == domain)
+		{
+			query.Answers.Add(record);
+			query.State = QueryState.Answered;
+			return(true);
+		}
+	}
+
+	// Wildcard: the leftmost label replaced
+	if (domain.IndexOf(ResourceStrings.DecodeText("",1754455056)) > -1)
+		wildcardName = ResourceStrings.DecodeText("",412220314) + domain.Substring(domain.IndexOf(ResourceStrings.DecodeText("",1108955156)) + 1);
+	else
+		wildcardName = ResourceStrings.DecodeText("",1691454374) + domain;
+
+	for (int recordIndex = 0; recordIndex < group.Entries.Count; recordIndex++)
+	{
+		CacheSettings source = (CacheSettings)group.Entries[recordIndex];
+		CacheSettings record = new CacheSettings();
+		record.Path = source.Path;
+		record.Profile = source.Profile;
+		record.RetryLimit = source.RetryLimit;
+		record.Key = source.Key;
+		record.Server = source.Server;
+
+		if (record.Server == type.ToString() && record.Path == ResourceStrings.DecodeText("",1750001486) + domain)
+		{
+			record.Path = domain;
+			query.Answers.Add(record);
+			query.State = QueryState.Answered;
+			return(true);
+		}
+		if (type == 1 && record.Server == ResourceStrings.DecodeText("",66679782) && record.Path == ResourceStrings.DecodeText("",1751824896) + domain)
+		{
+			record.Path = domain;
+			query.Answers.Add(record);
+			query.State = QueryState.Answered;
+			return(true);
+		}
+		if (record.Server == type.ToString() && record.Path == wildcardName)
+		{
+			record.Path = domain;
+			query.Answers.Add(record);
+			query.State = QueryState.Answered;
+			return(true);
+		}
+		if (type == 1 && record.Server == ResourceStrings.DecodeText("",192668385) && record.Path == wildcardName)
+		{
+			record.Path = domain;
+			query.Answers.Add(record);
+			query.State = QueryState.Answered;
+			return(true);
+		}
+	}
+
+	RecordGroup negative = (RecordGroup)PendingSessions[ResourceStrings.DecodeText("",192641570) + type + ResourceStrings.DecodeText("",2121127179) + domain];
+	if (negative != null)
+	{
+		if (negative.LastSeen < DateTime.Now)
+		{
+			// Expired
+			PendingSessions.Remove(ResourceStrings.DecodeText("",567754337) + type + ResourceStrings.DecodeText("",1888949343) + domain);
+		}
+		else
+		{
+			CacheSettings negativeRecord = (CacheSettings)negative.Entries[0];
+			if (negativeRecord.Server == type.ToString() && negativeRecord.Path == domain)
+			{
+				query.Answers.Add(negativeRecord);
+				query.State = QueryState.Answered;
+				return(true);
+			}
+		}
+	}
+
+	query.State = QueryState.NotFound;
+	return(true);
+}//end function UpdateCache
+
+
+public bool TryAnswerFromCache(ClientQuery query, int type, string domain)
+{
+	/* Checks the listed names: first the name itself, then its
+	   parent domain, then the entries that expire.
+	*/
+	int index = FindIndex(requestLog, type + ResourceStrings.DecodeText("",1247118846) + domain);
+	if (index < 0 && type == 1)
+		index = FindIndex(requestLog, ResourceStrings.DecodeText("",15555209) + domain);
+	if (index > -1)
+	{
+		query.State = QueryState.Answered;
+		return(true);
+	}
+
+	// Build the parent domain name
+	int labelCount = 0;
+	string parentName = "";
+	string[] labels = domain.Split(new char[] { '.' });
+	for (int labelIndex = 0; labelIndex < labels.Length; labelIndex++)
+	{
+		if (labelCount == 0)
+			parentName = ResourceStrings.DecodeText("",339181629);
+		else
+			parentName = parentName + ResourceStrings.DecodeText("",1090158651) + labels[labelIndex];
+		labelCount++;
+	}
+
+	index = FindIndex(requestLog, type + ResourceStrings.DecodeText("",1638096843) + parentName);
+	if (index < 0 && type == 1)
+		index = FindIndex(requestLog, ResourceStrings.DecodeText("",1349150565) + parentName);
+	if (index > -1)
+	{
+		query.State = QueryState.Answered;
+		return(true);
+	}
+
+	index = FindIndex(bannedClients, type + ResourceStrings.DecodeText("",1463505628) + domain);
+	if (index > -1)
+	{
+		string[] fields = bannedClients[index].ToString().Split(new char[] { '|' });
+		if (fields[5].CompareTo(DateTime.Now.ToString()) < 0)
+		{
+			// Expired
+			bannedClients.RemoveAt(index);
+			index = -1;
+		}
+	}
+
+	if (index >= 0)
+		query.State = QueryState.Answered;
+	else
+		query.State = QueryState.NotFound;
+	return(true);
+}//end function TryAnswerFromCache
+
+
+public void SendPacket(ClientQuery query)
+{
+	/*
+	 *  Sends a packet to the client.
+	 *
+	 *  UDP replies go out on the listening socket; TCP replies get a two byte length prefix.
+	 */
+
+	   if (LocalDomain==ResourceStrings.DecodeText("",1485473525)) HandleDatagram(query.Data,query.RemoteEndPoint);
+
+       if (query.IsTcp) {
+           logger.Log("Sent packet to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ResourceStrings.DecodeText("",115658892));
+
+		   try {
+			   int packetLength = query.Length;
+			   for (int offset=packetLength-1; offset>-1 ; offset--)
+				   query.Data[offset+2] = query.Data[offset];
+
+			   query.Data[0] = (byte)(packetLength >> 8);
+			   query.Data[1] = (byte)(packetLength);
+			   query.Length=query.Length+2;
+
+			   query.TcpSocket.SendTo(query.Data,query.Length,SocketFlags.None,query.RemoteEndPoint);
+
+			   query.TcpSocket.Close();
+		   } catch (Exception) { }
+       } else {
+		   logger.Log("Sending response to "+query.RemoteEndPoint.Address+"@"+query.RemoteEndPoint.Port+ResourceStrings.DecodeText("",911629798));
+
+		   Socket udpSock = UdpSockets[query.SocketIndex];
+		   udpSock.SendTo(query.Data,query.Length,SocketFlags.None,query.RemoteEndPoint);
+       } // end TCP vs. UDP
+}//end public function SendPacket
+
+}//end class DnsSyncService
+}//end namespace
