@@ -215,6 +215,10 @@ namespace WinMyDNS
             }
             return new string(chars);
         }
+
+        public static string cc381ffa3ede662f(string value, int key) => DecodeText(value, key);
+        public static string getString(string value, int key) => DecodeText(value, key);
+        public static string GetString(string value, int key) => DecodeText(value, key);
     }
     public enum UpdateMode
     {
@@ -234,6 +238,13 @@ namespace WinMyDNS
         Soa,
         Ptr,
         Mx,
-        Txt
+        Txt,
+        Ok,
+        FormatError,
+        Refused,
+        NameError,
+        NotFound,
+        Answered,
+        Forwarded
     }
 }

@@ -7,11 +7,6 @@ namespace WinMyDNS
 {
 	public partial class DnsSyncService : ServiceBase
 	{
-		private static bool HasBytes(byte[] data, int offset, int count)
-		{
-			return offset >= 0 && count >= 0 && offset <= data.Length - count;
-		}
-
 		public void HandleDatagram(byte[] data, IPEndPoint remote)
 		{
 			if (data == null || data.Length < 12)

@@ -82,7 +82,7 @@ namespace WinMyDNS
 					{
 						failureCount++;
 					}
-					String log_directory = AppDomain.CurrentDomain.BaseDirectory + "log";
+					String log_directory = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "log");
 					if (!Directory.Exists(log_directory))
 						Directory.CreateDirectory(log_directory);
 					if (ServerMode != "SLAVE")

@@ -1,8 +1,175 @@
+using System;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.ServiceProcess;
 
 namespace WinMyDNS {
 
     public partial class DnsSyncService : System.ServiceProcess.ServiceBase {
+
+        /// <summary>
+        /// Takes one request from UdpSockets[index] (or, for TCP, one connection from TcpListeners[index] and its
+        /// two-byte length), then answers it.
+        /// </summary>
+        public void ProcessQuery(int index, ClientQuery query, IPEndPoint endpoint)
+        {
+            query.hl = 0; query.hj = 0; query.hk = 0; query.ViewId = -1; query.hq = QueryState.Ok;
+            query.hn = new ResourceLabel();
+            query.hd.Clear(); query.he.Clear(); query.hf.Clear(); query.a74bd8399f0311ed.Clear(); query.buffResource.Clear();
+            Array.Clear(query.hg, 0, query.hg.Length);
+            query.SocketIndex = index;
+
+            if (query.ht)
+            {
+                query.TcpSocket = TcpListeners[index].Accept();
+                query.RemoteEndPoint = (IPEndPoint)query.TcpSocket.RemoteEndPoint;
+                BinaryReader reader = new BinaryReader(new NetworkStream(query.TcpSocket));
+                byte[] prefix = reader.ReadBytes(2);
+                query.hl = (prefix[0] << 8) | prefix[1];
+                byte[] message = reader.ReadBytes(Math.Min(query.hl, query.hg.Length));
+                Array.Copy(message, query.hg, message.Length);
+            }
+            else
+            {
+                EndPoint remote = endpoint;
+                query.hl = UdpSockets[index].ReceiveFrom(query.hg, ref remote);
+                query.RemoteEndPoint = (IPEndPoint)remote;
+            }
+            ReceivedQueryCount++;
+
+            ParseMessage(query);
+            if (query.hq == QueryState.Ok)
+            {
+                ProcessQuestions(query);
+            }
+            else
+            {
+                lo(query);
+                SendPacket(query);
+            }
+        }
+
+        /// <summary>
+        /// Builds the reply: QR and AA set, the request's RD kept, RCODE from the state, then the question,
+        /// the answers and the zone's SOA as authority.
+        /// </summary>
+        public void lo(ClientQuery query)
+        {
+            int rcode = 0;
+            if (query.hq == QueryState.FormatError) rcode = 1;
+            if (query.hq == QueryState.NameError || query.hq == QueryState.NotFound) rcode = 3;
+            if (query.hq == QueryState.Refused) rcode = 5;
+            query.gu = 0x8400 | (query.gu & 0x0100) | rcode;
+            query.hd.Clear();
+            query.he.Clear();
+            WriteRecord(query, query.hn.Path, query.hn.Weight);
+            if (query.hn.Path == "")
+            {
+                // Nothing was asked: the header goes back alone.
+                query.hk = 12;
+                query.hh[5] = 0;
+            }
+
+            foreach (CacheSettings record in query.Answers)
+            {
+                int type = Convert.ToInt32(record.Server);
+                long ttl;
+                long.TryParse(record.Key, out ttl);
+                WriteResourceRecord(query, record.Path, type, query.hc, ttl);
+                switch (type)
+                {
+                    case 1:
+                    case 28:
+                        byte[] address = IPAddress.Parse(record.Profile).GetAddressBytes();
+                        WriteUInt16(query, address.Length);
+                        foreach (byte part in address)
+                            WriteByte(query, part);
+                        break;
+                    case 2:
+                    case 5:
+                    case 12:
+                        WriteUInt16(query, GetEncodedNameLength(query, record.Profile));
+                        WriteName(query, record.Profile);
+                        break;
+                    case 15:
+                        WriteUInt16(query, 2 + GetEncodedNameLength(query, record.Profile));
+                        WriteUInt16(query, record.RetryLimit);
+                        WriteName(query, record.Profile);
+                        break;
+                    case 33:
+                        WriteUInt16(query, 6 + GetEncodedNameLength(query, record.Profile));
+                        WriteUInt16(query, record.RetryLimit);
+                        WriteUInt16(query, record.Retries);
+                        WriteUInt16(query, record.Failures);
+                        WriteName(query, record.Profile);
+                        break;
+                    default:
+                        WriteUInt16(query, 1 + System.Text.Encoding.ASCII.GetByteCount(record.Profile));
+                        WriteCharacterString(query, record.Profile);
+                        break;
+                }
+            }
+
+            foreach (DnsRecord zone in query.Authority)
+            {
+                TimingConfig timing = new TimingConfig();
+                WriteResourceRecord(query, zone.Hostname, 6, query.hc, zone.Ttl);
+                WriteUInt16(query, GetEncodedNameLength(query, zone.Domain) + GetEncodedNameLength(query, zone.Owner) + 20);
+                WriteName(query, zone.Domain);
+                WriteName(query, zone.Owner);
+                WriteUInt32(query, SerialNumber);
+                WriteUInt32(query, timing.Interval);
+                WriteUInt32(query, timing.Timeout);
+                WriteUInt32(query, timing.MaxAge);
+                WriteUInt32(query, timing.Threshold);
+            }
+
+            int end = query.hk;
+            query.hk = 6;
+            WriteUInt16(query, query.Answers.Count);
+            WriteUInt16(query, query.Authority.Count);
+            query.hk = end;
+        }
+
+        public bool e24c8483d07806ec(ClientQuery query, int type, string domain) => UpdateCache(query, type, domain);
+
+        public bool SyncZones(bool isFirst) => RefreshZones(isFirst);
+
+        /// <summary>
+        /// Marks when the group's records were loaded.
+        /// </summary>
+        private void getRecords(RecordGroup group) => group.LastSeen = DateTime.Now;
+
+        /// <summary>
+        /// A record is served unless its flag turns it off or the time is outside its from/until dates.
+        /// </summary>
+        private bool isRecordEnabled(object active, object from, object until)
+        {
+            string flag = Convert.ToString(active).Trim().ToUpper();
+            if (flag == "N" || flag == "0" || flag == "OFF")
+                return false;
+            if (Convert.ToString(from) != "" && Convert.ToDateTime(from) > DateTime.Now)
+                return false;
+            if (Convert.ToString(until) != "" && Convert.ToDateTime(until) < DateTime.Now)
+                return false;
+            return true;
+        }
+
+        /// <summary>
+        /// The serial the zones start from: the saved one, else the configured one.
+        /// </summary>
+        public void LoadSerial() => SerialNumber2 = logger.dd("Serial", SerialNumber);
+
+        /// <summary>
+        /// Counts the zone files that the logger's configFile wrote.
+        /// </summary>
+        public int CountZoneFiles()
+        {
+            int count = Directory.Exists(logger.ZoneDirectory) ? Directory.GetFiles(logger.ZoneDirectory, "*.zone").Length : 0;
+            logger.LogInfo("Zone files: " + count);
+            return count;
+        }
     }
 
 

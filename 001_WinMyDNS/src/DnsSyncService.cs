@@ -120,7 +120,7 @@ namespace WinMyDNS
 
 		public DnsSyncService() => ConfigureServiceName();
 
-        private static void RunService() => ServiceBase.Run(new ServiceBase[] { new DnsSyncService() });
+        static void Main() => ServiceBase.Run(new ServiceBase[] { new DnsSyncService() });
 
 		private void ConfigureServiceName() => this.ServiceName = "WinMyDNS";
 
@@ -210,7 +210,7 @@ namespace WinMyDNS
 
                 try
                 {
-                    string tokenFile = AppDomain.CurrentDomain.BaseDirectory + "tokens.txt";
+                    string tokenFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tokens.txt");
                     if (File.Exists(tokenFile))
                     {
                         StreamReader tokenReader = new StreamReader(tokenFile);

@@ -34,6 +34,15 @@ namespace WinMyDNS
         // Answer IP (LSB)
         public Int32 AnswerAddress { get { return answerAddress; } set { answerAddress = value; } }
 
+        // The same fields under their ICMP echo names
+        public byte Type { get { return LabelType; } set { LabelType = value; } }
+        public byte Code { get { return Flags; } set { Flags = value; } }
+        public UInt16 Checksum { get { return QueryType; } set { QueryType = value; } }
+        public UInt16 Identifier { get { return QuestionCount; } set { QuestionCount = value; } }
+        public UInt16 SequenceNumber { get { return AnswerLength; } set { AnswerLength = value; } }
+        public UInt64 Timestamp { get { return AnswerName; } set { AnswerName = value; } }
+        public Int32 SessionId { get { return AnswerAddress; } set { AnswerAddress = value; } }
+
         public void WriteTo(BinaryWriter bw) {
 
             bw.Write(LabelType);

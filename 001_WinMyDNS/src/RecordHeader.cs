@@ -44,6 +44,10 @@ namespace WinMyDNS
         // Data length
         public UInt64 DataLength { get { return dataLength; } set { dataLength = value; } }
 
+        // The same fields under their IP header names
+        public UInt64 SourceAddress { get { return Ttl; } set { Ttl = value; } }
+        public UInt64 DestinationAddress { get { return DataLength; } set { DataLength = value; } }
+
         public static string FormatAddress(ulong ip)
         {
             byte first_byte = (byte)ip;

@@ -1,0 +1,206 @@
+using System;
+using System.Collections;
+using System.Data;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
+using Microsoft.Win32;
+using MySqlConnector;
+
+namespace WinMyDNS
+{
+	/// <summary>
+	/// The settings (registry), the database and the log of the service. The admin window keeps its
+	/// settings through it too.
+	/// </summary>
+	public class ActivityLogger
+	{
+		public const string SettingsKey = @"HKEY_LOCAL_MACHINE\SOFTWARE\WinMyDNS";
+		public const string DefaultConnectionString = "Server=localhost;Database=winmydns;User ID=winmydns;Password=winmydns";
+		private static readonly object logLock = new object();
+		private static readonly string[] typeNames = { "A", "NS", "CNAME", "SOA", "PTR", "MX", "TXT", "AAAA", "SRV", "ANY" };
+		private static readonly int[] typeIds = { 1, 2, 5, 6, 12, 15, 16, 28, 33, 255 };
+
+		public ArrayList go = new ArrayList();					// setting keys waiting for hb()
+		public ArrayList ba1f3e4892f3b15f = new ArrayList();	// their values
+		public ArrayList Addresses = new ArrayList();
+		public ArrayList Records = new ArrayList();
+		public string LastReply = "";
+
+		public string LogFile { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WinMyDNS.log"); } }
+		public string ZoneDirectory { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zones"); } }
+		public string dfe421c50ce68afe { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WinMyDNS.lic"); } }
+		public string bz { get { return dc("Debug"); } }
+
+		// Settings
+
+		public string dc(string key)
+		{
+			object value = Registry.GetValue(SettingsKey, key, "");
+			return value == null ? "" : value.ToString();
+		}
+
+		public long dd(string key, long defaultValue)
+		{
+			long value;
+			return long.TryParse(dc(key), out value) ? value : defaultValue;
+		}
+
+		public string ha(string key) => dc(key);
+
+		public void hc(string key, string value)
+		{
+			go.Add(key);
+			ba1f3e4892f3b15f.Add(value);
+		}
+
+		public void hb()
+		{
+			for (int i = 0; i < go.Count; i++)
+				Registry.SetValue(SettingsKey, (string)go[i], (string)ba1f3e4892f3b15f[i]);
+		}
+
+		public string hf() => dc("UpdateUser");
+		public string hg() => dc("UpdatePassword");
+
+		public void gr(string reply)
+		{
+			LastReply = reply;
+			WriteToLogFile("Update server replied: " + reply);
+		}
+
+		// Database
+
+		public DataTable ExecuteQuery(string sql)
+		{
+			string connectionString = dc("ConnectionString");
+			DataTable table = new DataTable();
+			using (MySqlConnection connection = new MySqlConnection(connectionString != "" ? connectionString : DefaultConnectionString))
+			using (MySqlDataAdapter adapter = new MySqlDataAdapter(sql, connection))
+				adapter.Fill(table);
+			return table;
+		}
+
+		public DataTable executeQuery(string sql) => ExecuteQuery(sql);
+		public DataTable getDataTable(string sql) => ExecuteQuery(sql);
+		public DataTable ec6fb8cc8f0099e8(string sql) => ExecuteQuery(sql);
+
+		/// <summary>
+		/// The zone rows to export, with the extra fields asked for.
+		/// </summary>
+		public DataTable getdata(string fields) => ExecuteQuery("select *, " + fields + " from mydns order by ns, id");
+
+		// Log
+
+		public void WriteToLogFile(string text)
+		{
+			lock (logLock)
+				File.AppendAllText(LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text + Environment.NewLine);
+		}
+
+		public void ALog(string text) => WriteToLogFile(text);
+		public void AddLog(string text) => WriteToLogFile(text);
+		public void AppendLog(string text) => WriteToLogFile(text);
+		public void Log(string text) => WriteToLogFile(text);
+		public void LogError(string text) => WriteToLogFile(text);
+		public void LogInfo(string text) => WriteToLogFile(text);
+		public void Trace(string text) => WriteToLogFile(text);
+		public void WriteConsole(string text) => WriteToLogFile(text);
+		public void WriteEntry(string text) => WriteToLogFile(text);
+		public void WriteEntry(string source, string text) => WriteToLogFile((source + " " + text).Trim());
+		public void WriteEventLog(string text) => WriteToLogFile(text);
+		public void writeEventLog(string text) => WriteToLogFile(text);
+		public void WriteLog(string text) => WriteToLogFile(text);
+		public void WriteStatus(string text) => WriteToLogFile(text);
+		public void WriteToSystemLogFile(string text) => WriteToLogFile(text);
+		public void WriteTrace(string text) => WriteToLogFile(text);
+		public void writeDebugLog(string text) => WriteToLogFile(text);
+		public void RecordEvent(string text, long line) => WriteToLogFile(text + " (" + line + ")");
+		public void cs(string text) => WriteToLogFile(text);
+		public void cx(string text) => WriteToLogFile(text);
+		public void cn(string text) => WriteToLogFile(text);
+		public void da380ec4f014840f(string text) => WriteToLogFile(text);
+		public void dd2e161a79689193(string text) => WriteToLogFile(text);
+		public void ed6069a3308d4fcb(string text) => WriteToLogFile(text);
+
+		public void de() => WriteToLogFile("WinMyDNS " + dq() + " starting on " + Dns.GetHostName());
+		public string df(string text) => "WinMyDNS : " + text;
+
+		// This machine
+
+		/// <summary>
+		/// This machine's key, as the licence file names it.
+		/// </summary>
+		public string dp()
+		{
+			string machine = Environment.MachineName + "|" + Environment.ProcessorCount + "|" + Environment.OSVersion;
+			using (MD5 md5 = MD5.Create())
+				return BitConverter.ToString(md5.ComputeHash(Encoding.UTF8.GetBytes(machine))).Replace("-", "");
+		}
+
+		public string dq() => Assembly.GetExecutingAssembly().GetName().Version.ToString();
+
+		public string ReadAddress() => ResolveAddress(Dns.GetHostName());
+
+		/// <summary>
+		/// A host name's IPv4 address; an address or "" comes back as it is.
+		/// </summary>
+		public string ResolveAddress(string host)
+		{
+			IPAddress address;
+			if (host == "" || IPAddress.TryParse(host, out address))
+				return host;
+			foreach (IPAddress entry in Dns.GetHostAddresses(host))
+				if (entry.AddressFamily == AddressFamily.InterNetwork)
+					return entry.ToString();
+			return "";
+		}
+
+		public string c03a4fc95441cac9(string host) => ResolveAddress(host);
+
+		/// <summary>
+		/// A record type's number (0 for a name it does not know).
+		/// </summary>
+		public int lookupId(string typeName)
+		{
+			int index = Array.IndexOf(typeNames, typeName.Trim().ToUpper());
+			return index < 0 ? 0 : typeIds[index];
+		}
+
+		public int c053efb6934cab42(string typeName) => lookupId(typeName);
+
+		public string gt(int type)
+		{
+			int index = Array.IndexOf(typeIds, type);
+			return index < 0 ? type.ToString() : typeNames[index];
+		}
+
+		// Loaded lists
+
+		/// <summary>
+		/// Writes the group's records out as a zone file in the zones folder.
+		/// </summary>
+		public void configFile(RecordGroup group)
+		{
+			Directory.CreateDirectory(ZoneDirectory);
+			using (StreamWriter writer = new StreamWriter(Path.Combine(ZoneDirectory, group.Record.Hostname + ".zone"), false))
+			{
+				writer.WriteLine("$ORIGIN " + group.Record.Hostname + ".");
+				foreach (CacheSettings record in group.Entries)
+				{
+					string type = gt(Convert.ToInt32(record.Server));
+					string data = type == "MX" ? record.RetryLimit + " " + record.Profile : record.Profile;
+					writer.WriteLine(record.Path + ".\t" + record.Key + "\tIN\t" + type + "\t" + data);
+				}
+			}
+		}
+
+		public void e393138922d31560(RecordGroup group) => configFile(group);
+
+		public void UpdateAddresses(ArrayList list) => Addresses = new ArrayList(list);
+		public void UpdateRecords(ArrayList list) => Records = new ArrayList(list);
+	}
+}

@@ -1,0 +1,56 @@
+// Stand-in for System.ServiceProcess.ServiceController, compiled into the admin window off Windows, where no
+// service control manager runs: it starts the service with mono-service, stops it with SIGTERM, and reads its
+// status from mono-service's lock file (/tmp/<service>.lock, which holds the process id while it runs).
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.ServiceProcess;
+using System.Threading;
+
+namespace WinMyDNSAdmin
+{
+	public class ServiceController : IDisposable
+	{
+		private readonly string serviceName;
+
+		public ServiceController(string name)
+		{
+			serviceName = name;
+			Refresh();
+		}
+
+		public ServiceControllerStatus Status { get; private set; }
+
+		private string LockFile => Path.Combine(Path.GetTempPath(), serviceName + ".lock");
+
+		public void Refresh()
+		{
+			string pid = File.Exists(LockFile) ? File.ReadAllText(LockFile).Trim() : "";
+			Status = pid != "" && Directory.Exists("/proc/" + pid) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+		}
+
+		public void Start()
+		{
+			string directory = AppDomain.CurrentDomain.BaseDirectory;
+			string arguments = "-l:" + LockFile + " -d:" + directory + " " + Path.Combine(directory, serviceName + ".exe");
+			Process.Start("mono-service", arguments).WaitForExit();
+		}
+
+		public void Stop() => Process.Start("kill", "-TERM " + File.ReadAllText(LockFile).Trim()).WaitForExit();
+
+		public void WaitForStatus(ServiceControllerStatus desired, TimeSpan timeout)
+		{
+			DateTime end = DateTime.Now + timeout;
+			for (Refresh(); Status != desired; Refresh())
+			{
+				if (DateTime.Now > end)
+					throw new System.ServiceProcess.TimeoutException(serviceName + " did not reach " + desired);
+				Thread.Sleep(250);
+			}
+		}
+
+		public void Dispose()
+		{
+		}
+	}
+}
