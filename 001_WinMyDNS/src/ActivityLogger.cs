@@ -97,8 +97,11 @@ namespace WinMyDNS
 
 		public void WriteToLogFile(string text)
 		{
+			byte[] line = Encoding.UTF8.GetBytes(DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text + Environment.NewLine);
+			// Shared for writing too: a thread aborted while it writes must not lock the others out.
 			lock (logLock)
-				File.AppendAllText(LogFile, DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " " + text + Environment.NewLine);
+				using (FileStream stream = new FileStream(LogFile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite))
+					stream.Write(line, 0, line.Length);
 		}
 
 		public void ALog(string text) => WriteToLogFile(text);

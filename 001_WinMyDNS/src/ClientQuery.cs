@@ -1,3 +1,4 @@
+using System;
 using System.Collections;
 using System.Net;
 using System.Net.Sockets;
@@ -35,6 +36,25 @@ namespace WinMyDNS
 		public int SocketIndex = 0;
 		public int ViewId = -1;
 		public ArrayList buffResource = new ArrayList();
+
+		/// <summary>
+		/// Clears what the last request left, for the next one on the same listener.
+		/// </summary>
+		public void Reset()
+		{
+			Array.Clear(hg, 0, hg.Length);
+			hl = hj = hk = 0;
+			eaf1b27180c0557b = gu = gv = e979d415fc6ba5a6 = d1f671ef493e9888 = gw = gy = hc = 0;
+			c15bd84e01929885 = "";
+			hn = new ResourceLabel();
+			hq = QueryState.Ok;
+			ViewId = -1;
+			hd.Clear();
+			he.Clear();
+			hf.Clear();
+			a74bd8399f0311ed.Clear();
+			buffResource.Clear();
+		}
 
 		public byte[] Data { get { return hh; } }
 		public int Length { get { return hk; } set { hk = value; } }

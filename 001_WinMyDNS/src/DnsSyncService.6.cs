@@ -14,10 +14,7 @@ namespace WinMyDNS {
         /// </summary>
         public void ProcessQuery(int index, ClientQuery query, IPEndPoint endpoint)
         {
-            query.hl = 0; query.hj = 0; query.hk = 0; query.ViewId = -1; query.hq = QueryState.Ok;
-            query.hn = new ResourceLabel();
-            query.hd.Clear(); query.he.Clear(); query.hf.Clear(); query.a74bd8399f0311ed.Clear(); query.buffResource.Clear();
-            Array.Clear(query.hg, 0, query.hg.Length);
+            query.Reset();
             query.SocketIndex = index;
 
             if (query.ht)
