@@ -1,9 +1,11 @@
 // Stand-in for System.ServiceProcess.ServiceController, compiled into the admin window off Windows, where no
 // service control manager runs: it starts the service with mono-service, stops it with SIGTERM, and reads its
-// status from mono-service's lock file (/tmp/<service>.lock, which holds the process id while it runs).
+// status from mono-service's lock file (/tmp/<service>.lock, which holds the process id while it runs) and that
+// process's signal mask.
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Linq;
 using System.ServiceProcess;
 using System.Threading;
 
@@ -26,11 +28,24 @@ namespace WinMyDNSAdmin
 		public void Refresh()
 		{
 			string pid = File.Exists(LockFile) ? File.ReadAllText(LockFile).Trim() : "";
-			Status = pid != "" && Directory.Exists("/proc/" + pid) ? ServiceControllerStatus.Running : ServiceControllerStatus.Stopped;
+			string process = "/proc/" + pid + "/";
+			// The lock may be left by a host that died, its process id since taken by another program.
+			if (pid == "" || !File.Exists(process + "cmdline") || !File.ReadAllText(process + "cmdline").Contains(serviceName + ".exe"))
+			{
+				Status = ServiceControllerStatus.Stopped;
+				return;
+			}
+			// mono-service catches SIGTERM (bit 14 of SigCgt) once OnStart has returned; a TERM before that kills it.
+			string caught = File.ReadAllLines(process + "status").First(line => line.StartsWith("SigCgt:")).Substring(7).Trim();
+			Status = (Convert.ToUInt64(caught, 16) & (1UL << 14)) != 0 ? ServiceControllerStatus.Running : ServiceControllerStatus.StartPending;
 		}
 
 		public void Start()
 		{
+			// mono-service will not start while a lock file stands, even one left by a service that died.
+			Refresh();
+			if (Status == ServiceControllerStatus.Stopped)
+				File.Delete(LockFile);
 			string directory = AppDomain.CurrentDomain.BaseDirectory;
 			string arguments = "-l:" + LockFile + " -d:" + directory + " " + Path.Combine(directory, serviceName + ".exe");
 			Process.Start("mono-service", arguments).WaitForExit();

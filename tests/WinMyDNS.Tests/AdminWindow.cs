@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -44,6 +45,12 @@ namespace WinMyDNS.Tests
 				Thread.Sleep(50);
 			}
 		}
+
+		/// <summary>
+		/// Waits until count messages have been shown and every dialog is closed again.
+		/// </summary>
+		public void WaitForMessages(int count) =>
+			WaitUntil(() => Messages.Count >= count && Application.OpenForms.Cast().All(form => form == Form));
 
 		private void AnswerDialogs()
 		{
@@ -96,7 +103,7 @@ namespace WinMyDNS.Tests
 		public static IEnumerable<Form> Cast(this FormCollection forms)
 		{
 			lock (forms)
-				return new List<Form>(System.Linq.Enumerable.Cast<Form>(forms));
+				return new List<Form>(Enumerable.Cast<Form>(forms));
 		}
 	}
 }
