@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading;
 using Microsoft.Win32;
@@ -15,8 +16,31 @@ using Xunit;
 // The tests share the registry, the log, the database and port 53.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
+namespace System.Runtime.CompilerServices
+{
+	[AttributeUsage(AttributeTargets.Method)]
+	internal sealed class ModuleInitializerAttribute : Attribute
+	{
+	}
+}
+
 namespace WinMyDNS.Tests
 {
+	internal static class TestDomain
+	{
+		/// <summary>
+		/// The tests run in the test host's own domain (xunit.runner.json): Mono fails now and then when threads are
+		/// aborted in a domain of xunit's. That domain's base folder is the test host's, so it is pointed at the
+		/// tests' folder, where the programs and their files are, as it would be for the service and the window.
+		/// </summary>
+		[ModuleInitializer]
+		internal static void UseTheTestsFolder()
+		{
+			object setup = typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(AppDomain.CurrentDomain);
+			((AppDomainSetup)setup).ApplicationBase = Path.GetDirectoryName(typeof(TestDomain).Assembly.Location) + Path.DirectorySeparatorChar;
+		}
+	}
+
 	/// <summary>
 	/// Keeps the settings key as it was: the values a test writes are put back on Dispose.
 	/// </summary>
@@ -129,7 +153,17 @@ namespace WinMyDNS.Tests
 	public class TestService : DnsSyncService
 	{
 		public void Start() => OnStart(new string[0]);
-		public void Stop() => OnStop();
+		/// <summary>
+		/// OnStop, then waits until the threads it aborted have ended, so that none of them outlives its test.
+		/// </summary>
+		public void Stop()
+		{
+			OnStop();
+			foreach (string field in new[] { "listenerThreads", "tcpThreads" })
+				foreach (Thread thread in Private.Get<Thread[]>(this, field) ?? new Thread[0])
+					thread?.Join();
+			Private.Get<Thread>(this, "cleanupThread")?.Join();
+		}
 		public Hashtable Cache => Private.Get<Hashtable>(this, "PendingSessions");
 	}
 
