@@ -41,11 +41,11 @@ namespace WinMyDNS
 				+ ResourceStrings.DecodeText("", 1310756678) + authorityCount.ToString()
 				+ ResourceStrings.DecodeText("", 1495183574) + additionalCount.ToString()
 				+ ResourceStrings.DecodeText("", 253101777);
-			int offset = 0;
+			int offset = 12;
 			for (int i = 0; i < questionCount; i++)
 			{
 				string question = "";
-				offset = ReadDomainName(data, 12, data.Length, out question);
+				offset = ReadDomainName(data, offset, data.Length, out question);
 				if (!HasBytes(data, offset, 4))
 				{
 					return;
@@ -68,7 +68,7 @@ namespace WinMyDNS
 				}
 				int recordType = (data[offset++] & 255) << 8 | data[offset++] & 255;
 				int recordClass = (data[offset++] & 255) << 8 | data[offset++] & 255;
-				long ttl = (data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+				long ttl = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
 				int length = (data[offset++] & 255) << 8 | data[offset++] & 255;
 				int preference = -1;
 				string value = "";
@@ -110,11 +110,11 @@ namespace WinMyDNS
 					{
 						return;
 					}
-					long serial = (data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long refresh = (data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long retry = (data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long expire = (data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long minimum = (data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+					long serial = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+					long refresh = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+					long retry = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+					long expire = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+					long minimum = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
 					value = value
 						+ ResourceStrings.DecodeText("", 729019547) + serial.ToString()
 						+ ResourceStrings.DecodeText("", 559822175) + refresh.ToString()

@@ -24,8 +24,9 @@ namespace WinMyDNS
 					LoadAddressFile();
 					CountZoneFiles();
 				}
-				catch
+				catch (Exception ex)
 				{
+					logger.da380ec4f014840f("Error loading the saved state = " + ex.Message);
 				}
 			}
 			try

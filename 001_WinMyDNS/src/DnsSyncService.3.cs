@@ -19,11 +19,11 @@ namespace WinMyDNS
             int questionCount = ((array[4] & 0xFF) << 8) | (array[5] & 0xFF);
             int answerCount = ((array[6] & 0xFF) << 8) | (array[7] & 0xFF);
             int authorityCount = ((array[8] & 0xFF) << 8) | (array[9] & 0xFF);
-            int i = 0;
+            int i = 12;
             for (int j = 0; j < questionCount; j++)
             {
                 string strResult = "";
-                i = ReadDomainName(array, 12, array.Length, out strResult);
+                i = ReadDomainName(array, i, array.Length, out strResult);
                 if (!HasBytes(array, i, 4))
                 {
                     return;
@@ -44,7 +44,7 @@ namespace WinMyDNS
                 }
                 int recordType = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 i += 2;
-                long ttl = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                long ttl = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 int rDLENGTH = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 int preference = -1;
                 string text6 = "";
@@ -99,11 +99,11 @@ namespace WinMyDNS
                             {
                                 return;
                             }
-                            long serial = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long refresh = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long retry = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long expire = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long minimum = ((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long serial = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long refresh = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long retry = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long expire = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long minimum = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                             text6 = string.Concat(new string[11]
                             {
                                 text6,
@@ -127,6 +127,7 @@ namespace WinMyDNS
                                 return;
                             }
                             text6 = Encoding.ASCII.GetString(array, i, rDLENGTH);
+                            i += rDLENGTH;
                             break;
                         }
                 }
@@ -158,11 +159,13 @@ namespace WinMyDNS
                 }
                 IPHostEntry hostByName = Dns.GetHostByName(Dns.GetHostName());
                 IPAddress[] addressList = hostByName.AddressList;
-                UpstreamServers = new string[addressList.Length];
-                UdpSockets = new Socket[addressList.Length];
-                listenerThreads = new Thread[addressList.Length];
-                TcpListeners = new Socket[addressList.Length];
-                tcpThreads = new Thread[addressList.Length];
+                // ALL binds each forwarder entry, which may be more than this host's addresses
+                int listenerCount = Math.Max(addressList.Length, forwarderList.Split(',').Length);
+                UpstreamServers = new string[listenerCount];
+                UdpSockets = new Socket[listenerCount];
+                listenerThreads = new Thread[listenerCount];
+                TcpListeners = new Socket[listenerCount];
+                tcpThreads = new Thread[listenerCount];
                 if (bindAddress == "ALL")
                 {
                     if (forwarderList == "")
@@ -339,10 +342,12 @@ namespace WinMyDNS
                         IPEndPoint localEP = (IPEndPoint)endPoints[j];
                         try
                         {
-                            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                            IPEndPoint remoteEP = localEP;
-                            socket.Connect(remoteEP);
-                            socket.Close();
+                            using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp))
+                            {
+                                IPEndPoint remoteEP = localEP;
+                                socket.Connect(remoteEP);
+                                socket.Close();
+                            }
                             logger.WriteToLogFile("TCP-connection OK [" + localEP.Address.ToString() + ":53]");
                             if (addresses.IndexOf(localEP.Address.ToString()) > -1)
                             {

@@ -248,28 +248,30 @@ namespace WinMyDNS
 				}
 				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1327480140)));
 				long count = 0;
-				StreamReader streamReader = new StreamReader(text);
-				string line = null;
-				nodeList.Clear();
-				while ((line = streamReader.ReadLine()) != null)
+				using (StreamReader streamReader = new StreamReader(text))
 				{
-					string cleaned = line.Replace(string.Intern(ResourceStrings.DecodeText("", 2025440236)), string.Intern(ResourceStrings.DecodeText("", 1579318588)));
-					cleaned = cleaned.Replace(string.Intern(ResourceStrings.DecodeText("", 447580064)), string.Intern(ResourceStrings.DecodeText("", 485369932)));
-					string[] array = cleaned.Split('|');
-					if (array.Length < 4)
+					string line = null;
+					nodeList.Clear();
+					while ((line = streamReader.ReadLine()) != null)
 					{
-						break;
+						string cleaned = line.Replace(string.Intern(ResourceStrings.DecodeText("", 2025440236)), string.Intern(ResourceStrings.DecodeText("", 1579318588)));
+						cleaned = cleaned.Replace(string.Intern(ResourceStrings.DecodeText("", 447580064)), string.Intern(ResourceStrings.DecodeText("", 485369932)));
+						string[] array = cleaned.Split('|');
+						if (array.Length < 4)
+						{
+							break;
+						}
+						ZoneAuthority zoneAuthority = new ZoneAuthority();
+						string[] array2 = array[1].ToString().Split('.');
+						zoneAuthority.Serial = (Convert.ToInt64(array2[0]) << 24) | (Convert.ToInt64(array2[1]) << 16) | (Convert.ToInt64(array2[2]) << 8) | Convert.ToInt64(array2[3]);
+						zoneAuthority.Refresh = Convert.ToInt32(array[2].ToString());
+						zoneAuthority.Retry = Convert.ToInt32(array[3].ToString());
+						zoneAuthority.Origin = array[1].ToString();
+						nodeList.Add(zoneAuthority);
+						count++;
 					}
-					ZoneAuthority zoneAuthority = new ZoneAuthority();
-					string[] array2 = array[1].ToString().Split('.');
-					zoneAuthority.Serial = (Convert.ToInt64(array2[0]) << 24) | (Convert.ToInt64(array2[1]) << 16) | (Convert.ToInt64(array2[2]) << 8) | Convert.ToInt64(array2[3]);
-					zoneAuthority.Refresh = Convert.ToInt32(array[2].ToString());
-					zoneAuthority.Retry = Convert.ToInt32(array[3].ToString());
-					zoneAuthority.Origin = array[1].ToString();
-					nodeList.Add(zoneAuthority);
-					count++;
+					streamReader.Close();
 				}
-				streamReader.Close();
 				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1289189004)) + count.ToString() + string.Intern(ResourceStrings.DecodeText("", 1897981028)));
 				result = true;
 			}

@@ -70,6 +70,8 @@ namespace WinMyDNS
                          }
                          catch
                          {
+                             // a line that can't be read fails the load: logged below, and false returned
+                             throw;
                          }
 
                      }
@@ -156,7 +158,7 @@ namespace WinMyDNS
 
                         string realIp = dt.Rows[x]["realip"].ToString().TrimEnd(new char[] { '.' });
 
-                        if (Convert.ToInt32(dt.Rows[x]["next_nodeid"].ToString()) > 0)
+                        if (dt.Rows[x]["next_nodeid"] != DBNull.Value && Convert.ToInt32(dt.Rows[x]["next_nodeid"].ToString()) > 0)
                         {
                             if (dt.Rows[x]["ip_next"] != null && dt.Rows[x]["ip_next"].ToString() != "")
                             {

@@ -221,7 +221,7 @@ namespace WinMyDNS
                     {
                         if (tempfile.Trim() != "")
                         {
-                            logger.executeQuery(file);
+                            logger.executeQuery(tempfile);
                         }
                     }
                 }

@@ -48,7 +48,7 @@ namespace WinMyDNS
 				}
 				name = name + nx;
 				offset += n;
-				if (offset > len)
+				if (offset >= len)
 					return -1;
 				n = data[offset++] & 0xff;
 				if (n == 0)

@@ -298,7 +298,7 @@ public bool TryAnswerFromCache(ClientQuery query, int type, string domain)
 	if (index > -1)
 	{
 		string[] fields = bannedClients[index].ToString().Split(new char[] { '|' });
-		if (fields[5].CompareTo(DateTime.Now.ToString()) < 0)
+		if (Convert.ToDateTime(fields[5]) < DateTime.Now)
 		{
 			// Expired
 			bannedClients.RemoveAt(index);
@@ -337,9 +337,11 @@ public void SendPacket(ClientQuery query)
 			   query.Length=query.Length+2;
 
 			   query.TcpSocket.SendTo(query.Data,query.Length,SocketFlags.None,query.RemoteEndPoint);
-
+		   } catch (Exception ex) {
+			   logger.Log("Error sending TCP reply to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ": " + ex.Message);
+		   } finally {
 			   query.TcpSocket.Close();
-		   } catch (Exception) { }
+		   }
        } else {
 		   logger.Log("Sending response to "+query.RemoteEndPoint.Address+"@"+query.RemoteEndPoint.Port+ResourceStrings.DecodeText("",911629798));
 

@@ -149,23 +149,33 @@ namespace WinMyDNS
                     string patternFile = AppDomain.CurrentDomain.BaseDirectory + ResourceStrings.DecodeText("", 40074063);
                     if (File.Exists(patternFile))
                     {
-                        StreamReader patternReader = new StreamReader(patternFile);
-                        string pattern;
-                        while ((pattern = patternReader.ReadLine()) != null)
+                        using (StreamReader patternReader = new StreamReader(patternFile))
                         {
-                            logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 793960282) + pattern + ResourceStrings.DecodeText("", 1594424277));
-                            if (pattern == "" || pattern[0] == '#')
-                                continue;
-                            pattern = pattern.Trim();
-                            pattern = pattern.Trim('\t');
-                            pattern = pattern.Replace(ResourceStrings.DecodeText("", 1259555158), "");
-                            pattern = pattern.Replace(ResourceStrings.DecodeText("", 309625450), "");
-                            if (pattern == "")
-                                continue;
-                            this.BlockPatterns.Add(new Regex(pattern, RegexOptions.Compiled));
-                            logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 261453775) + pattern + ResourceStrings.DecodeText("", 2008105761));
+                            string pattern;
+                            while ((pattern = patternReader.ReadLine()) != null)
+                            {
+                                logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 793960282) + pattern + ResourceStrings.DecodeText("", 1594424277));
+                                if (pattern == "" || pattern[0] == '#')
+                                    continue;
+                                pattern = pattern.Trim();
+                                pattern = pattern.Trim('\t');
+                                pattern = pattern.Replace(ResourceStrings.DecodeText("", 1259555158), "");
+                                pattern = pattern.Replace(ResourceStrings.DecodeText("", 309625450), "");
+                                if (pattern == "")
+                                    continue;
+                                try
+                                {
+                                    this.BlockPatterns.Add(new Regex(pattern, RegexOptions.Compiled));
+                                }
+                                catch (ArgumentException ex)
+                                {
+                                    logger.ed6069a3308d4fcb("Skipping invalid pattern " + pattern + ": " + ex.Message);
+                                    continue;
+                                }
+                                logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 261453775) + pattern + ResourceStrings.DecodeText("", 2008105761));
+                            }
+                            patternReader.Close();
                         }
-                        patternReader.Close();
                     }
                 }
                 catch

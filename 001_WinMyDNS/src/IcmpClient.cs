@@ -180,7 +180,8 @@ namespace WinMyDNS
 				EndPoint remote = anyEndPoint;
 				Socket listener = this.socket;
 				listener.BeginReceiveFrom (state.ReceiveBuffer, 0, 256, SocketFlags.None, ref remote, new AsyncCallback (this.OnReceiveCompleted), state);
-				bool signaled = this.receivedEvent.WaitOne();
+				// a host that never answers: give up after three seconds, as the service's TCP check does
+				bool signaled = this.receivedEvent.WaitOne(TimeSpan.FromSeconds(3));
 				if (!signaled)
 					return false;
 			} 

@@ -52,6 +52,23 @@ namespace WinMyDNS.Tests
 		}
 
 		[Fact]
+		public void ReceivingGivesUpWhenNoReplyComes()
+		{
+			IcmpClient client = new IcmpClient();
+			try
+			{
+				// Nothing was sent, so no echo reply of this session comes.
+				Task<bool> receiving = Task.Run(() => client.StartReceiving());
+				Assert.True(receiving.Wait(TimeSpan.FromSeconds(10)));
+				Assert.False(receiving.Result);
+			}
+			finally
+			{
+				client.Close2();
+			}
+		}
+
+		[Fact]
 		public void OnlyAnEchoReplyOfThisSessionIsRecognised()
 		{
 			IcmpClient client = new IcmpClient();

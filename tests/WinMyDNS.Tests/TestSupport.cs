@@ -184,12 +184,12 @@ namespace WinMyDNS.Tests
 			return message.ToArray();
 		}
 
-		public static byte[] AskUdp(byte[] query)
+		public static byte[] AskUdp(byte[] query, IPAddress server = null)
 		{
 			using (UdpClient client = new UdpClient())
 			{
 				client.Client.ReceiveTimeout = 5000;
-				client.Send(query, query.Length, new IPEndPoint(IPAddress.Loopback, 53));
+				client.Send(query, query.Length, new IPEndPoint(server ?? IPAddress.Loopback, 53));
 				IPEndPoint from = null;
 				return client.Receive(ref from);
 			}
