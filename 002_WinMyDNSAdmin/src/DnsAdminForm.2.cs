@@ -57,10 +57,10 @@ namespace WinMyDNSAdmin
 			} 
 			catch(Exception ex) 
 			{
-				Console.Write(ex.Message);
+				MessageBox.Show(ex.Message);
 				if(ex.InnerException!=null)
 				{
-					Console.Write(ex.InnerException.Message);
+					MessageBox.Show(ex.InnerException.Message);
 				}
 			}
 		}
@@ -283,8 +283,9 @@ namespace WinMyDNSAdmin
 				lastError=lastError+TextResources.cc381ffa3ede662f("", 81667753);
 				isDirty=true;
 			} 
-			catch(Exception) 
+			catch(Exception ex) 
 			{
+				settings.ed6069a3308d4fcb("No response read: " + ex.Message);
 			}
 		}
 

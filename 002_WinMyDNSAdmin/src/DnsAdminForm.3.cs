@@ -32,70 +32,73 @@ namespace WinMyDNSAdmin
 		{   
 			string fn = (hostTextBox.Text).Trim();
 			try  {
-				System.IO.StreamWriter zfile = new System.IO.StreamWriter(fn + ".zones",true);
-				DataTable DT_ = settings.getdata("count_id Mod 3600,currenttime");
-				zfile.WriteLine("Last NAmeZone update:");
-				zfile.WriteLine("// WHATEVER YOU CREATE WILL BE"); 
-				zfile.WriteLine("// OVERWRITTEN - WWW.ZONETOOL.EXAMPLE;");
-				zfile.WriteLine("//");
+				using (System.IO.StreamWriter zfile = new System.IO.StreamWriter(fn + ".zones", false)) {
+					DataTable DT_ = settings.getdata("count_id Mod 3600,currenttime");
+					zfile.WriteLine("// Last NAmeZone update:");
+					zfile.WriteLine("// WHATEVER YOU CREATE WILL BE"); 
+					zfile.WriteLine("// OVERWRITTEN - WWW.ZONETOOL.EXAMPLE;");
+					zfile.WriteLine("//");
 
-				ArrayList zok = new ArrayList();
-				foreach (DataRow dr in DT_.Rows)
-				{
-					DataRow Datarow = dr;
-					string sn = Datarow["ns"].ToString().TrimEnd(new char[0]).ToLower();
-					char[] cw = new char[1];
-					cw[0] = '.';
-					string spns = sn.TrimEnd(cw);
-					string fName = fn + "/named/zones/" + spns + ".db";
-					System.IO.StreamWriter f = new System.IO.StreamWriter(fName, true);
-					if (zok.IndexOf(spns) < 0) 
+					ArrayList zok = new ArrayList();
+					foreach (DataRow dr in DT_.Rows)
 					{
-						zok.Add(spns);
-						zfile.WriteLine("zone \"" + spns + "\" { type master; file \"" + spns + ".db\"; };");
-						f.WriteLine("$TTL 86400");
-						f.WriteLine("@ IN SOA " + spns + ". " + spns + ". (");
-						f.WriteLine(";WINMYDNSADMIN GENERATED FILE - Do NOT modify;");
-						f.WriteLine(";DO NOT MODIFY THIS FILE;");
-						f.WriteLine("");
-						f.WriteLine("\t" + Datarow["serial"].ToString() + "\t;serial (" + Datarow["currenttime"].ToString() + ")");
-						f.WriteLine("\t" + Datarow["refresh"].ToString() + "\t;refresh");
-						f.WriteLine("\t" + Datarow["retry"].ToString() + "\t;update retry");
-						f.WriteLine("\t" + Datarow["expire"].ToString() + "\t;expiry");
-						f.WriteLine("\t" + Datarow["minimum"].ToString() + "\t;minimum");
-						f.WriteLine("\t" + Datarow["ttl"].ToString() + "\t;ttl");
-						f.WriteLine("");
-						f.WriteLine(")");
-						f.WriteLine(";THIS FILE IS FOR WINMYDNS AND WINMYDNSADMIN;");
-						f.WriteLine(";www.zonetool.example");
-						f.WriteLine("");
-						f.WriteLine("@ IN NS " + Datarow["soadomain"].ToString());
-						f.WriteLine("");
-						f.WriteLine(";perform a re-bind to add your new localdomain records!");
-						f.WriteLine(";Whatever you add into this pile will be lost on rebinding.");
-						f.WriteLine(";use winmydnsadmin 'SQL' tab to move loopback into your mypdns server.");
-						f.WriteLine("");
-					}
+						DataRow Datarow = dr;
+						string sn = Datarow["ns"].ToString().TrimEnd(new char[0]).ToLower();
+						char[] cw = new char[1];
+						cw[0] = '.';
+						string spns = sn.TrimEnd(cw);
+						string fName = fn + "/named/zones/" + spns + ".db";
+						// the first row of a zone starts its file again, the others add to it
+						using (System.IO.StreamWriter f = new System.IO.StreamWriter(fName, zok.IndexOf(spns) > -1)) {
+							if (zok.IndexOf(spns) < 0) 
+							{
+								zok.Add(spns);
+								zfile.WriteLine("zone \"" + spns + "\" { type master; file \"" + spns + ".db\"; };");
+								f.WriteLine("$TTL 86400");
+								f.WriteLine("@ IN SOA " + spns + ". " + spns + ". (");
+								f.WriteLine(";WINMYDNSADMIN GENERATED FILE - Do NOT modify;");
+								f.WriteLine(";DO NOT MODIFY THIS FILE;");
+								f.WriteLine("");
+								f.WriteLine("\t" + Datarow["serial"].ToString() + "\t;serial (" + Datarow["currenttime"].ToString() + ")");
+								f.WriteLine("\t" + Datarow["refresh"].ToString() + "\t;refresh");
+								f.WriteLine("\t" + Datarow["retry"].ToString() + "\t;update retry");
+								f.WriteLine("\t" + Datarow["expire"].ToString() + "\t;expiry");
+								f.WriteLine("\t" + Datarow["minimum"].ToString() + "\t;minimum");
+								f.WriteLine("\t;" + Datarow["ttl"].ToString() + "\tttl");
+								f.WriteLine("");
+								f.WriteLine(")");
+								f.WriteLine(";THIS FILE IS FOR WINMYDNS AND WINMYDNSADMIN;");
+								f.WriteLine(";www.zonetool.example");
+								f.WriteLine("");
+								f.WriteLine("@ IN NS " + Datarow["soadomain"].ToString());
+								f.WriteLine("");
+								f.WriteLine(";perform a re-bind to add your new localdomain records!");
+								f.WriteLine(";Whatever you add into this pile will be lost on rebinding.");
+								f.WriteLine(";use winmydnsadmin 'SQL' tab to move loopback into your mypdns server.");
+								f.WriteLine("");
+							}
 
-					char[] mStrDel = new char[1]; mStrDel[0] = '.';
-					string sName = Datarow["domain"].ToString().TrimEnd(mStrDel);
-					string sData = Datarow["data"].ToString().TrimEnd(new char[] { '.'});
-					string sType = Datarow["type"].ToString().TrimEnd(new char[] { '.'});
-					string sAux = Datarow["aux"].ToString().TrimEnd(new char[] { '.'});
-					if (sName == "") sName = "@";
-					if (sType != "A") sData += ".";
-					string sOut = "";
-					if (sType == "MX") {
-						string[] cn = new string[5] {sName, "\tIN\tMX\t", sAux, "\t", sData};
-						sOut = string.Join("", cn);
-					} else {
-						string[] cn = new string[5] {sName, "\tIN\t", sType, "\t", sData};
-						sOut = string.Join("", cn);
+							char[] mStrDel = new char[1]; mStrDel[0] = '.';
+							string sName = Datarow["domain"].ToString().TrimEnd(mStrDel);
+							string sData = Datarow["data"].ToString().TrimEnd(new char[] { '.'});
+							string sType = Datarow["type"].ToString().TrimEnd(new char[] { '.'});
+							string sAux = Datarow["aux"].ToString().TrimEnd(new char[] { '.'});
+							if (sName == "") sName = "@";
+							if (sType != "A" && sType != "AAAA" && sType != "TXT") sData += ".";
+							string sOut = "";
+							if (sType == "MX") {
+								string[] cn = new string[5] {sName, "\tIN\tMX\t", sAux, "\t", sData};
+								sOut = string.Join("", cn);
+							} else {
+								string[] cn = new string[5] {sName, "\tIN\t", sType, "\t", sData};
+								sOut = string.Join("", cn);
+							}
+							f.WriteLine(sOut);
+							f.Close();
+						}
 					}
-					f.WriteLine(sOut);
-					f.Close();
+					zfile.Close();
 				}
-				zfile.Close();
 				MessageBox.Show("To save your Bind named.conf settings, \nmove it into your named/chroot/etc/");
 			} catch (Exception ex) {
 				MessageBox.Show(ex.Message);

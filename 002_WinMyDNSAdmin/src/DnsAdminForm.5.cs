@@ -101,15 +101,16 @@ namespace WinMyDNSAdmin {
                 request = request + "PASS=" + settings.hg() + "\n";
 
                 IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(localhost), Convert.ToInt32(dotted_decimal));
-                Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                socket.Connect(endPoint);
-                byte[] sendBytes = Encoding.ASCII.GetBytes(request);
-                socket.Send(sendBytes, sendBytes.Length, SocketFlags.None);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 10000);
-                socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1000000);
-                byte[] receiveBytes = new byte[1560];
-                int received = socket.Receive(receiveBytes, receiveBytes.Length, SocketFlags.None);
-                output = Encoding.ASCII.GetString(receiveBytes, 0, received);
+                using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
+                    socket.Connect(endPoint);
+                    byte[] sendBytes = Encoding.ASCII.GetBytes(request);
+                    socket.Send(sendBytes, sendBytes.Length, SocketFlags.None);
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.SendTimeout, 10000);
+                    socket.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 1000000);
+                    byte[] receiveBytes = new byte[1560];
+                    int received = socket.Receive(receiveBytes, receiveBytes.Length, SocketFlags.None);
+                    output = Encoding.ASCII.GetString(receiveBytes, 0, received);
+                }
 
                 string primary = "";
                 string alternat = "";
@@ -119,7 +120,7 @@ namespace WinMyDNSAdmin {
                 string[] content = output.Replace("\r\n", "\n").Split('\n');
                 foreach (string s in content)
                 {
-                    if (s.IndexOf("PRIMARYDNS=") >= 0)
+                    if (s.IndexOf('\t') >= 0)
                     {
                         string name = s.Split('\t')[0].ToString();
                         string value = s.Split('\t')[1].ToString();
@@ -174,7 +175,8 @@ namespace WinMyDNSAdmin {
                     settings.ed6069a3308d4fcb("bad username/password");
                 }
                 return false;
-            } catch {
+            } catch (Exception ex) {
+                settings.ed6069a3308d4fcb(ex.Message);
                 return false;
             }
         }
@@ -189,12 +191,12 @@ namespace WinMyDNSAdmin {
                     monitorThread.Abort();
                 } catch {
                 } 
-                ToggleButton.Text = "Stop";
+                ToggleButton.Text = "Start";
                 isLoaded = false;
             } else {
                 monitorThread = new System.Threading.Thread(new System.Threading.ThreadStart(HandleRunClick));
                 monitorThread.Start(); 
-                ToggleButton.Text = "Start";
+                ToggleButton.Text = "Stop";
                 isLoaded = true; 
             }
         }

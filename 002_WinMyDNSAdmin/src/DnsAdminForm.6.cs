@@ -16,11 +16,11 @@ if(answers.Count<1){consistent=false;outputBox.Text=outputBox.Text+TextResources
 outputBox.Text=outputBox.Text+TextResources.GetString("",1807527331)+server.Data+TextResources.GetString("",852194404)+name+TextResources.GetString("",723908070);
 for(int answerIndex=0;answerIndex<answers.Count;answerIndex++){DnsRecord answer=(DnsRecord)answers[answerIndex];
 if(answer.Type==recordType&&answer.Name==name){outputBox.Text=outputBox.Text+"ERROR!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}
-if(answer.Type==("AAA")&&recordType==("A")&&answer.Name==name){outputBox.Text=outputBox.Text+"Error!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}}
+if(answer.Type==("AAAA")&&recordType==("A")&&answer.Name==name){outputBox.Text=outputBox.Text+"Error!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}}
 outputBox.Text+="done!\r\n";
 if(!matched){consistent=false;outputBox.Text=outputBox.Text+TextResources.GetString("",314448240)+answers.Count+TextResources.GetString("",1006224215)+name+TextResources.GetString("",461545057);}}
 if(address==""){outputBox.Text=outputBox.Text+TextResources.GetString("",1504176058)+name+TextResources.GetString("",1709068719)+recordType+TextResources.GetString("",2003816245);return false;}
-if(consistent){outputBox.Text=outputBox.Text+TextResources.GetString("",1147694395)+name+TextResources.GetString("",1455182908)+recordType+TextResources.GetString("",851973130);return false;}
+if(consistent){outputBox.Text=outputBox.Text+TextResources.GetString("",1147694395)+name+TextResources.GetString("",1455182908)+recordType+TextResources.GetString("",851973130);return true;}
 outputBox.Text=outputBox.Text+TextResources.GetString("",885033828)+name+TextResources.GetString("",1321690605)+recordType+TextResources.GetString("",628846784);
 return false;}
 private bool SendDnsQuery(string name , string recordType , string server) {
@@ -31,10 +31,10 @@ query.Socket.SendTo(query.Buffer,query.Length,SocketFlags.None,new IPEndPoint(IP
 for(int j = 0; j < query.Buffer.Length; j++)query.Buffer[j] = 0;
 query.Socket.BeginReceive(query.Buffer,0,512,SocketFlags.None,new AsyncCallback(OnReceiveCallback),query);
 Thread.Sleep(TimeSpan.FromMilliseconds(40));
-for(int j = 0; j < 40; j++){if(isDirty){return true;}
+for(int j = 0; j < 40; j++){if(isDirty){query.Socket.Close();return true;}
 Thread.Sleep(TimeSpan.FromMilliseconds(100));
 }
-
+query.Socket.Close();
 return false;
 }private bool SearchRecords(string name , ArrayList servers , int depth) {if(depth>10)return false;
 depth++;bool found=false;for(int i=0;i<servers.Count;i++){found=ResolveName(name,servers[i].ToString(),depth);if(found)break;}return found;}
@@ -54,10 +54,11 @@ for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(recor
 if(found){
 for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.Type==("NS"))aliasNames.Add(record.Data);}
 ArrayList resolvedNames=new ArrayList();
-for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.Type==("NS")){if(aliasNames.IndexOf(record.Name)>-1){parsedLines.Add(record.Data);cachedRecords.Add(record);resolvedNames.Add(record.Name);}}}
+for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.Type==("A")){if(aliasNames.IndexOf(record.Name)>-1){parsedLines.Add(record.Data);cachedRecords.Add(record);resolvedNames.Add(record.Name);}}}
 for(int i=0;i<aliasNames.Count;i++){string alias=aliasNames[i].ToString();if(resolvedNames.IndexOf(alias)>-1)continue;string match="";DnsRecord record=new DnsRecord();record.Name=alias;match=FindFirstMatch(alias,outputLines,0);if(match!=""){parsedLines.Add(match);record.Data=match;}else record.Data="";cachedRecords.Add(record);}}
 break;}
 Thread.Sleep(TimeSpan.FromMilliseconds(100));}
+query.Socket.Close();
 if(found)return found;
 return SearchRecords(name,nextServers,depth);}
 public string FindFirstMatch(string name , ArrayList servers , int depth) {if(depth > 20)return "";
