@@ -18,7 +18,15 @@ namespace WinMyDNS
 				client.Close();
 				throw new TimeoutException("Connecting to " + endPoint + " timed out");
 			}
-			client.EndConnect(result);
+			try
+			{
+				client.EndConnect(result);
+			}
+			catch
+			{
+				client.Close();
+				throw;
+			}
 			return client;
 		}
 	}
