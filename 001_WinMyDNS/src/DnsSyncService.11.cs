@@ -68,7 +68,7 @@ namespace WinMyDNS
 				}
 				int recordType = (data[offset++] & 255) << 8 | data[offset++] & 255;
 				int recordClass = (data[offset++] & 255) << 8 | data[offset++] & 255;
-				long ttl = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+				long ttl = (uint)((data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255);
 				int length = (data[offset++] & 255) << 8 | data[offset++] & 255;
 				int preference = -1;
 				string value = "";
@@ -110,11 +110,11 @@ namespace WinMyDNS
 					{
 						return;
 					}
-					long serial = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long refresh = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long retry = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long expire = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
-					long minimum = (long)(data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255;
+					long serial = (uint)((data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255);
+					long refresh = (uint)((data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255);
+					long retry = (uint)((data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255);
+					long expire = (uint)((data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255);
+					long minimum = (uint)((data[offset++] & 255) << 24 | (data[offset++] & 255) << 16 | (data[offset++] & 255) << 8 | data[offset++] & 255);
 					value = value
 						+ ResourceStrings.DecodeText("", 729019547) + serial.ToString()
 						+ ResourceStrings.DecodeText("", 559822175) + refresh.ToString()

@@ -44,7 +44,7 @@ namespace WinMyDNS
                 }
                 int recordType = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 i += 2;
-                long ttl = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                long ttl = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
                 int rDLENGTH = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 int preference = -1;
                 string text6 = "";
@@ -99,11 +99,11 @@ namespace WinMyDNS
                             {
                                 return;
                             }
-                            long serial = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long refresh = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long retry = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long expire = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            long minimum = ((long)(array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                            long serial = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
+                            long refresh = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
+                            long retry = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
+                            long expire = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
+                            long minimum = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
                             text6 = string.Concat(new string[11]
                             {
                                 text6,

@@ -43,7 +43,7 @@ public string DecodeResponse(byte[] data) {
 		pos = ReadDomainName(data, pos, data.Length, out owner);
 		int type = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 		int recordClass = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
-		long ttl = ((long)(data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
+		long ttl = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
 		int length = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 		int priority = -1;
 		string value = "";
@@ -79,11 +79,11 @@ public string DecodeResponse(byte[] data) {
 				string mailbox = "";
 				pos = ReadDomainName(data, pos, data.Length, out mailbox);
 				value = value + TextResources.cc381ffa3ede662f("", 1905381215) + mailbox;
-				long serial = ((long)(data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
-				long refresh = ((long)(data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
-				long retry = ((long)(data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
-				long expire = ((long)(data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
-				long minimum = ((long)(data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
+				long serial = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
+				long refresh = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
+				long retry = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
+				long expire = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
+				long minimum = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
 				value = value + TextResources.cc381ffa3ede662f("", 1463329538) + serial.ToString() +
 						TextResources.cc381ffa3ede662f("", 1671525355) + refresh.ToString() +
 						TextResources.cc381ffa3ede662f("", 544718287) + retry.ToString() +

@@ -32,7 +32,7 @@ namespace WinMyDNSAdmin
 				pos = ReadDomainName(data, pos, data.Length, out recordName);
 				int recordType = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				int recordClass = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-				long ttl = (((long)(data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+				long ttl = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				int dataLength = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				String value = "";
 
@@ -78,11 +78,11 @@ namespace WinMyDNSAdmin
 						String responsible = "";
 						pos = ReadDomainName(data, pos, data.Length, out responsible);
 						value = (String.Concat((String) primaryServer, ", ", responsible));
-						long lc = (((long)(data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long ld = (((long)(data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long le = (((long)(data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long lf = (((long)(data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long lg = (((long)(data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long lc = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long ld = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long le = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long lf = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long lg = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 						String[] lt = new String[11];
 						lt[0] = value;
 						lt[1] = (", " + "Serial: ");
