@@ -1,4 +1,4 @@
--- WinMyDNS database (MariaDB). Load it as root:  mysql < 001_WinMyDNS/schema.sql
+-- WinMyDNS database (MariaDB). Load it as root:  mysql < WinMyDNS/schema.sql
 -- ActivityLogger's default connection string names this database and user.
 
 CREATE DATABASE IF NOT EXISTS winmydns;
