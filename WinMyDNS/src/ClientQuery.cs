@@ -10,61 +10,50 @@ namespace WinMyDNS
 	/// </summary>
 	public class ClientQuery
 	{
-		public byte[] hg = new byte[1024];	// request bytes
-		public int hl = 0;					// received length
-		public int hj = 0;					// read position
-		public byte[] hh = new byte[1024];	// reply bytes
-		public int hk = 0;					// write position
-		public ArrayList hd = new ArrayList();	// names written so far
-		public ArrayList he = new ArrayList();	// their offsets
-		public ResourceLabel hn = new ResourceLabel();	// question: Path name, Weight type, Ordinal class
-		public int eaf1b27180c0557b = 0;	// id
-		public int gu = 0;					// flags
-		public int gv = 0;					// question count
-		public int e979d415fc6ba5a6 = 0;	// answer count
-		public int d1f671ef493e9888 = 0;	// authority count
-		public int gw = 0;					// additional count
-		public string c15bd84e01929885 = "";	// name
-		public int gy = 0;					// type
-		public int hc = 0;					// class
-		public QueryState hq = QueryState.Ok;
-		public ArrayList hf = new ArrayList();	// answers (CacheSettings)
-		public ArrayList a74bd8399f0311ed = new ArrayList();	// authority (the zone's DnsRecord)
-		public bool ht = false;				// TCP
+		public byte[] Request = new byte[1024];
+		public int RequestLength = 0;
+		public int ReadPosition = 0;
+		public byte[] Reply = new byte[1024];
+		public int ReplyLength = 0;
+		public ArrayList WrittenNames = new ArrayList();	// names written so far, for compression
+		public ArrayList WrittenOffsets = new ArrayList();	// their offsets
+		public ResourceLabel Question = new ResourceLabel();
+		public int Id = 0;
+		public int Flags = 0;
+		public int QuestionCount = 0;
+		public int AnswerCount = 0;
+		public int AuthorityCount = 0;
+		public int AdditionalCount = 0;
+		public string QueryName = "";
+		public int QueryType = 0;
+		public int QueryClass = 0;
+		public QueryState State = QueryState.Ok;
+		public ArrayList Answers = new ArrayList();	// CacheSettings
+		public ArrayList Authority = new ArrayList();	// the zone's DnsRecord, for its SOA
+		public bool IsTcp = false;
 		public IPEndPoint RemoteEndPoint = null;
 		public Socket TcpSocket = null;
 		public int SocketIndex = 0;
 		public int ViewId = -1;
-		public ArrayList buffResource = new ArrayList();
+		public ArrayList DecodedRecords = new ArrayList();
 
 		/// <summary>
 		/// Clears what the last request left, for the next one on the same listener.
 		/// </summary>
 		public void Reset()
 		{
-			Array.Clear(hg, 0, hg.Length);
-			hl = hj = hk = 0;
-			eaf1b27180c0557b = gu = gv = e979d415fc6ba5a6 = d1f671ef493e9888 = gw = gy = hc = 0;
-			c15bd84e01929885 = "";
-			hn = new ResourceLabel();
-			hq = QueryState.Ok;
+			Array.Clear(Request, 0, Request.Length);
+			RequestLength = ReadPosition = ReplyLength = 0;
+			Id = Flags = QuestionCount = AnswerCount = AuthorityCount = AdditionalCount = QueryType = QueryClass = 0;
+			QueryName = "";
+			Question = new ResourceLabel();
+			State = QueryState.Ok;
 			ViewId = -1;
-			hd.Clear();
-			he.Clear();
-			hf.Clear();
-			a74bd8399f0311ed.Clear();
-			buffResource.Clear();
+			WrittenNames.Clear();
+			WrittenOffsets.Clear();
+			Answers.Clear();
+			Authority.Clear();
+			DecodedRecords.Clear();
 		}
-
-		public byte[] Data { get { return hh; } }
-		public int Length { get { return hk; } set { hk = value; } }
-		public QueryState State { get { return hq; } set { hq = value; } }
-		public ArrayList Answers { get { return hf; } }
-		public ArrayList Authority { get { return a74bd8399f0311ed; } }
-		public bool IsTcp { get { return ht; } }
-		public byte[] buffer { get { return hg; } }
-		public string QueryName { get { return c15bd84e01929885; } set { c15bd84e01929885 = value; } }
-		public int QueryType { get { return gy; } set { gy = value; } }
-		public int QueryClass { get { return hc; } set { hc = value; } }
 	}
 }

@@ -322,21 +322,21 @@ public void SendPacket(ClientQuery query)
 	 *  UDP replies go out on the listening socket; TCP replies get a two byte length prefix.
 	 */
 
-	   if (LocalDomain==ResourceStrings.DecodeText("",1485473525)) HandleDatagram(query.Data,query.RemoteEndPoint);
+	   if (LocalDomain==ResourceStrings.DecodeText("",1485473525)) HandleDatagram(query.Reply,query.RemoteEndPoint);
 
        if (query.IsTcp) {
            logger.Log("Sent packet to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ResourceStrings.DecodeText("",115658892));
 
 		   try {
-			   int packetLength = query.Length;
+			   int packetLength = query.ReplyLength;
 			   for (int offset=packetLength-1; offset>-1 ; offset--)
-				   query.Data[offset+2] = query.Data[offset];
+				   query.Reply[offset+2] = query.Reply[offset];
 
-			   query.Data[0] = (byte)(packetLength >> 8);
-			   query.Data[1] = (byte)(packetLength);
-			   query.Length=query.Length+2;
+			   query.Reply[0] = (byte)(packetLength >> 8);
+			   query.Reply[1] = (byte)(packetLength);
+			   query.ReplyLength=query.ReplyLength+2;
 
-			   query.TcpSocket.SendTo(query.Data,query.Length,SocketFlags.None,query.RemoteEndPoint);
+			   query.TcpSocket.SendTo(query.Reply,query.ReplyLength,SocketFlags.None,query.RemoteEndPoint);
 		   } catch (Exception ex) {
 			   logger.Log("Error sending TCP reply to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ": " + ex.Message);
 		   } finally {
@@ -346,7 +346,7 @@ public void SendPacket(ClientQuery query)
 		   logger.Log("Sending response to "+query.RemoteEndPoint.Address+"@"+query.RemoteEndPoint.Port+ResourceStrings.DecodeText("",911629798));
 
 		   Socket udpSock = UdpSockets[query.SocketIndex];
-		   udpSock.SendTo(query.Data,query.Length,SocketFlags.None,query.RemoteEndPoint);
+		   udpSock.SendTo(query.Reply,query.ReplyLength,SocketFlags.None,query.RemoteEndPoint);
        } // end TCP vs. UDP
 }//end public function SendPacket
 

@@ -11,7 +11,7 @@ namespace WinMyDNS
     {
         private void DecodeRecords(ClientQuery query)
         {
-            byte[] array = query.buffer;
+            byte[] array = query.Request;
             if (array == null || array.Length < 12)
             {
                 return;
@@ -137,7 +137,7 @@ namespace WinMyDNS
                 resource.RetryLimit = preference;
                 resource.Key = ttl.ToString();
                 resource.Server = recordType.ToString();
-                query.buffResource.Add(resource);
+                query.DecodedRecords.Add(resource);
             }
         }
 

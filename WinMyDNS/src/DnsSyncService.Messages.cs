@@ -59,19 +59,19 @@ namespace WinMyDNS
 
 		public Boolean ProcessQuestions(ClientQuery Msg)
 		{
-			if (Msg.hq != QueryState.Ok)
+			if (Msg.State != QueryState.Ok)
 				return true;
 
-			Boolean found = e24c8483d07806ec(Msg, Msg.hn.Weight, Msg.hn.Path);
+			Boolean found = e24c8483d07806ec(Msg, Msg.Question.Weight, Msg.Question.Path);
 			if (!found)
 				return false;
 
-			if (Msg.a74bd8399f0311ed.Count < 1 && Msg.hf.Count < 1)
+			if (Msg.Authority.Count < 1 && Msg.Answers.Count < 1)
 			{
-				e24c8483d07806ec(Msg, 2, Msg.hn.Path);
-				if (Msg.a74bd8399f0311ed.Count < 1 && Msg.hf.Count < 1)
+				e24c8483d07806ec(Msg, 2, Msg.Question.Path);
+				if (Msg.Authority.Count < 1 && Msg.Answers.Count < 1)
 				{
-					if (Msg.hq != QueryState.Forwarded)
+					if (Msg.State != QueryState.Forwarded)
 					{
 						lo(Msg);
 						SendPacket(Msg);
@@ -80,31 +80,31 @@ namespace WinMyDNS
 				}
 			}
 
-			if (Msg.hq == QueryState.NameError)
+			if (Msg.State == QueryState.NameError)
 			{
-				if (Msg.hf.Count > 0 && Msg.hf.Count < 3)
+				if (Msg.Answers.Count > 0 && Msg.Answers.Count < 3)
 				{
-					CacheSettings first = (CacheSettings)Msg.hf[0];
-					if (first.Server == ResourceStrings.DecodeText("", 1852641942) && Msg.hn.Weight != 5 && Msg.hn.Weight != 6)
-						e24c8483d07806ec(Msg, Msg.hn.Weight, first.Profile);
+					CacheSettings first = (CacheSettings)Msg.Answers[0];
+					if (first.Server == ResourceStrings.DecodeText("", 1852641942) && Msg.Question.Weight != 5 && Msg.Question.Weight != 6)
+						e24c8483d07806ec(Msg, Msg.Question.Weight, first.Profile);
 
-					if (Msg.hn.Weight == 2 && first.Server != ResourceStrings.DecodeText("", 2001342341))
+					if (Msg.Question.Weight == 2 && first.Server != ResourceStrings.DecodeText("", 2001342341))
 						e24c8483d07806ec(Msg, 1, first.Profile);
 
-					if (Msg.hf.Count > 1)
+					if (Msg.Answers.Count > 1)
 					{
-						CacheSettings second = (CacheSettings)Msg.hf[1];
-						if (Msg.hn.Weight == 2 && second.Server != ResourceStrings.DecodeText("", 1696242505))
+						CacheSettings second = (CacheSettings)Msg.Answers[1];
+						if (Msg.Question.Weight == 2 && second.Server != ResourceStrings.DecodeText("", 1696242505))
 							e24c8483d07806ec(Msg, 1, second.Profile);
 					}
 				}
-				Msg.hq = QueryState.NameError;
+				Msg.State = QueryState.NameError;
 				lo(Msg);
 				SendPacket(Msg);
 				return true;
 			}
 
-			if (!(Msg.hq == QueryState.Forwarded && ServiceMode == ResourceStrings.DecodeText("", 866807906)))
+			if (!(Msg.State == QueryState.Forwarded && ServiceMode == ResourceStrings.DecodeText("", 866807906)))
 			{
 				lo(Msg);
 				SendPacket(Msg);
@@ -114,26 +114,26 @@ namespace WinMyDNS
 
 		public Boolean ValidateName(ClientQuery Msg)
 		{
-			if (Msg.hl > 512)
+			if (Msg.RequestLength > 512)
 			{
-				logger.ed6069a3308d4fcb(string.Concat(ResourceStrings.DecodeText("", 613291101), Msg.hg.Length, ResourceStrings.DecodeText("", 1226717608)));
-				Msg.hq = QueryState.Refused;
+				logger.ed6069a3308d4fcb(string.Concat(ResourceStrings.DecodeText("", 613291101), Msg.Request.Length, ResourceStrings.DecodeText("", 1226717608)));
+				Msg.State = QueryState.Refused;
 				return true;
 			}
 
-			Msg.hj = 12;
-			Msg.c15bd84e01929885 = ReadCharacterString(Msg).ToLower();
-			Msg.hj = 0;
-			Msg.hq = QueryState.Ok;
+			Msg.ReadPosition = 12;
+			Msg.QueryName = ReadCharacterString(Msg).ToLower();
+			Msg.ReadPosition = 0;
+			Msg.State = QueryState.Ok;
 			return true;
 		}
 
 		public Boolean ParseMessage(ClientQuery Msg)
 		{
-			if (Msg.hl > 512)
+			if (Msg.RequestLength > 512)
 			{
-				logger.ed6069a3308d4fcb(string.Concat(ResourceStrings.DecodeText("", 1376353324), Msg.hg.Length, ResourceStrings.DecodeText("", 142576266)));
-				Msg.hq = QueryState.Refused;
+				logger.ed6069a3308d4fcb(string.Concat(ResourceStrings.DecodeText("", 1376353324), Msg.Request.Length, ResourceStrings.DecodeText("", 142576266)));
+				Msg.State = QueryState.Refused;
 				return true;
 			}
 
@@ -141,12 +141,12 @@ namespace WinMyDNS
 			{
 				string dump = "";
 				dump = dump + ResourceStrings.DecodeText("", 262975855);
-				for (int i = 0; i < Msg.hl; ++i)
+				for (int i = 0; i < Msg.RequestLength; ++i)
 				{
 					if (i == 12)
 						dump = dump + ResourceStrings.DecodeText("", 1295076180);
 					string printable = "";
-					int value = Msg.hg[i];
+					int value = Msg.Request[i];
 					if ((value >= '0' && value <= '9') || (value >= 'a' && value <= 'z') || (value >= 'A' && value <= 'Z') || value == '.' || value == '-')
 						printable = Convert.ToChar(value).ToString();
 					dump = string.Concat(new string[] { dump, value.ToString(), ResourceStrings.DecodeText("", 1604124177), printable, ResourceStrings.DecodeText("", 458948405) });
@@ -154,33 +154,33 @@ namespace WinMyDNS
 				logger.ed6069a3308d4fcb(dump);
 			}
 
-			Msg.eaf1b27180c0557b = ReadUInt16(Msg);
-			Msg.gu = ReadUInt16(Msg);
-			Msg.gv = ReadUInt16(Msg);
-			Msg.e979d415fc6ba5a6 = ReadUInt16(Msg);
-			Msg.d1f671ef493e9888 = ReadUInt16(Msg);
-			Msg.gw = ReadUInt16(Msg);
-			Msg.hn.Path = ReadCharacterString(Msg).ToLower();
-			Msg.hn.Weight = ReadUInt16(Msg);
-			Msg.hn.Ordinal = ReadUInt16(Msg);
-			Msg.c15bd84e01929885 = Msg.hn.Path;
-			Msg.gy = Msg.hn.Weight;
-			Msg.hc = Msg.hn.Ordinal;
-			Msg.hq = QueryState.Ok;
+			Msg.Id = ReadUInt16(Msg);
+			Msg.Flags = ReadUInt16(Msg);
+			Msg.QuestionCount = ReadUInt16(Msg);
+			Msg.AnswerCount = ReadUInt16(Msg);
+			Msg.AuthorityCount = ReadUInt16(Msg);
+			Msg.AdditionalCount = ReadUInt16(Msg);
+			Msg.Question.Path = ReadCharacterString(Msg).ToLower();
+			Msg.Question.Weight = ReadUInt16(Msg);
+			Msg.Question.Ordinal = ReadUInt16(Msg);
+			Msg.QueryName = Msg.Question.Path;
+			Msg.QueryType = Msg.Question.Weight;
+			Msg.QueryClass = Msg.Question.Ordinal;
+			Msg.State = QueryState.Ok;
 
-			if (Msg.hn.Path.Length < 3)
+			if (Msg.Question.Path.Length < 3)
 			{
-				Msg.hq = QueryState.FormatError;
+				Msg.State = QueryState.FormatError;
 				return true;
 			}
 
-			if ((Msg.gu >> 15) != 0)
+			if ((Msg.Flags >> 15) != 0)
 			{
-				Msg.hq = QueryState.FormatError;
+				Msg.State = QueryState.FormatError;
 				return true;
 			}
 
-			switch (Msg.hn.Weight)
+			switch (Msg.Question.Weight)
 			{
 				case 1:
 				case 2:
@@ -194,41 +194,41 @@ namespace WinMyDNS
 				case 255:
 					break;
 				default:
-					Msg.hq = QueryState.Refused;
+					Msg.State = QueryState.Refused;
 					return true;
 			}
 
-			if (Msg.gv != 1)
+			if (Msg.QuestionCount != 1)
 			{
-				Msg.hq = QueryState.FormatError;
+				Msg.State = QueryState.FormatError;
 				return true;
 			}
 
-			if (Msg.e979d415fc6ba5a6 > 0)
+			if (Msg.AnswerCount > 0)
 			{
-				Msg.hq = QueryState.FormatError;
+				Msg.State = QueryState.FormatError;
 				return true;
 			}
 
-			Msg.hq = QueryState.Ok;
+			Msg.State = QueryState.Ok;
 			return true;
 		}
 
 		public Boolean WriteRecord(ClientQuery Msg, string questionName, int type)
 		{
-			Msg.hk = 0;
-			for (int i = 0; i < Msg.hh.Length; ++i)
-				Msg.hh[i] = 0;
+			Msg.ReplyLength = 0;
+			for (int i = 0; i < Msg.Reply.Length; ++i)
+				Msg.Reply[i] = 0;
 
-			WriteUInt16(Msg, Msg.eaf1b27180c0557b);
-			WriteUInt16(Msg, Msg.gu);
+			WriteUInt16(Msg, Msg.Id);
+			WriteUInt16(Msg, Msg.Flags);
 			WriteUInt16(Msg, 1);
 			WriteUInt16(Msg, 0);
 			WriteUInt16(Msg, 0);
 			WriteUInt16(Msg, 0);
 			WriteName(Msg, questionName);
 			WriteUInt16(Msg, type);
-			WriteUInt16(Msg, Msg.hc);
+			WriteUInt16(Msg, Msg.QueryClass);
 			return true;
 		}
 	}

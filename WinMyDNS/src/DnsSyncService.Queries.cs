@@ -17,26 +17,26 @@ namespace WinMyDNS {
             query.Reset();
             query.SocketIndex = index;
 
-            if (query.ht)
+            if (query.IsTcp)
             {
                 query.TcpSocket = TcpListeners[index].Accept();
                 query.RemoteEndPoint = (IPEndPoint)query.TcpSocket.RemoteEndPoint;
                 BinaryReader reader = new BinaryReader(new NetworkStream(query.TcpSocket));
                 byte[] prefix = reader.ReadBytes(2);
-                query.hl = (prefix[0] << 8) | prefix[1];
-                byte[] message = reader.ReadBytes(Math.Min(query.hl, query.hg.Length));
-                Array.Copy(message, query.hg, message.Length);
+                query.RequestLength = (prefix[0] << 8) | prefix[1];
+                byte[] message = reader.ReadBytes(Math.Min(query.RequestLength, query.Request.Length));
+                Array.Copy(message, query.Request, message.Length);
             }
             else
             {
                 EndPoint remote = endpoint;
-                query.hl = UdpSockets[index].ReceiveFrom(query.hg, ref remote);
+                query.RequestLength = UdpSockets[index].ReceiveFrom(query.Request, ref remote);
                 query.RemoteEndPoint = (IPEndPoint)remote;
             }
             ReceivedQueryCount++;
 
             ParseMessage(query);
-            if (query.hq == QueryState.Ok)
+            if (query.State == QueryState.Ok)
             {
                 ProcessQuestions(query);
             }
@@ -54,18 +54,18 @@ namespace WinMyDNS {
         public void lo(ClientQuery query)
         {
             int rcode = 0;
-            if (query.hq == QueryState.FormatError) rcode = 1;
-            if (query.hq == QueryState.NameError || query.hq == QueryState.NotFound) rcode = 3;
-            if (query.hq == QueryState.Refused) rcode = 5;
-            query.gu = 0x8400 | (query.gu & 0x0100) | rcode;
-            query.hd.Clear();
-            query.he.Clear();
-            WriteRecord(query, query.hn.Path, query.hn.Weight);
-            if (query.hn.Path == "")
+            if (query.State == QueryState.FormatError) rcode = 1;
+            if (query.State == QueryState.NameError || query.State == QueryState.NotFound) rcode = 3;
+            if (query.State == QueryState.Refused) rcode = 5;
+            query.Flags = 0x8400 | (query.Flags & 0x0100) | rcode;
+            query.WrittenNames.Clear();
+            query.WrittenOffsets.Clear();
+            WriteRecord(query, query.Question.Path, query.Question.Weight);
+            if (query.Question.Path == "")
             {
                 // Nothing was asked: the header goes back alone.
-                query.hk = 12;
-                query.hh[5] = 0;
+                query.ReplyLength = 12;
+                query.Reply[5] = 0;
             }
 
             foreach (CacheSettings record in query.Answers)
@@ -73,7 +73,7 @@ namespace WinMyDNS {
                 int type = Convert.ToInt32(record.Server);
                 long ttl;
                 long.TryParse(record.Key, out ttl);
-                WriteResourceRecord(query, record.Path, type, query.hc, ttl);
+                WriteResourceRecord(query, record.Path, type, query.QueryClass, ttl);
                 switch (type)
                 {
                     case 1:
@@ -111,7 +111,7 @@ namespace WinMyDNS {
             foreach (DnsRecord zone in query.Authority)
             {
                 TimingConfig timing = new TimingConfig();
-                WriteResourceRecord(query, zone.Hostname, 6, query.hc, zone.Ttl);
+                WriteResourceRecord(query, zone.Hostname, 6, query.QueryClass, zone.Ttl);
                 WriteUInt16(query, GetEncodedNameLength(query, zone.Domain) + GetEncodedNameLength(query, zone.Owner) + 20);
                 WriteName(query, zone.Domain);
                 WriteName(query, zone.Owner);
@@ -122,11 +122,11 @@ namespace WinMyDNS {
                 WriteUInt32(query, timing.Threshold);
             }
 
-            int end = query.hk;
-            query.hk = 6;
+            int end = query.ReplyLength;
+            query.ReplyLength = 6;
             WriteUInt16(query, query.Answers.Count);
             WriteUInt16(query, query.Authority.Count);
-            query.hk = end;
+            query.ReplyLength = end;
         }
 
         public bool e24c8483d07806ec(ClientQuery query, int type, string domain) => UpdateCache(query, type, domain);

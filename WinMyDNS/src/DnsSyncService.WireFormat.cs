@@ -7,34 +7,34 @@ namespace WinMyDNS
 	{
 		public int ReadUInt16(ClientQuery query)
 		{
-			int high = (((int) query.hg[query.hj++]) & 255) << 8;
-			return high | (((int) query.hg[query.hj++]) & 255);
+			int high = (((int) query.Request[query.ReadPosition++]) & 255) << 8;
+			return high | (((int) query.Request[query.ReadPosition++]) & 255);
 		}
 
 		public string ReadCharacterString(ClientQuery query)
 		{
 			string text = "";
-			query.hj = this.ReadDomainName(query.hg, query.hj, query.hg.Length, out text);
+			query.ReadPosition = this.ReadDomainName(query.Request, query.ReadPosition, query.Request.Length, out text);
 			return text;
 		}
 
 		public void WriteByte(ClientQuery query, int value)
 		{
-			query.hh[query.hk++] = (byte) value;
+			query.Reply[query.ReplyLength++] = (byte) value;
 		}
 
 		public void WriteUInt16(ClientQuery query, int value)
 		{
-			query.hh[query.hk++] = (byte) (value >> 8);
-			query.hh[query.hk++] = (byte) value;
+			query.Reply[query.ReplyLength++] = (byte) (value >> 8);
+			query.Reply[query.ReplyLength++] = (byte) value;
 		}
 
 		public void WriteUInt32(ClientQuery query, long value)
 		{
-			query.hh[query.hk++] = (byte) (value >> 24);
-			query.hh[query.hk++] = (byte) (value >> 16);
-			query.hh[query.hk++] = (byte) (value >> 8);
-			query.hh[query.hk++] = (byte) value;
+			query.Reply[query.ReplyLength++] = (byte) (value >> 24);
+			query.Reply[query.ReplyLength++] = (byte) (value >> 16);
+			query.Reply[query.ReplyLength++] = (byte) (value >> 8);
+			query.Reply[query.ReplyLength++] = (byte) value;
 		}
 
 		public void WriteResourceRecord(ClientQuery query, string name, int recordType, int recordClass, long ttl)
@@ -48,7 +48,7 @@ namespace WinMyDNS
 		public int GetEncodedNameLength(ClientQuery query, string name)
 		{
 			int length = 0;
-			if (query.hd.IndexOf(name) <= -1)
+			if (query.WrittenNames.IndexOf(name) <= -1)
 			{
 				System.Text.Encoding encoding = System.Text.Encoding.ASCII;
 				string[] labels = name.Split(new char[]{'.'});
@@ -70,33 +70,33 @@ namespace WinMyDNS
 
 		public void WriteName(ClientQuery query, string name)
 		{
-			if (query.hd.IndexOf(name) > -1)
+			if (query.WrittenNames.IndexOf(name) > -1)
 			{
-				int offset = (int) query.he[query.hd.IndexOf(name)];
+				int offset = (int) query.WrittenOffsets[query.WrittenNames.IndexOf(name)];
 				int high = (offset >> 8) | 192;
 				this.WriteUInt16(query, (high << 8) | ((offset << 8) >> 8));
 			}
 			else
 			{
-				query.hd.Add(name);
-				query.he.Add(query.hk);
+				query.WrittenNames.Add(name);
+				query.WrittenOffsets.Add(query.ReplyLength);
 				System.Text.Encoding encoding = System.Text.Encoding.ASCII;
 				string[] labels = name.Split(new char[] {'.'});
 				int index = 0;
 				while (index < labels.Length)
 				{
 					string label = labels[index];
-					query.hh[query.hk++] = (byte) (label.Length & 255);
+					query.Reply[query.ReplyLength++] = (byte) (label.Length & 255);
 					byte[] labelBytes = encoding.GetBytes(label);
 					int position = 0;
 					while (position < labelBytes.Length)
 					{
-						query.hh[query.hk++] = labelBytes[position];
+						query.Reply[query.ReplyLength++] = labelBytes[position];
 						position++;
 					}
 					index++;
 				}
-				query.hh[query.hk++] = 0;
+				query.Reply[query.ReplyLength++] = 0;
 			}
 		}
 
@@ -108,12 +108,12 @@ namespace WinMyDNS
 			while (index < parts.Length)
 			{
 				string part = parts[index];
-				query.hh[query.hk++] = (byte) (part.Length & 255);
+				query.Reply[query.ReplyLength++] = (byte) (part.Length & 255);
 				byte[] partBytes = encoding.GetBytes(part);
 				int position = 0;
 				while (position < partBytes.Length)
 				{
-					query.hh[query.hk++] = partBytes[position];
+					query.Reply[query.ReplyLength++] = partBytes[position];
 					position++;
 				}
 				index++;
@@ -127,7 +127,7 @@ namespace WinMyDNS
 			int index;
 			for (index = 0; index < bytes.Length; index++)
 			{
-				query.hh[query.hk++] = bytes[index];
+				query.Reply[query.ReplyLength++] = bytes[index];
 			}
 		}
 	}

@@ -176,7 +176,7 @@ namespace WinMyDNS
 			{
 				try
 				{
-					query.ht = true;
+					query.IsTcp = true;
 					ProcessQuery(port, query, endpoint);
 				}
 				catch (Exception ex)
