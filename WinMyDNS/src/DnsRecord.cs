@@ -15,11 +15,5 @@ namespace WinMyDNS {
         public long Ttl = 0;
         public System.DateTime Created = DateTime.Now;
         public bool IsValid = false;
-
-        // The same fields under the names the admin window uses
-        public string c15bd84e01929885 { get { return Name; } set { Name = value; } }
-        public string ia { get { return RecordType; } set { RecordType = value; } }
-        public string ib { get { return Data; } set { Data = value; } }
-        public string Type { get { return RecordType; } set { RecordType = value; } }
     }
 }

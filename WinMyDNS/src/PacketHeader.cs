@@ -5,83 +5,74 @@ namespace WinMyDNS
 {
     public class PacketHeader
     {
-        private byte labelType;
-        private byte flags;
-        private UInt16 queryType;
-        private UInt16 questionCount;
-        private UInt16 answerLength;
-        private UInt64 answerName;
-        private Int32 answerAddress;
+        private byte type;
+        private byte code;
+        private UInt16 checksum;
+        private UInt16 identifier;
+        private UInt16 sequenceNumber;
+        private UInt64 timestamp;
+        private Int32 sessionId;
 
-        // Label type
-        public byte LabelType { get { return labelType; } set { labelType = value; } }
+        // Type (8: echo request, 0: echo reply)
+        public byte Type { get { return type; } set { type = value; } }
 
-        // Flags
-        public byte Flags { get { return flags; } set { flags = value; } }
+        // Code
+        public byte Code { get { return code; } set { code = value; } }
 
-        // Query Type
-        public UInt16 QueryType { get { return queryType; } set { queryType = value; } }
+        // Checksum
+        public UInt16 Checksum { get { return checksum; } set { checksum = value; } }
 
-        // Question count
-        public UInt16 QuestionCount { get { return questionCount; } set { questionCount = value; } }
+        // Identifier
+        public UInt16 Identifier { get { return identifier; } set { identifier = value; } }
 
-        // Answer length
-        public UInt16 AnswerLength { get { return answerLength; } set { answerLength = value; } }
+        // Sequence number
+        public UInt16 SequenceNumber { get { return sequenceNumber; } set { sequenceNumber = value; } }
 
-        // Answer name
-        public UInt64 AnswerName { get { return answerName; } set { answerName = value; } }
+        // Timestamp (the low 32 bits go out)
+        public UInt64 Timestamp { get { return timestamp; } set { timestamp = value; } }
 
-        // Answer IP (LSB)
-        public Int32 AnswerAddress { get { return answerAddress; } set { answerAddress = value; } }
-
-        // The same fields under their ICMP echo names
-        public byte Type { get { return LabelType; } set { LabelType = value; } }
-        public byte Code { get { return Flags; } set { Flags = value; } }
-        public UInt16 Checksum { get { return QueryType; } set { QueryType = value; } }
-        public UInt16 Identifier { get { return QuestionCount; } set { QuestionCount = value; } }
-        public UInt16 SequenceNumber { get { return AnswerLength; } set { AnswerLength = value; } }
-        public UInt64 Timestamp { get { return AnswerName; } set { AnswerName = value; } }
-        public Int32 SessionId { get { return AnswerAddress; } set { AnswerAddress = value; } }
+        // Session id
+        public Int32 SessionId { get { return sessionId; } set { sessionId = value; } }
 
         public void WriteTo(BinaryWriter bw) {
 
-            bw.Write(LabelType);
-            bw.Write(Flags);
+            bw.Write(Type);
+            bw.Write(Code);
 
-            bw.Write(QueryType);
-            bw.Write(QuestionCount);
-            bw.Write(AnswerLength);
-            bw.Write((uint)AnswerName);
-            bw.Write(AnswerAddress);
+            bw.Write(Checksum);
+            bw.Write(Identifier);
+            bw.Write(SequenceNumber);
+            bw.Write((uint)Timestamp);
+            bw.Write(SessionId);
         }
 
         public void ReadFrom(BinaryReader br) {
-            LabelType = br.ReadByte();
-            Flags = br.ReadByte();
+            Type = br.ReadByte();
+            Code = br.ReadByte();
 
-            QueryType = br.ReadUInt16();
-            QuestionCount = br.ReadUInt16();
+            Checksum = br.ReadUInt16();
+            Identifier = br.ReadUInt16();
 
             // 32 bit integers are LE order on AMD64 (as opposed to BE on the TCP/IP)
-            AnswerLength = br.ReadUInt16();
-            AnswerName = br.ReadUInt32();
+            SequenceNumber = br.ReadUInt16();
+            Timestamp = br.ReadUInt32();
 
-            AnswerAddress = br.ReadInt32();
+            SessionId = br.ReadInt32();
         }
 
         public uint ComputeChecksum() {
             uint sum = 0;
 
-            // Label types and Question count
+            // Type, code and identifier
             UInt32 tmp = 0;
 
-            tmp = (ushort)(LabelType + (ushort)(Flags << 8));
-            tmp += QuestionCount;
-            tmp += AnswerLength;
-            tmp += (ushort)(AnswerName);
-            tmp += (ushort)(AnswerName >> 16);
-            tmp += (ushort)AnswerAddress;
-            tmp += (ushort)(AnswerAddress >> 16);
+            tmp = (ushort)(Type + (ushort)(Code << 8));
+            tmp += Identifier;
+            tmp += SequenceNumber;
+            tmp += (ushort)(Timestamp);
+            tmp += (ushort)(Timestamp >> 16);
+            tmp += (ushort)SessionId;
+            tmp += (ushort)(SessionId >> 16);
 
             sum = tmp;
 

@@ -5,48 +5,44 @@ namespace WinMyDNS
 {
     public class RecordHeader
     {
-        private byte id;
-        private byte flags;
-        private Int16 extendedFlags;
-        private Int16 questionCount;
-        private Int16 answerCount;
-        private byte authorityCount;
-        private byte additionalCount;
-        private UInt16 queryType;
-        private UInt64 ttl;
-        private UInt64 dataLength;
+        private byte versionAndHeaderLength;
+        private byte typeOfService;
+        private Int16 totalLength;
+        private Int16 identification;
+        private Int16 fragmentOffset;
+        private byte timeToLive;
+        private byte protocol;
+        private UInt16 checksum;
+        private UInt64 sourceAddress;
+        private UInt64 destinationAddress;
 
-        // ID
-        public byte Id { get { return id; } set { id = value; } }
+        // Version and header length
+        public byte VersionAndHeaderLength { get { return versionAndHeaderLength; } set { versionAndHeaderLength = value; } }
 
-        // Flags
-        public byte Flags { get { return flags; } set { flags = value; } }
-        public Int16 ExtendedFlags { get { return extendedFlags; } set { extendedFlags = value; } }
+        // Type of service and total length
+        public byte TypeOfService { get { return typeOfService; } set { typeOfService = value; } }
+        public Int16 TotalLength { get { return totalLength; } set { totalLength = value; } }
 
-        // Question count.
-        public Int16 QuestionCount { get { return questionCount; } set { questionCount = value; } }
+        // Identification
+        public Int16 Identification { get { return identification; } set { identification = value; } }
 
-        // Answer count
-        public Int16 AnswerCount { get { return answerCount; } set { answerCount = value; } }
+        // Flags and fragment offset
+        public Int16 FragmentOffset { get { return fragmentOffset; } set { fragmentOffset = value; } }
 
-        // Authoritative record count
-        public byte AuthorityCount { get { return authorityCount; } set { authorityCount = value; } }
+        // Time to live
+        public byte TimeToLive { get { return timeToLive; } set { timeToLive = value; } }
 
-        // Additional record count
-        public byte AdditionalCount { get { return additionalCount; } set { additionalCount = value; } }
+        // Protocol
+        public byte Protocol { get { return protocol; } set { protocol = value; } }
 
-        // Query Type
-        public UInt16 QueryType { get { return queryType; } set { queryType = value; } }
+        // Header checksum
+        public UInt16 Checksum { get { return checksum; } set { checksum = value; } }
 
-        // TTL
-        public UInt64 Ttl { get { return ttl; } set { ttl = value; } }
+        // Source address
+        public UInt64 SourceAddress { get { return sourceAddress; } set { sourceAddress = value; } }
 
-        // Data length
-        public UInt64 DataLength { get { return dataLength; } set { dataLength = value; } }
-
-        // The same fields under their IP header names
-        public UInt64 SourceAddress { get { return Ttl; } set { Ttl = value; } }
-        public UInt64 DestinationAddress { get { return DataLength; } set { DataLength = value; } }
+        // Destination address
+        public UInt64 DestinationAddress { get { return destinationAddress; } set { destinationAddress = value; } }
 
         public static string FormatAddress(ulong ip)
         {
@@ -59,44 +55,42 @@ namespace WinMyDNS
 
         public void WriteTo(BinaryWriter bw) {
 
-            bw.Write(Id);
+            bw.Write(VersionAndHeaderLength);
     
-            // flags are 2 separate fields, so just work it this way
-            bw.Write(Flags);
-            bw.Write(ExtendedFlags);
+            // type of service and total length are separate fields
+            bw.Write(TypeOfService);
+            bw.Write(TotalLength);
 
-            bw.Write(QuestionCount);
-            bw.Write(AnswerCount);
-            bw.Write(AuthorityCount);
-            bw.Write(AdditionalCount);
+            bw.Write(Identification);
+            bw.Write(FragmentOffset);
+            bw.Write(TimeToLive);
+            bw.Write(Protocol);
 
-            bw.Write((ushort)QueryType);
+            bw.Write(Checksum);
 
-            bw.Write((uint)Ttl);
+            bw.Write((uint)SourceAddress);
 
-            bw.Write((uint)DataLength);
+            bw.Write((uint)DestinationAddress);
           }
 
         public void ReadFrom(BinaryReader br) {
-            Id = br.ReadByte();
+            VersionAndHeaderLength = br.ReadByte();
 
-            byte b1 = br.ReadByte()   ;
+            // type of service and total length are separate fields
+            TypeOfService = br.ReadByte();
+            TotalLength   = br.ReadInt16();
 
-            // flags are 2 separate fields, so just work it this way
-            Flags = b1;
-            ExtendedFlags   = br.ReadInt16();
+            Identification  = br.ReadInt16();
+            FragmentOffset = br.ReadInt16();
+            TimeToLive           = br.ReadByte();
+            Protocol           = br.ReadByte();
 
-            QuestionCount  = br.ReadInt16();
-            AnswerCount = br.ReadInt16();
-            AuthorityCount           = br.ReadByte();
-            AdditionalCount           = br.ReadByte();
-
-            QueryType = br.ReadUInt16();
+            Checksum = br.ReadUInt16();
 
             // 32 bit integers are LE order on AMD64 (as opposed to BE on the TCP/IP)
-            Ttl = br.ReadUInt32();
+            SourceAddress = br.ReadUInt32();
 
-            DataLength = br.ReadUInt32();
+            DestinationAddress = br.ReadUInt32();
         }
     }
 }

@@ -15,8 +15,8 @@ if(!SendDnsQuery(name,recordType,server.Data)){consistent=false;outputBox.Text=o
 if(answers.Count<1){consistent=false;outputBox.Text=outputBox.Text+TextResources.GetString("",388912498)+server.Data+TextResources.GetString("",1442845742)+name+TextResources.GetString("",935949553);continue;}
 outputBox.Text=outputBox.Text+TextResources.GetString("",1807527331)+server.Data+TextResources.GetString("",852194404)+name+TextResources.GetString("",723908070);
 for(int answerIndex=0;answerIndex<answers.Count;answerIndex++){DnsRecord answer=(DnsRecord)answers[answerIndex];
-if(answer.Type==recordType&&answer.Name==name){outputBox.Text=outputBox.Text+"ERROR!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}
-if(answer.Type==("AAAA")&&recordType==("A")&&answer.Name==name){outputBox.Text=outputBox.Text+"Error!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}}
+if(answer.RecordType==recordType&&answer.Name==name){outputBox.Text=outputBox.Text+"ERROR!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}
+if(answer.RecordType==("AAAA")&&recordType==("A")&&answer.Name==name){outputBox.Text=outputBox.Text+"Error!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}}
 outputBox.Text+="done!\r\n";
 if(!matched){consistent=false;outputBox.Text=outputBox.Text+TextResources.GetString("",314448240)+answers.Count+TextResources.GetString("",1006224215)+name+TextResources.GetString("",461545057);}}
 if(address==""){outputBox.Text=outputBox.Text+TextResources.GetString("",1504176058)+name+TextResources.GetString("",1709068719)+recordType+TextResources.GetString("",2003816245);return false;}
@@ -49,12 +49,12 @@ outputBox.Text=outputBox.Text+TextResources.GetString("",281372001)+name+TextRes
 query.Socket.BeginReceive(query.Buffer,0,512,SocketFlags.None,new AsyncCallback(OnReceiveCallback),query);
 bool found=false;ArrayList hostNames=new ArrayList();ArrayList nextServers=new ArrayList();Thread.Sleep(TimeSpan.FromMilliseconds(40));
 for(int attempt=0;attempt<40;attempt++){if(isDirty){
-for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.Type==("PTR")){hostNames.Add(record.Data);if(record.Name==name)found=true;}}
-for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.Type==("A")){if(hostNames.IndexOf(record.Name)>-1)nextServers.Add(record.Data);}}
+for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.RecordType==("PTR")){hostNames.Add(record.Data);if(record.Name==name)found=true;}}
+for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.RecordType==("A")){if(hostNames.IndexOf(record.Name)>-1)nextServers.Add(record.Data);}}
 if(found){
-for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.Type==("NS"))aliasNames.Add(record.Data);}
+for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.RecordType==("NS"))aliasNames.Add(record.Data);}
 ArrayList resolvedNames=new ArrayList();
-for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.Type==("A")){if(aliasNames.IndexOf(record.Name)>-1){parsedLines.Add(record.Data);cachedRecords.Add(record);resolvedNames.Add(record.Name);}}}
+for(int i=0;i<answers.Count;i++){DnsRecord record=(DnsRecord)answers[i];if(record.RecordType==("A")){if(aliasNames.IndexOf(record.Name)>-1){parsedLines.Add(record.Data);cachedRecords.Add(record);resolvedNames.Add(record.Name);}}}
 for(int i=0;i<aliasNames.Count;i++){string alias=aliasNames[i].ToString();if(resolvedNames.IndexOf(alias)>-1)continue;string match="";DnsRecord record=new DnsRecord();record.Name=alias;match=FindFirstMatch(alias,outputLines,0);if(match!=""){parsedLines.Add(match);record.Data=match;}else record.Data="";cachedRecords.Add(record);}}
 break;}
 Thread.Sleep(TimeSpan.FromMilliseconds(100));}

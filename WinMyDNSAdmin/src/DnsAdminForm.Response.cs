@@ -21,8 +21,8 @@ namespace WinMyDNSAdmin
 				int questionType = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				int questionClass = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				DnsRecord question = new DnsRecord();
-				question.c15bd84e01929885 = ((String) questionName.ToString());
-				question.ia = ((String) fm(questionType));
+				question.Name = ((String) questionName.ToString());
+				question.RecordType = ((String) fm(questionType));
 				(this.additionalRecords).Add(question);
 			}
 
@@ -165,9 +165,9 @@ namespace WinMyDNSAdmin
 				}
 
 				DnsRecord record = new DnsRecord();
-				record.c15bd84e01929885 = recordName;
-				record.ia = settings.gt(recordType);
-				record.ib = value;
+				record.Name = recordName;
+				record.RecordType = settings.gt(recordType);
+				record.Data = value;
 				(this.answers).Add(record);
 			}
 		}

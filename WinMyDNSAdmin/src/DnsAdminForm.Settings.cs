@@ -259,12 +259,12 @@ namespace WinMyDNSAdmin
 			{
 				DnsZoneHelper mObject=(DnsZoneHelper)object_asyncResult.AsyncState;
 				
-				int iDataRead=mObject.ecf19f241142de95.EndReceive(object_asyncResult);
+				int iDataRead=mObject.Socket.EndReceive(object_asyncResult);
 				if(iDataRead>8)
 				{
-					ParseResponse(mObject.jq);
+					ParseResponse(mObject.Buffer);
 				}
-				lastError=string.Concat(new object[] { lastError, TextResources.cc381ffa3ede662f("", 1238830478), iDataRead, TextResources.cc381ffa3ede662f("", 409340652), mObject.jq.Length, TextResources.cc381ffa3ede662f("", 709846731) });
+				lastError=string.Concat(new object[] { lastError, TextResources.cc381ffa3ede662f("", 1238830478), iDataRead, TextResources.cc381ffa3ede662f("", 409340652), mObject.Buffer.Length, TextResources.cc381ffa3ede662f("", 709846731) });
 				lastError+=TextResources.cc381ffa3ede662f("", 1425022664);
 				for(int j=0;j<iDataRead;j++) 
 				{
@@ -273,7 +273,7 @@ namespace WinMyDNSAdmin
 						lastError+=TextResources.cc381ffa3ede662f("", 2057150794);
 					}
 					string Str1="";
-					int iByte=mObject.jq[j];
+					int iByte=mObject.Buffer[j];
 					if((iByte>=48 && iByte<=57) || (iByte>=97 && iByte<=122) || (iByte>=65 && iByte<=90) || iByte==46 || iByte==45)
 					{
 						Str1=Convert.ToChar(iByte).ToString();

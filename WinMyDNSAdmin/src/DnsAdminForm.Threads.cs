@@ -40,7 +40,7 @@ namespace WinMyDNSAdmin
 			if (!SendDnsQuery(name, "A", server))
 				return "";
 			foreach (DnsRecord answer in answers)
-				if (answer.Type == "A")
+				if (answer.RecordType == "A")
 					return answer.Data;
 			return "";
 		}
