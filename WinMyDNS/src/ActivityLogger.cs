@@ -194,9 +194,9 @@ namespace WinMyDNS
 				writer.WriteLine("$ORIGIN " + group.Record.Hostname + ".");
 				foreach (CacheSettings record in group.Entries)
 				{
-					string type = gt(Convert.ToInt32(record.Server));
-					string data = type == "MX" ? record.RetryLimit + " " + record.Profile : record.Profile;
-					writer.WriteLine(record.Path + ".\t" + record.Key + "\tIN\t" + type + "\t" + data);
+					string type = gt(Convert.ToInt32(record.Type));
+					string data = type == "MX" ? record.Priority + " " + record.Data : record.Data;
+					writer.WriteLine(record.Name + ".\t" + record.Ttl + "\tIN\t" + type + "\t" + data);
 				}
 			}
 		}

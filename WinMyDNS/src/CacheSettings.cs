@@ -4,13 +4,13 @@ namespace WinMyDNS
 		{
 			public string Title = string.Intern(ResourceStrings.cc381ffa3ede662f("", 1272267489));
 			public string Description = string.Intern(ResourceStrings.cc381ffa3ede662f("", 1358403095));
-			public string Path = "";
-			public string Server = "";
-			public string Profile = "";
-			public int RetryLimit = 10;
-			public string Key = string.Intern(ResourceStrings.cc381ffa3ede662f("", 1866370368));
-			public int Retries = 0;
-			public int Failures = 0;
+			public string Name = "";
+			public string Type = "";
+			public string Data = "";
+			public int Priority = 10;
+			public string Ttl = string.Intern(ResourceStrings.cc381ffa3ede662f("", 1866370368));
+			public int Weight = 0;
+			public int Port = 0;
 
 		}
 }

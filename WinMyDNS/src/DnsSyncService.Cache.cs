@@ -91,25 +91,25 @@ public String BuildResponse(ClientQuery query, string config)
 				ZoneAuthority zone = (ZoneAuthority)nodeList[zoneIndex];
 
 				// Same network?
-				if ((clientAddress >> (32 - zone.Refresh)) != (zone.Serial >> (32 - zone.Refresh)))
+				if ((clientAddress >> (32 - zone.PrefixLength)) != (zone.Network >> (32 - zone.PrefixLength)))
 					continue;
 
-				fallbackView = zone.Retry;
-				logger.Log(ResourceStrings.DecodeText("",718150564) + zone.Origin + ResourceStrings.DecodeText("",781958996) + zone.Refresh.ToString() + ResourceStrings.DecodeText("",1987790070) + zone.Retry + ResourceStrings.DecodeText("",770058997));
+				fallbackView = zone.View;
+				logger.Log(ResourceStrings.DecodeText("",718150564) + zone.Address + ResourceStrings.DecodeText("",781958996) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1987790070) + zone.View + ResourceStrings.DecodeText("",770058997));
 
 				if (isMatched)
 				{
-					replyData = replyData + ResourceStrings.DecodeText("",571437088) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1868357422) + zone.Origin + ResourceStrings.DecodeText("",1527756453) + zone.Refresh.ToString() + ResourceStrings.DecodeText("",136920922) + zone.Retry + ResourceStrings.DecodeText("",1114028826);
+					replyData = replyData + ResourceStrings.DecodeText("",571437088) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1868357422) + zone.Address + ResourceStrings.DecodeText("",1527756453) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",136920922) + zone.View + ResourceStrings.DecodeText("",1114028826);
 				}
 				else
 				{
 					isMatched = true;
-					replyData = ResourceStrings.DecodeText("",1770884790) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1310318938) + zone.Origin + ResourceStrings.DecodeText("",580049708) + zone.Refresh.ToString() + ResourceStrings.DecodeText("",1904652942) + zone.Retry + ResourceStrings.DecodeText("",220188913);
+					replyData = ResourceStrings.DecodeText("",1770884790) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1310318938) + zone.Address + ResourceStrings.DecodeText("",580049708) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1904652942) + zone.View + ResourceStrings.DecodeText("",220188913);
 				}
 
-				if (config.IndexOf(ResourceStrings.DecodeText("",1896486171) + zone.Retry.ToString() + ResourceStrings.DecodeText("",925279232)) > -1)
+				if (config.IndexOf(ResourceStrings.DecodeText("",1896486171) + zone.View.ToString() + ResourceStrings.DecodeText("",925279232)) > -1)
 				{
-					query.ViewId = zone.Retry;
+					query.ViewId = zone.View;
 					break;
 				}
 			}// end for
@@ -149,7 +149,7 @@ public bool UpdateCache(ClientQuery query, int type, string domain)
 			else
 			{
 				CacheSettings cachedRecord = (CacheSettings)cached.Entries[0];
-				if (cachedRecord.Server == type.ToString() && cachedRecord.Path == domain)
+				if (cachedRecord.Type == type.ToString() && cachedRecord.Name == domain)
 				{
 					query.Answers.Add(cachedRecord);
 					query.State = QueryState.Answered;
@@ -173,13 +173,13 @@ public bool UpdateCache(ClientQuery query, int type, string domain)
 	for (int recordIndex = 0; recordIndex < group.Entries.Count; recordIndex++)
 	{
 		CacheSettings record = (CacheSettings)group.Entries[recordIndex];
-		if (record.Server == type.ToString() && record.Path == domain)
+		if (record.Type == type.ToString() && record.Name == domain)
 		{
 			query.Answers.Add(record);
 			query.State = QueryState.Answered;
 			return(true);
 		}
-		if (type == 1 && record.Server == ResourceStrings.DecodeText("",1637013171) && record.Path == domain)
+		if (type == 1 && record.Type == ResourceStrings.DecodeText("",1637013171) && record.Name == domain)
 		{
 			query.Answers.Add(record);
 			query.State = QueryState.Answered;
@@ -197,36 +197,36 @@ public bool UpdateCache(ClientQuery query, int type, string domain)
 	{
 		CacheSettings source = (CacheSettings)group.Entries[recordIndex];
 		CacheSettings record = new CacheSettings();
-		record.Path = source.Path;
-		record.Profile = source.Profile;
-		record.RetryLimit = source.RetryLimit;
-		record.Key = source.Key;
-		record.Server = source.Server;
+		record.Name = source.Name;
+		record.Data = source.Data;
+		record.Priority = source.Priority;
+		record.Ttl = source.Ttl;
+		record.Type = source.Type;
 
-		if (record.Server == type.ToString() && record.Path == ResourceStrings.DecodeText("",1750001486) + domain)
+		if (record.Type == type.ToString() && record.Name == ResourceStrings.DecodeText("",1750001486) + domain)
 		{
-			record.Path = domain;
+			record.Name = domain;
 			query.Answers.Add(record);
 			query.State = QueryState.Answered;
 			return(true);
 		}
-		if (type == 1 && record.Server == ResourceStrings.DecodeText("",66679782) && record.Path == ResourceStrings.DecodeText("",1751824896) + domain)
+		if (type == 1 && record.Type == ResourceStrings.DecodeText("",66679782) && record.Name == ResourceStrings.DecodeText("",1751824896) + domain)
 		{
-			record.Path = domain;
+			record.Name = domain;
 			query.Answers.Add(record);
 			query.State = QueryState.Answered;
 			return(true);
 		}
-		if (record.Server == type.ToString() && record.Path == wildcardName)
+		if (record.Type == type.ToString() && record.Name == wildcardName)
 		{
-			record.Path = domain;
+			record.Name = domain;
 			query.Answers.Add(record);
 			query.State = QueryState.Answered;
 			return(true);
 		}
-		if (type == 1 && record.Server == ResourceStrings.DecodeText("",192668385) && record.Path == wildcardName)
+		if (type == 1 && record.Type == ResourceStrings.DecodeText("",192668385) && record.Name == wildcardName)
 		{
-			record.Path = domain;
+			record.Name = domain;
 			query.Answers.Add(record);
 			query.State = QueryState.Answered;
 			return(true);
@@ -244,7 +244,7 @@ public bool UpdateCache(ClientQuery query, int type, string domain)
 		else
 		{
 			CacheSettings negativeRecord = (CacheSettings)negative.Entries[0];
-			if (negativeRecord.Server == type.ToString() && negativeRecord.Path == domain)
+			if (negativeRecord.Type == type.ToString() && negativeRecord.Name == domain)
 			{
 				query.Answers.Add(negativeRecord);
 				query.State = QueryState.Answered;

@@ -55,10 +55,10 @@ namespace WinMyDNS
 
                                      ZoneAuthority stuUpdate = new ZoneAuthority();
 
-                                     stuUpdate.Serial = Convert.ToInt64(list[0].ToString());
-                                     stuUpdate.Refresh = Convert.ToInt32(list[1].ToString());
-                                     stuUpdate.Retry = Convert.ToInt32(list[2].ToString());
-                                     stuUpdate.Origin = list[3].ToString();
+                                     stuUpdate.Network = Convert.ToInt64(list[0].ToString());
+                                     stuUpdate.PrefixLength = Convert.ToInt32(list[1].ToString());
+                                     stuUpdate.View = Convert.ToInt32(list[2].ToString());
+                                     stuUpdate.Address = list[3].ToString();
 
                                      nodeList.Add(stuUpdate);
                                      x = x + 1;
@@ -168,17 +168,17 @@ namespace WinMyDNS
 
                         CacheSettings stu = new CacheSettings();
 
-                        stu.Path = stuDomainInfo.Record.Hostname;
+                        stu.Name = stuDomainInfo.Record.Hostname;
 
-                        stu.Server = logger.c053efb6934cab42(ResourceStrings.cc381ffa3ede662f("10.10", 1790655255)).ToString();
+                        stu.Type = logger.c053efb6934cab42(ResourceStrings.cc381ffa3ede662f("10.10", 1790655255)).ToString();
 
-                        stu.Profile = realIp;
+                        stu.Data = realIp;
 
-                        stu.RetryLimit = 10;
+                        stu.Priority = 10;
 
-                        stu.Key = ResourceStrings.cc381ffa3ede662f("", 734230943);
+                        stu.Ttl = ResourceStrings.cc381ffa3ede662f("", 734230943);
                          
-                        stu.Retries = 0;
+                        stu.Weight = 0;
 
                         stuDomainInfo.Entries.Add(stu);
 
@@ -189,7 +189,7 @@ namespace WinMyDNS
 
                         if (x < 5)
                         {
-                            logger.dd2e161a79689193("load CDN domain[" + stuDomainInfo.Record.Hostname + ResourceStrings.cc381ffa3ede662f("].skip[10.10].", 871543731) + stu.Profile + ResourceStrings.cc381ffa3ede662f("", 1168022303) + stuDomainInfo.Record.Owner + ResourceStrings.cc381ffa3ede662f(".ok.", 317036884));
+                            logger.dd2e161a79689193("load CDN domain[" + stuDomainInfo.Record.Hostname + ResourceStrings.cc381ffa3ede662f("].skip[10.10].", 871543731) + stu.Data + ResourceStrings.cc381ffa3ede662f("", 1168022303) + stuDomainInfo.Record.Owner + ResourceStrings.cc381ffa3ede662f(".ok.", 317036884));
                         }
 
                     }

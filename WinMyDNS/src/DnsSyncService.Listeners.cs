@@ -132,11 +132,11 @@ namespace WinMyDNS
                         }
                 }
                 CacheSettings resource = new CacheSettings();
-                resource.Path = strResult3.ToString();
-                resource.Profile = text6.ToString();
-                resource.RetryLimit = preference;
-                resource.Key = ttl.ToString();
-                resource.Server = recordType.ToString();
+                resource.Name = strResult3.ToString();
+                resource.Data = text6.ToString();
+                resource.Priority = preference;
+                resource.Ttl = ttl.ToString();
+                resource.Type = recordType.ToString();
                 query.DecodedRecords.Add(resource);
             }
         }

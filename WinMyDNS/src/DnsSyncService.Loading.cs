@@ -215,10 +215,10 @@ namespace WinMyDNS
 					{
 						ZoneAuthority zoneAuthority = new ZoneAuthority();
 						string[] array = dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 1343380359))].ToString().Split('.');
-						zoneAuthority.Serial = (Convert.ToInt64(array[0]) << 24) | (Convert.ToInt64(array[1]) << 16) | (Convert.ToInt64(array[2]) << 8) | Convert.ToInt64(array[3]);
-						zoneAuthority.Refresh = Convert.ToInt32(dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 2066605916))].ToString());
-						zoneAuthority.Retry = Convert.ToInt32(dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 1191083495))].ToString());
-						zoneAuthority.Origin = dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 820998522))].ToString();
+						zoneAuthority.Network = (Convert.ToInt64(array[0]) << 24) | (Convert.ToInt64(array[1]) << 16) | (Convert.ToInt64(array[2]) << 8) | Convert.ToInt64(array[3]);
+						zoneAuthority.PrefixLength = Convert.ToInt32(dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 2066605916))].ToString());
+						zoneAuthority.View = Convert.ToInt32(dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 1191083495))].ToString());
+						zoneAuthority.Address = dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 820998522))].ToString();
 						nodeList.Add(zoneAuthority);
 					}
 					catch (Exception ex)
@@ -263,10 +263,10 @@ namespace WinMyDNS
 						}
 						ZoneAuthority zoneAuthority = new ZoneAuthority();
 						string[] array2 = array[1].ToString().Split('.');
-						zoneAuthority.Serial = (Convert.ToInt64(array2[0]) << 24) | (Convert.ToInt64(array2[1]) << 16) | (Convert.ToInt64(array2[2]) << 8) | Convert.ToInt64(array2[3]);
-						zoneAuthority.Refresh = Convert.ToInt32(array[2].ToString());
-						zoneAuthority.Retry = Convert.ToInt32(array[3].ToString());
-						zoneAuthority.Origin = array[1].ToString();
+						zoneAuthority.Network = (Convert.ToInt64(array2[0]) << 24) | (Convert.ToInt64(array2[1]) << 16) | (Convert.ToInt64(array2[2]) << 8) | Convert.ToInt64(array2[3]);
+						zoneAuthority.PrefixLength = Convert.ToInt32(array[2].ToString());
+						zoneAuthority.View = Convert.ToInt32(array[3].ToString());
+						zoneAuthority.Address = array[1].ToString();
 						nodeList.Add(zoneAuthority);
 						count++;
 					}

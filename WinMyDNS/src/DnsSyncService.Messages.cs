@@ -62,13 +62,13 @@ namespace WinMyDNS
 			if (Msg.State != QueryState.Ok)
 				return true;
 
-			Boolean found = e24c8483d07806ec(Msg, Msg.Question.Weight, Msg.Question.Path);
+			Boolean found = e24c8483d07806ec(Msg, Msg.Question.Type, Msg.Question.Name);
 			if (!found)
 				return false;
 
 			if (Msg.Authority.Count < 1 && Msg.Answers.Count < 1)
 			{
-				e24c8483d07806ec(Msg, 2, Msg.Question.Path);
+				e24c8483d07806ec(Msg, 2, Msg.Question.Name);
 				if (Msg.Authority.Count < 1 && Msg.Answers.Count < 1)
 				{
 					if (Msg.State != QueryState.Forwarded)
@@ -85,17 +85,17 @@ namespace WinMyDNS
 				if (Msg.Answers.Count > 0 && Msg.Answers.Count < 3)
 				{
 					CacheSettings first = (CacheSettings)Msg.Answers[0];
-					if (first.Server == ResourceStrings.DecodeText("", 1852641942) && Msg.Question.Weight != 5 && Msg.Question.Weight != 6)
-						e24c8483d07806ec(Msg, Msg.Question.Weight, first.Profile);
+					if (first.Type == ResourceStrings.DecodeText("", 1852641942) && Msg.Question.Type != 5 && Msg.Question.Type != 6)
+						e24c8483d07806ec(Msg, Msg.Question.Type, first.Data);
 
-					if (Msg.Question.Weight == 2 && first.Server != ResourceStrings.DecodeText("", 2001342341))
-						e24c8483d07806ec(Msg, 1, first.Profile);
+					if (Msg.Question.Type == 2 && first.Type != ResourceStrings.DecodeText("", 2001342341))
+						e24c8483d07806ec(Msg, 1, first.Data);
 
 					if (Msg.Answers.Count > 1)
 					{
 						CacheSettings second = (CacheSettings)Msg.Answers[1];
-						if (Msg.Question.Weight == 2 && second.Server != ResourceStrings.DecodeText("", 1696242505))
-							e24c8483d07806ec(Msg, 1, second.Profile);
+						if (Msg.Question.Type == 2 && second.Type != ResourceStrings.DecodeText("", 1696242505))
+							e24c8483d07806ec(Msg, 1, second.Data);
 					}
 				}
 				Msg.State = QueryState.NameError;
@@ -160,15 +160,15 @@ namespace WinMyDNS
 			Msg.AnswerCount = ReadUInt16(Msg);
 			Msg.AuthorityCount = ReadUInt16(Msg);
 			Msg.AdditionalCount = ReadUInt16(Msg);
-			Msg.Question.Path = ReadCharacterString(Msg).ToLower();
-			Msg.Question.Weight = ReadUInt16(Msg);
-			Msg.Question.Ordinal = ReadUInt16(Msg);
-			Msg.QueryName = Msg.Question.Path;
-			Msg.QueryType = Msg.Question.Weight;
-			Msg.QueryClass = Msg.Question.Ordinal;
+			Msg.Question.Name = ReadCharacterString(Msg).ToLower();
+			Msg.Question.Type = ReadUInt16(Msg);
+			Msg.Question.Class = ReadUInt16(Msg);
+			Msg.QueryName = Msg.Question.Name;
+			Msg.QueryType = Msg.Question.Type;
+			Msg.QueryClass = Msg.Question.Class;
 			Msg.State = QueryState.Ok;
 
-			if (Msg.Question.Path.Length < 3)
+			if (Msg.Question.Name.Length < 3)
 			{
 				Msg.State = QueryState.FormatError;
 				return true;
@@ -180,7 +180,7 @@ namespace WinMyDNS
 				return true;
 			}
 
-			switch (Msg.Question.Weight)
+			switch (Msg.Question.Type)
 			{
 				case 1:
 				case 2:

@@ -60,8 +60,8 @@ namespace WinMyDNS {
             query.Flags = 0x8400 | (query.Flags & 0x0100) | rcode;
             query.WrittenNames.Clear();
             query.WrittenOffsets.Clear();
-            WriteRecord(query, query.Question.Path, query.Question.Weight);
-            if (query.Question.Path == "")
+            WriteRecord(query, query.Question.Name, query.Question.Type);
+            if (query.Question.Name == "")
             {
                 // Nothing was asked: the header goes back alone.
                 query.ReplyLength = 12;
@@ -70,15 +70,15 @@ namespace WinMyDNS {
 
             foreach (CacheSettings record in query.Answers)
             {
-                int type = Convert.ToInt32(record.Server);
+                int type = Convert.ToInt32(record.Type);
                 long ttl;
-                long.TryParse(record.Key, out ttl);
-                WriteResourceRecord(query, record.Path, type, query.QueryClass, ttl);
+                long.TryParse(record.Ttl, out ttl);
+                WriteResourceRecord(query, record.Name, type, query.QueryClass, ttl);
                 switch (type)
                 {
                     case 1:
                     case 28:
-                        byte[] address = IPAddress.Parse(record.Profile).GetAddressBytes();
+                        byte[] address = IPAddress.Parse(record.Data).GetAddressBytes();
                         WriteUInt16(query, address.Length);
                         foreach (byte part in address)
                             WriteByte(query, part);
@@ -86,24 +86,24 @@ namespace WinMyDNS {
                     case 2:
                     case 5:
                     case 12:
-                        WriteUInt16(query, GetEncodedNameLength(query, record.Profile));
-                        WriteName(query, record.Profile);
+                        WriteUInt16(query, GetEncodedNameLength(query, record.Data));
+                        WriteName(query, record.Data);
                         break;
                     case 15:
-                        WriteUInt16(query, 2 + GetEncodedNameLength(query, record.Profile));
-                        WriteUInt16(query, record.RetryLimit);
-                        WriteName(query, record.Profile);
+                        WriteUInt16(query, 2 + GetEncodedNameLength(query, record.Data));
+                        WriteUInt16(query, record.Priority);
+                        WriteName(query, record.Data);
                         break;
                     case 33:
-                        WriteUInt16(query, 6 + GetEncodedNameLength(query, record.Profile));
-                        WriteUInt16(query, record.RetryLimit);
-                        WriteUInt16(query, record.Retries);
-                        WriteUInt16(query, record.Failures);
-                        WriteName(query, record.Profile);
+                        WriteUInt16(query, 6 + GetEncodedNameLength(query, record.Data));
+                        WriteUInt16(query, record.Priority);
+                        WriteUInt16(query, record.Weight);
+                        WriteUInt16(query, record.Port);
+                        WriteName(query, record.Data);
                         break;
                     default:
-                        WriteUInt16(query, 1 + System.Text.Encoding.ASCII.GetByteCount(record.Profile));
-                        WriteCharacterString(query, record.Profile);
+                        WriteUInt16(query, 1 + System.Text.Encoding.ASCII.GetByteCount(record.Data));
+                        WriteCharacterString(query, record.Data);
                         break;
                 }
             }
@@ -116,10 +116,10 @@ namespace WinMyDNS {
                 WriteName(query, zone.Domain);
                 WriteName(query, zone.Owner);
                 WriteUInt32(query, SerialNumber);
-                WriteUInt32(query, timing.Interval);
-                WriteUInt32(query, timing.Timeout);
-                WriteUInt32(query, timing.MaxAge);
-                WriteUInt32(query, timing.Threshold);
+                WriteUInt32(query, timing.Refresh);
+                WriteUInt32(query, timing.Retry);
+                WriteUInt32(query, timing.Expire);
+                WriteUInt32(query, timing.Minimum);
             }
 
             int end = query.ReplyLength;

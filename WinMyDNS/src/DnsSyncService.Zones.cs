@@ -147,20 +147,20 @@ namespace WinMyDNS
                         path = path.TrimStart('@');
                         path = path.ToLower().TrimEnd('.').TrimStart('.').Replace(ResourceStrings.getString("", 505255804), ResourceStrings.getString("", 1544756200));
                         if (EscapeMode == ResourceStrings.getString("", 335131630)) path = TextHelper.encode(path);
-                        settings.Path = path;
-                        settings.Server = logger.lookupId(dataRow[ResourceStrings.getString("", 351350725)].ToString()).ToString();
-                        settings.Profile = dataRow[ResourceStrings.getString("", 763060332)].ToString().TrimEnd('.');
-                        settings.RetryLimit = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1780645438)].ToString());
-                        settings.Key = dataRow[ResourceStrings.getString("", 2058990230)].ToString();
+                        settings.Name = path;
+                        settings.Type = logger.lookupId(dataRow[ResourceStrings.getString("", 351350725)].ToString()).ToString();
+                        settings.Data = dataRow[ResourceStrings.getString("", 763060332)].ToString().TrimEnd('.');
+                        settings.Priority = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1780645438)].ToString());
+                        settings.Ttl = dataRow[ResourceStrings.getString("", 2058990230)].ToString();
 
                         if (dataRow[ResourceStrings.getString("", 734941540)] != null && dataRow[ResourceStrings.getString("", 1801027292)].ToString() != "")
                         {
-                            settings.Retries = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1611321400)].ToString());
+                            settings.Weight = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1611321400)].ToString());
                         }
 
                         if (dataRow[ResourceStrings.getString("", 1681441199)] != null && dataRow[ResourceStrings.getString("", 22805625)].ToString() != "")
                         {
-                            settings.Failures = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1105457182)].ToString());
+                            settings.Port = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1105457182)].ToString());
                         }
 
                         group.Entries.Add(settings);
@@ -169,17 +169,17 @@ namespace WinMyDNS
                             logger.writeDebugLog(string.Concat(new object[]
                             {
                                 ResourceStrings.getString("", 822580870),
-                                settings.Path,
+                                settings.Name,
                                 ResourceStrings.getString("", 927840514),
                                 group.Record.Hostname,
                                 ResourceStrings.getString("", 466463876),
-                                settings.Server,
+                                settings.Type,
                                 ResourceStrings.getString("", 661105026),
-                                settings.RetryLimit,
+                                settings.Priority,
                                 ResourceStrings.getString("", 1736709553),
-                                settings.Key,
+                                settings.Ttl,
                                 ResourceStrings.getString("", 124953241),
-                                settings.Profile,
+                                settings.Data,
                                 ResourceStrings.getString("", 1227750251)
                             }));
                         }

@@ -1,3 +1,3 @@
 using Microsoft.VisualBasic;
 
-namespace WinMyDNS{public class ZoneAuthority{public long Serial;public int Refresh;public int Retry;public string Origin;}}
+namespace WinMyDNS{public class ZoneAuthority{public long Network;public int PrefixLength;public int View;public string Address;}}
