@@ -49,7 +49,6 @@ namespace WinMyDNS
 			return long.TryParse(dc(key), out value) ? value : defaultValue;
 		}
 
-		public string ha(string key) => dc(key);
 
 		public void hc(string key, string value)
 		{
@@ -84,9 +83,6 @@ namespace WinMyDNS
 			return table;
 		}
 
-		public DataTable executeQuery(string sql) => ExecuteQuery(sql);
-		public DataTable getDataTable(string sql) => ExecuteQuery(sql);
-		public DataTable ec6fb8cc8f0099e8(string sql) => ExecuteQuery(sql);
 
 		/// <summary>
 		/// The zone rows to export, with the extra fields asked for.
@@ -123,10 +119,7 @@ namespace WinMyDNS
 		public void writeDebugLog(string text) => WriteToLogFile(text);
 		public void RecordEvent(string text, long line) => WriteToLogFile(text + " (" + line + ")");
 		public void cs(string text) => WriteToLogFile(text);
-		public void cx(string text) => WriteToLogFile(text);
 		public void cn(string text) => WriteToLogFile(text);
-		public void da380ec4f014840f(string text) => WriteToLogFile(text);
-		public void dd2e161a79689193(string text) => WriteToLogFile(text);
 		public void ed6069a3308d4fcb(string text) => WriteToLogFile(text);
 
 		public void de() => WriteToLogFile("WinMyDNS " + dq() + " starting on " + Dns.GetHostName());
@@ -162,7 +155,6 @@ namespace WinMyDNS
 			return "";
 		}
 
-		public string c03a4fc95441cac9(string host) => ResolveAddress(host);
 
 		/// <summary>
 		/// A record type's number (0 for a name it does not know).
@@ -173,7 +165,6 @@ namespace WinMyDNS
 			return index < 0 ? 0 : typeIds[index];
 		}
 
-		public int c053efb6934cab42(string typeName) => lookupId(typeName);
 
 		public string gt(int type)
 		{
@@ -201,7 +192,6 @@ namespace WinMyDNS
 			}
 		}
 
-		public void e393138922d31560(RecordGroup group) => configFile(group);
 
 		public void UpdateAddresses(ArrayList list) => Addresses = new ArrayList(list);
 		public void UpdateRecords(ArrayList list) => Records = new ArrayList(list);

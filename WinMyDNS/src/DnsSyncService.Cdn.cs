@@ -26,10 +26,10 @@ namespace WinMyDNS
                          return true;
                      }
                     
-                     logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("开始加载以前的记录文件", 1259212117));
+                     logger.WriteToLogFile(ResourceStrings.DecodeText("开始加载以前的记录文件", 1259212117));
 
                      int x = 0;
-                     string y = AppDomain.CurrentDomain.BaseDirectory + ResourceStrings.cc381ffa3ede662f("tmp_record.sys", 870417086);
+                     string y = AppDomain.CurrentDomain.BaseDirectory + ResourceStrings.DecodeText("tmp_record.sys", 870417086);
 
                      if (File.Exists(y))
                      {
@@ -77,11 +77,11 @@ namespace WinMyDNS
                      }
                      else
                      {
-                         logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("文件不存在!", 843731900));
+                         logger.WriteToLogFile(ResourceStrings.DecodeText("文件不存在!", 843731900));
                          return true;
                      }
 
-                     this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("加载以前的记录文件完成,共有[", 1203616582) + x.ToString() + ResourceStrings.cc381ffa3ede662f("]条记录", 604500611));
+                     this.logger.WriteToLogFile(ResourceStrings.DecodeText("加载以前的记录文件完成,共有[", 1203616582) + x.ToString() + ResourceStrings.DecodeText("]条记录", 604500611));
 
                      break;
                  }
@@ -90,7 +90,7 @@ namespace WinMyDNS
              }
              catch (Exception ex)
              {
-                 logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("载入内存失败:", 1411673374) + ex.Message);
+                 logger.WriteToLogFile(ResourceStrings.DecodeText("载入内存失败:", 1411673374) + ex.Message);
                  return false;
              }
 
@@ -101,25 +101,25 @@ namespace WinMyDNS
         public  void LogStatus()
          {
 
-             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 1508058014) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 1669582759) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 1912503727));
+             this.logger.WriteToLogFile(ResourceStrings.DecodeText("", 1508058014) + DateTime.Now.ToString() + ResourceStrings.DecodeText("", 1669582759) + DateTime.Now.Millisecond + ResourceStrings.DecodeText("", 1912503727));
 
-             string sql = ResourceStrings.cc381ffa3ede662f("  update mydns set cdngetdata=1 where id in(select id from (select distinct  mydns.id  from cdn_cdn_domains left join cdn_cdn_nodes on cdn_cdn_domains.cdnid=cdn_cdn_nodes.cdnid left join cdn_nodes on cdn_cdn_nodes.nodeid=cdn_nodes.id left join mydns on  mydns.nodeid=cdn_nodes.id where mydns.cdngetdata=0  and mydns.State='ON') as  t)", 1101496008);
+             string sql = ResourceStrings.DecodeText("  update mydns set cdngetdata=1 where id in(select id from (select distinct  mydns.id  from cdn_cdn_domains left join cdn_cdn_nodes on cdn_cdn_domains.cdnid=cdn_cdn_nodes.cdnid left join cdn_nodes on cdn_cdn_nodes.nodeid=cdn_nodes.id left join mydns on  mydns.nodeid=cdn_nodes.id where mydns.cdngetdata=0  and mydns.State='ON') as  t)", 1101496008);
 
-            this.logger.ec6fb8cc8f0099e8(sql);
+            this.logger.ExecuteQuery(sql);
 
-             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 784220577) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 2083465849) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 1590459138));
+             this.logger.WriteToLogFile(ResourceStrings.DecodeText("", 784220577) + DateTime.Now.ToString() + ResourceStrings.DecodeText("", 2083465849) + DateTime.Now.Millisecond + ResourceStrings.DecodeText("", 1590459138));
  
-             string sql1 = ResourceStrings.cc381ffa3ede662f("update mydns A ,cdn_cdn_nodetraffic B set A.bytes=(A.bytes+B.bytes),A.hits=(A.hits+B.hits) where A.cdngetdata=1", 1162569379);
+             string sql1 = ResourceStrings.DecodeText("update mydns A ,cdn_cdn_nodetraffic B set A.bytes=(A.bytes+B.bytes),A.hits=(A.hits+B.hits) where A.cdngetdata=1", 1162569379);
   
-             this.logger.ec6fb8cc8f0099e8(sql1);
+             this.logger.ExecuteQuery(sql1);
 
-             string sql2 = ResourceStrings.cc381ffa3ede662f("", 44934594);
+             string sql2 = ResourceStrings.DecodeText("", 44934594);
 
-             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 1149709308) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 481385769) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 142518011));
+             this.logger.WriteToLogFile(ResourceStrings.DecodeText("", 1149709308) + DateTime.Now.ToString() + ResourceStrings.DecodeText("", 481385769) + DateTime.Now.Millisecond + ResourceStrings.DecodeText("", 142518011));
 
-             this.logger.ec6fb8cc8f0099e8(sql2);
+             this.logger.ExecuteQuery(sql2);
 
-             this.logger.dd2e161a79689193(ResourceStrings.cc381ffa3ede662f("", 1078612115) + DateTime.Now.ToString() + ResourceStrings.cc381ffa3ede662f("", 1875787082) + DateTime.Now.Millisecond + ResourceStrings.cc381ffa3ede662f("", 2043051921));
+             this.logger.WriteToLogFile(ResourceStrings.DecodeText("", 1078612115) + DateTime.Now.ToString() + ResourceStrings.DecodeText("", 1875787082) + DateTime.Now.Millisecond + ResourceStrings.DecodeText("", 2043051921));
  
          }
 
@@ -133,14 +133,14 @@ namespace WinMyDNS
             try
             {
                
-                if (this.ServerMode == ResourceStrings.cc381ffa3ede662f("0", 464583943))
+                if (this.ServerMode == ResourceStrings.DecodeText("0", 464583943))
                 {
                     return true;
                 }
 
                 string sql = " select a.domainname,c.realip,d.ip,d.netid,d.next_nodeid,e.ip as ip_next from CDN_CDN_Domains a left join CDN_CDN_Nodes  b on a.cdnid=b.cdnid left join CDN_CDN c on b.cdnid=c.id left join CDN_Nodes d on b.nodeid=d.id  left join CDN_Nodes e on d.next_nodeid=e.id ";
 
-                DataTable dt = this.logger.ec6fb8cc8f0099e8(sql);
+                DataTable dt = this.logger.ExecuteQuery(sql);
                         
                 for (int x = 0; x < dt.Rows.Count; x++)
                 {
@@ -154,7 +154,7 @@ namespace WinMyDNS
 
                         stuR1.Hostname = dt.Rows[x]["domainname"].ToString().TrimEnd(' ').TrimEnd(new char[]{'.' });
 
-                        stuR1.Notes = stuR1.Hostname + "=cdn=" + dt.Rows[x][ResourceStrings.cc381ffa3ede662f("ip", 1285655781)].ToString();
+                        stuR1.Notes = stuR1.Hostname + "=cdn=" + dt.Rows[x][ResourceStrings.DecodeText("ip", 1285655781)].ToString();
 
                         string realIp = dt.Rows[x]["realip"].ToString().TrimEnd(new char[] { '.' });
 
@@ -170,13 +170,13 @@ namespace WinMyDNS
 
                         stu.Name = stuDomainInfo.Record.Hostname;
 
-                        stu.Type = logger.c053efb6934cab42(ResourceStrings.cc381ffa3ede662f("10.10", 1790655255)).ToString();
+                        stu.Type = logger.lookupId(ResourceStrings.DecodeText("10.10", 1790655255)).ToString();
 
                         stu.Data = realIp;
 
                         stu.Priority = 10;
 
-                        stu.Ttl = ResourceStrings.cc381ffa3ede662f("", 734230943);
+                        stu.Ttl = ResourceStrings.DecodeText("", 734230943);
                          
                         stu.Weight = 0;
 
@@ -185,18 +185,18 @@ namespace WinMyDNS
                         PendingSessions.Remove(stuDomainInfo.Record.Notes);
                         PendingSessions.Add(stuDomainInfo.Record.Notes, stuDomainInfo);
 
-                        logger.e393138922d31560(stuDomainInfo);
+                        logger.configFile(stuDomainInfo);
 
                         if (x < 5)
                         {
-                            logger.dd2e161a79689193("load CDN domain[" + stuDomainInfo.Record.Hostname + ResourceStrings.cc381ffa3ede662f("].skip[10.10].", 871543731) + stu.Data + ResourceStrings.cc381ffa3ede662f("", 1168022303) + stuDomainInfo.Record.Owner + ResourceStrings.cc381ffa3ede662f(".ok.", 317036884));
+                            logger.WriteToLogFile("load CDN domain[" + stuDomainInfo.Record.Hostname + ResourceStrings.DecodeText("].skip[10.10].", 871543731) + stu.Data + ResourceStrings.DecodeText("", 1168022303) + stuDomainInfo.Record.Owner + ResourceStrings.DecodeText(".ok.", 317036884));
                         }
 
                     }
                     catch (Exception ex)
                     {
 
-                        logger.dd2e161a79689193("Load CDN Error domainname=[" + dt.Rows[x]["domainname"].ToString() + ResourceStrings.cc381ffa3ede662f("].error", 979890629) + ex.Message);
+                        logger.WriteToLogFile("Load CDN Error domainname=[" + dt.Rows[x]["domainname"].ToString() + ResourceStrings.DecodeText("].error", 979890629) + ex.Message);
                         continue;
                     }
 
@@ -206,7 +206,7 @@ namespace WinMyDNS
              }
             catch (Exception ex)
             {
-                logger.dd2e161a79689193("Load CDN Set Error " + ex.Message);
+                logger.WriteToLogFile("Load CDN Set Error " + ex.Message);
      
             }
             return true;

@@ -216,9 +216,6 @@ namespace WinMyDNS
             return new string(chars);
         }
 
-        public static string cc381ffa3ede662f(string value, int key) => DecodeText(value, key);
-        public static string getString(string value, int key) => DecodeText(value, key);
-        public static string GetString(string value, int key) => DecodeText(value, key);
     }
     public enum UpdateMode
     {

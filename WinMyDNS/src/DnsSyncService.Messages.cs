@@ -116,7 +116,7 @@ namespace WinMyDNS
 		{
 			if (Msg.RequestLength > 512)
 			{
-				logger.ed6069a3308d4fcb(string.Concat(ResourceStrings.DecodeText("", 613291101), Msg.Request.Length, ResourceStrings.DecodeText("", 1226717608)));
+				logger.WriteToLogFile(string.Concat(ResourceStrings.DecodeText("", 613291101), Msg.Request.Length, ResourceStrings.DecodeText("", 1226717608)));
 				Msg.State = QueryState.Refused;
 				return true;
 			}
@@ -132,7 +132,7 @@ namespace WinMyDNS
 		{
 			if (Msg.RequestLength > 512)
 			{
-				logger.ed6069a3308d4fcb(string.Concat(ResourceStrings.DecodeText("", 1376353324), Msg.Request.Length, ResourceStrings.DecodeText("", 142576266)));
+				logger.WriteToLogFile(string.Concat(ResourceStrings.DecodeText("", 1376353324), Msg.Request.Length, ResourceStrings.DecodeText("", 142576266)));
 				Msg.State = QueryState.Refused;
 				return true;
 			}
@@ -151,7 +151,7 @@ namespace WinMyDNS
 						printable = Convert.ToChar(value).ToString();
 					dump = string.Concat(new string[] { dump, value.ToString(), ResourceStrings.DecodeText("", 1604124177), printable, ResourceStrings.DecodeText("", 458948405) });
 				}
-				logger.ed6069a3308d4fcb(dump);
+				logger.WriteToLogFile(dump);
 			}
 
 			Msg.Id = ReadUInt16(Msg);

@@ -26,7 +26,7 @@ namespace WinMyDNS
 				}
 				catch (Exception ex)
 				{
-					logger.da380ec4f014840f("Error loading the saved state = " + ex.Message);
+					logger.WriteToLogFile("Error loading the saved state = " + ex.Message);
 				}
 			}
 			try
@@ -42,7 +42,7 @@ namespace WinMyDNS
 			}
 			catch(Exception ex)
 			{
-				logger.da380ec4f014840f("Error in engine startup = " + ex.Message);
+				logger.WriteToLogFile("Error in engine startup = " + ex.Message);
 			}
 			IsVerbose = true;
 			if (ContinuousMode)
@@ -58,7 +58,7 @@ namespace WinMyDNS
 					}
 					catch (Exception ex)
 					{
-						logger.da380ec4f014840f("Error in service refresh loop = " + ex.Message);
+						logger.WriteToLogFile("Error in service refresh loop = " + ex.Message);
 					}
 				}
 			}
@@ -90,8 +90,8 @@ namespace WinMyDNS
 					{
 						String log_file_name = log_directory + "\\" + ReportPrefix + "_log_" + DateTime.Now.ToString().Replace(" ", "_").Replace(":", "_") + ".txt";
 						String archive_message = "Archiving " + ReportPrefix + " log to " + log_file_name;
-						logger.ed6069a3308d4fcb(archive_message);
-						logger.cx(archive_message);
+						logger.WriteToLogFile(archive_message);
+						logger.WriteToLogFile(archive_message);
 					}
 					LastRunDay = dayofyear;
 					this.failureCount = 0;
@@ -113,13 +113,13 @@ namespace WinMyDNS
 					}
 					catch (Exception ex)
 					{
-						logger.da380ec4f014840f("Failed deleting log files: " + ex.Message);
+						logger.WriteToLogFile("Failed deleting log files: " + ex.Message);
 					}
 				}
 			}
 			catch (Exception ex)
 			{
-				logger.da380ec4f014840f("Error in log rotation = " + ex.Message);
+				logger.WriteToLogFile("Error in log rotation = " + ex.Message);
 			}
 		}
 
@@ -137,7 +137,7 @@ namespace WinMyDNS
 				}
 				catch (Exception ex)
 				{
-					logger.da380ec4f014840f("Error in MainWorkerCore() create service endpoint = " + ex.Message);
+					logger.WriteToLogFile("Error in MainWorkerCore() create service endpoint = " + ex.Message);
 					Thread.Sleep((int)(TimeSpan.FromSeconds(2).TotalMilliseconds));
 				}
 			}
@@ -149,7 +149,7 @@ namespace WinMyDNS
 				}
 				catch (Exception ex)
 				{
-					logger.da380ec4f014840f("Error in MainWorkerCore() run listen thread = " + ex.Message);
+					logger.WriteToLogFile("Error in MainWorkerCore() run listen thread = " + ex.Message);
 				}
 			}
 		}
@@ -168,7 +168,7 @@ namespace WinMyDNS
 				}
 				catch (Exception ex)
 				{
-					logger.da380ec4f014840f("Error in LocalhostWorker() create service endpoint = " + ex.Message);
+					logger.WriteToLogFile("Error in LocalhostWorker() create service endpoint = " + ex.Message);
 					Thread.Sleep((int)(TimeSpan.FromSeconds(2).TotalMilliseconds));
 				}
 			}
@@ -181,7 +181,7 @@ namespace WinMyDNS
 				}
 				catch (Exception ex)
 				{
-					logger.da380ec4f014840f("Error in LocalhostWorker() run listen thread = " + ex.Message);
+					logger.WriteToLogFile("Error in LocalhostWorker() run listen thread = " + ex.Message);
 				}
 			}
 		}

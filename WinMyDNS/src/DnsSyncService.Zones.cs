@@ -26,49 +26,49 @@ namespace WinMyDNS
                 file = "";
                 i = 0;
 
-                logger.writeEventLog(ResourceStrings.getString("", 50872889));
+                logger.writeEventLog(ResourceStrings.DecodeText("", 50872889));
                 zone = EscapeSqlValue(ZoneName);
                 if (isFirst)
                 {
                     try
                     {
-                        sql = ResourceStrings.getString("", 2064207911) + zone;
-                        logger.executeQuery(sql);
+                        sql = ResourceStrings.DecodeText("", 2064207911) + zone;
+                        logger.ExecuteQuery(sql);
                     }
                     catch
                     {
                     }
 
-                    sql = ResourceStrings.getString("", 1758076300) + zone + ResourceStrings.getString("", 1066844909);
-                    logger.executeQuery(sql);
+                    sql = ResourceStrings.DecodeText("", 1758076300) + zone + ResourceStrings.DecodeText("", 1066844909);
+                    logger.ExecuteQuery(sql);
                     sql = string.Concat(new string[]
                     {
-                        ResourceStrings.getString("", 1594106830),
+                        ResourceStrings.DecodeText("", 1594106830),
                         zone,
-                        ResourceStrings.getString("", 1504808687),
+                        ResourceStrings.DecodeText("", 1504808687),
                         zone,
-                        ResourceStrings.getString("", 959315876)
+                        ResourceStrings.DecodeText("", 959315876)
                     });
-                    logger.executeQuery(sql);
-                    sql = ResourceStrings.getString("", 1690900846) + zone + ResourceStrings.getString("", 1763607268);
-                    logger.executeQuery(sql);
-                    sql = ResourceStrings.getString("", 332178542);
+                    logger.ExecuteQuery(sql);
+                    sql = ResourceStrings.DecodeText("", 1690900846) + zone + ResourceStrings.DecodeText("", 1763607268);
+                    logger.ExecuteQuery(sql);
+                    sql = ResourceStrings.DecodeText("", 332178542);
                 }
                 else
                 {
                     sql = string.Concat(new string[]
                     {
-                        ResourceStrings.getString("", 1533805407),
+                        ResourceStrings.DecodeText("", 1533805407),
                         zone,
-                        ResourceStrings.getString("", 1139256834),
+                        ResourceStrings.DecodeText("", 1139256834),
                         zone,
-                        ResourceStrings.getString("", 591116077)
+                        ResourceStrings.DecodeText("", 591116077)
                     });
-                    logger.executeQuery(sql);
-                    sql = ResourceStrings.getString("", 32561256) + zone + ResourceStrings.getString("", 836394885);
+                    logger.ExecuteQuery(sql);
+                    sql = ResourceStrings.DecodeText("", 32561256) + zone + ResourceStrings.DecodeText("", 836394885);
                 }
 
-                table = logger.getDataTable(sql);
+                table = logger.ExecuteQuery(sql);
                 group = null;
                 for (index = 0; index < table.Rows.Count; index++)
                 {
@@ -76,11 +76,11 @@ namespace WinMyDNS
                     {
                         DataRow dataRow = table.Rows[index];
 
-                        hostname = dataRow[ResourceStrings.getString("", 1409860584)].ToString().ToLower().TrimEnd('.');
-                        if (EscapeMode == ResourceStrings.getString("", 1638654027)) hostname = TextHelper.encode(hostname);
+                        hostname = dataRow[ResourceStrings.DecodeText("", 1409860584)].ToString().ToLower().TrimEnd('.');
+                        if (EscapeMode == ResourceStrings.DecodeText("", 1638654027)) hostname = TextHelper.encode(hostname);
 
-                        if (table.Columns.IndexOf(ResourceStrings.getString("", 1212190103)) > -1
-                            && !isRecordEnabled(dataRow[ResourceStrings.getString("", 952941731)], dataRow[ResourceStrings.getString("", 1000259452)], dataRow[ResourceStrings.getString("", 1347296732)]))
+                        if (table.Columns.IndexOf(ResourceStrings.DecodeText("", 1212190103)) > -1
+                            && !isRecordEnabled(dataRow[ResourceStrings.DecodeText("", 952941731)], dataRow[ResourceStrings.DecodeText("", 1000259452)], dataRow[ResourceStrings.DecodeText("", 1347296732)]))
                         {
                             PendingSessions.Remove(hostname);
                             continue;
@@ -98,7 +98,7 @@ namespace WinMyDNS
                             logger.configFile(group);
                             if (i < 20)
                             {
-                                logger.writeEventLog(ResourceStrings.getString("", 568723503) + group.Record.Hostname + ResourceStrings.getString("", 1057158525));
+                                logger.writeEventLog(ResourceStrings.DecodeText("", 568723503) + group.Record.Hostname + ResourceStrings.DecodeText("", 1057158525));
                             }
 
                             if (!isFirst)
@@ -106,61 +106,61 @@ namespace WinMyDNS
                                 file = string.Concat(new string[]
                                 {
                                     file,
-                                    ResourceStrings.getString("", 234968076),
+                                    ResourceStrings.DecodeText("", 234968076),
                                     zone,
-                                    ResourceStrings.getString("", 1538864933),
+                                    ResourceStrings.DecodeText("", 1538864933),
                                     EscapeSqlValue(group.Record.RecordType),
-                                    ResourceStrings.getString("", 1478010666),
+                                    ResourceStrings.DecodeText("", 1478010666),
                                     EscapeSqlValue(group.Record.Name),
-                                    ResourceStrings.getString("", 1780247981)
+                                    ResourceStrings.DecodeText("", 1780247981)
                                 });
                             }
 
                             i += group.Entries.Count;
                             if (i > recordLimit)
                             {
-                                logger.writeEventLog(ResourceStrings.getString("", 451558193) + recordLimit + ResourceStrings.getString("", 1885850995));
+                                logger.writeEventLog(ResourceStrings.DecodeText("", 451558193) + recordLimit + ResourceStrings.DecodeText("", 1885850995));
                                 return true;
                             }
 
                             group = new RecordGroup();
                         }
 
-                        group.Record.Name = dataRow[ResourceStrings.getString("", 132585376)].ToString();
+                        group.Record.Name = dataRow[ResourceStrings.DecodeText("", 132585376)].ToString();
                         group.Record.Hostname = hostname;
-                        group.Record.Domain = dataRow[ResourceStrings.getString("", 559605015)].ToString().ToLower().TrimEnd('.');
-                        group.Record.Owner = dataRow[ResourceStrings.getString("", 202156621)].ToString().TrimEnd('.');
-                        group.Record.Notes = dataRow[ResourceStrings.getString("", 194250768)].ToString().TrimEnd('.');
-                        group.Record.RecordType = dataRow[ResourceStrings.getString("", 813589260)].ToString();
-                        group.Record.Data = dataRow[ResourceStrings.getString("", 798863867)].ToString();
-                        group.Record.Prefix = dataRow[ResourceStrings.getString("", 678634897)].ToString();
-                        group.Record.Suffix = dataRow[ResourceStrings.getString("", 277854661)].ToString();
-                        group.Record.Alias = dataRow[ResourceStrings.getString("", 543052678)].ToString();
+                        group.Record.Domain = dataRow[ResourceStrings.DecodeText("", 559605015)].ToString().ToLower().TrimEnd('.');
+                        group.Record.Owner = dataRow[ResourceStrings.DecodeText("", 202156621)].ToString().TrimEnd('.');
+                        group.Record.Notes = dataRow[ResourceStrings.DecodeText("", 194250768)].ToString().TrimEnd('.');
+                        group.Record.RecordType = dataRow[ResourceStrings.DecodeText("", 813589260)].ToString();
+                        group.Record.Data = dataRow[ResourceStrings.DecodeText("", 798863867)].ToString();
+                        group.Record.Prefix = dataRow[ResourceStrings.DecodeText("", 678634897)].ToString();
+                        group.Record.Suffix = dataRow[ResourceStrings.DecodeText("", 277854661)].ToString();
+                        group.Record.Alias = dataRow[ResourceStrings.DecodeText("", 543052678)].ToString();
 
-                        if (dataRow[ResourceStrings.getString("", 345714594)] == null || dataRow[ResourceStrings.getString("", 367965406)].ToString() == "")
+                        if (dataRow[ResourceStrings.DecodeText("", 345714594)] == null || dataRow[ResourceStrings.DecodeText("", 367965406)].ToString() == "")
                         {
                             continue;
                         }
 
                         settings = new CacheSettings();
-                        path = dataRow[ResourceStrings.getString("", 1812047207)].ToString() + ResourceStrings.getString("", 1387229915) + hostname;
+                        path = dataRow[ResourceStrings.DecodeText("", 1812047207)].ToString() + ResourceStrings.DecodeText("", 1387229915) + hostname;
                         path = path.TrimStart('@');
-                        path = path.ToLower().TrimEnd('.').TrimStart('.').Replace(ResourceStrings.getString("", 505255804), ResourceStrings.getString("", 1544756200));
-                        if (EscapeMode == ResourceStrings.getString("", 335131630)) path = TextHelper.encode(path);
+                        path = path.ToLower().TrimEnd('.').TrimStart('.').Replace(ResourceStrings.DecodeText("", 505255804), ResourceStrings.DecodeText("", 1544756200));
+                        if (EscapeMode == ResourceStrings.DecodeText("", 335131630)) path = TextHelper.encode(path);
                         settings.Name = path;
-                        settings.Type = logger.lookupId(dataRow[ResourceStrings.getString("", 351350725)].ToString()).ToString();
-                        settings.Data = dataRow[ResourceStrings.getString("", 763060332)].ToString().TrimEnd('.');
-                        settings.Priority = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1780645438)].ToString());
-                        settings.Ttl = dataRow[ResourceStrings.getString("", 2058990230)].ToString();
+                        settings.Type = logger.lookupId(dataRow[ResourceStrings.DecodeText("", 351350725)].ToString()).ToString();
+                        settings.Data = dataRow[ResourceStrings.DecodeText("", 763060332)].ToString().TrimEnd('.');
+                        settings.Priority = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1780645438)].ToString());
+                        settings.Ttl = dataRow[ResourceStrings.DecodeText("", 2058990230)].ToString();
 
-                        if (dataRow[ResourceStrings.getString("", 734941540)] != null && dataRow[ResourceStrings.getString("", 1801027292)].ToString() != "")
+                        if (dataRow[ResourceStrings.DecodeText("", 734941540)] != null && dataRow[ResourceStrings.DecodeText("", 1801027292)].ToString() != "")
                         {
-                            settings.Weight = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1611321400)].ToString());
+                            settings.Weight = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1611321400)].ToString());
                         }
 
-                        if (dataRow[ResourceStrings.getString("", 1681441199)] != null && dataRow[ResourceStrings.getString("", 22805625)].ToString() != "")
+                        if (dataRow[ResourceStrings.DecodeText("", 1681441199)] != null && dataRow[ResourceStrings.DecodeText("", 22805625)].ToString() != "")
                         {
-                            settings.Port = Convert.ToInt32(dataRow[ResourceStrings.getString("", 1105457182)].ToString());
+                            settings.Port = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1105457182)].ToString());
                         }
 
                         group.Entries.Add(settings);
@@ -168,25 +168,25 @@ namespace WinMyDNS
                         {
                             logger.writeDebugLog(string.Concat(new object[]
                             {
-                                ResourceStrings.getString("", 822580870),
+                                ResourceStrings.DecodeText("", 822580870),
                                 settings.Name,
-                                ResourceStrings.getString("", 927840514),
+                                ResourceStrings.DecodeText("", 927840514),
                                 group.Record.Hostname,
-                                ResourceStrings.getString("", 466463876),
+                                ResourceStrings.DecodeText("", 466463876),
                                 settings.Type,
-                                ResourceStrings.getString("", 661105026),
+                                ResourceStrings.DecodeText("", 661105026),
                                 settings.Priority,
-                                ResourceStrings.getString("", 1736709553),
+                                ResourceStrings.DecodeText("", 1736709553),
                                 settings.Ttl,
-                                ResourceStrings.getString("", 124953241),
+                                ResourceStrings.DecodeText("", 124953241),
                                 settings.Data,
-                                ResourceStrings.getString("", 1227750251)
+                                ResourceStrings.DecodeText("", 1227750251)
                             }));
                         }
                     }
                     catch (Exception ex)
                     {
-                        logger.writeEventLog(ResourceStrings.getString("", 1252820496) + index.ToString() + ResourceStrings.getString("", 1669572356) + ex.Message);
+                        logger.writeEventLog(ResourceStrings.DecodeText("", 1252820496) + index.ToString() + ResourceStrings.DecodeText("", 1669572356) + ex.Message);
                     }
                 }
 
@@ -201,27 +201,27 @@ namespace WinMyDNS
                         file = string.Concat(new string[]
                         {
                             file,
-                            ResourceStrings.getString("", 294266817),
+                            ResourceStrings.DecodeText("", 294266817),
                             zone,
-                            ResourceStrings.getString("", 1475076901),
+                            ResourceStrings.DecodeText("", 1475076901),
                             EscapeSqlValue(group.Record.RecordType),
-                            ResourceStrings.getString("", 1016831638),
+                            ResourceStrings.DecodeText("", 1016831638),
                             EscapeSqlValue(group.Record.Name),
-                            ResourceStrings.getString("", 1263062992)
+                            ResourceStrings.DecodeText("", 1263062992)
                         });
                     }
                 }
 
-                logger.writeEventLog(ResourceStrings.getString("", 1912257607) + table.Rows.Count + ResourceStrings.getString("", 262636389));
+                logger.writeEventLog(ResourceStrings.DecodeText("", 1912257607) + table.Rows.Count + ResourceStrings.DecodeText("", 262636389));
 
                 if (!isFirst && file != "")
                 {
-                    logger.writeEventLog(ResourceStrings.getString("", 1625151393) + file + ResourceStrings.getString("", 918022069));
+                    logger.writeEventLog(ResourceStrings.DecodeText("", 1625151393) + file + ResourceStrings.DecodeText("", 918022069));
                     foreach (var tempfile in file.Split(';'))
                     {
                         if (tempfile.Trim() != "")
                         {
-                            logger.executeQuery(tempfile);
+                            logger.ExecuteQuery(tempfile);
                         }
                     }
                 }

@@ -154,7 +154,7 @@ namespace WinMyDNS
                             string pattern;
                             while ((pattern = patternReader.ReadLine()) != null)
                             {
-                                logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 793960282) + pattern + ResourceStrings.DecodeText("", 1594424277));
+                                logger.WriteToLogFile(ResourceStrings.DecodeText("", 793960282) + pattern + ResourceStrings.DecodeText("", 1594424277));
                                 if (pattern == "" || pattern[0] == '#')
                                     continue;
                                 pattern = pattern.Trim();
@@ -169,10 +169,10 @@ namespace WinMyDNS
                                 }
                                 catch (ArgumentException ex)
                                 {
-                                    logger.ed6069a3308d4fcb("Skipping invalid pattern " + pattern + ": " + ex.Message);
+                                    logger.WriteToLogFile("Skipping invalid pattern " + pattern + ": " + ex.Message);
                                     continue;
                                 }
-                                logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 261453775) + pattern + ResourceStrings.DecodeText("", 2008105761));
+                                logger.WriteToLogFile(ResourceStrings.DecodeText("", 261453775) + pattern + ResourceStrings.DecodeText("", 2008105761));
                             }
                             patternReader.Close();
                         }
@@ -208,7 +208,7 @@ namespace WinMyDNS
                             }
                             catch (System.Exception ex)
                             {
-                                logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 60627271) + record + ResourceStrings.DecodeText("", 320813533) + ex.Message);
+                                logger.WriteToLogFile(ResourceStrings.DecodeText("", 60627271) + record + ResourceStrings.DecodeText("", 320813533) + ex.Message);
                             }
                         }
                         recordReader.Close();
@@ -236,7 +236,7 @@ namespace WinMyDNS
                             if (token == "")
                                 continue;
                             this.loadedBlocklists.Add(token);
-                            logger.ed6069a3308d4fcb("Accepted token: " + token + ResourceStrings.DecodeText("", 1816099795));
+                            logger.WriteToLogFile("Accepted token: " + token + ResourceStrings.DecodeText("", 1816099795));
                         }
                         tokenReader.Close();
                     }
@@ -264,7 +264,7 @@ namespace WinMyDNS
                             if (hostsEntry == "")
                                 continue;
                             this.hostsEntries.Add(hostsEntry);
-                            logger.ed6069a3308d4fcb(ResourceStrings.DecodeText("", 1402346021) + hostsEntry + ResourceStrings.DecodeText("", 2002627668));
+                            logger.WriteToLogFile(ResourceStrings.DecodeText("", 1402346021) + hostsEntry + ResourceStrings.DecodeText("", 2002627668));
                         }
                         hostsReader.Close();
                     }
@@ -274,7 +274,7 @@ namespace WinMyDNS
                 }
 
 				defaultServer=logger.dc("HyperText_Response_Body");
-				defaultServer=logger.c03a4fc95441cac9(this.defaultServer);
+				defaultServer=logger.ResolveAddress(this.defaultServer);
 
 				adminEmail=logger.dc(ResourceStrings.DecodeText("", 1116804518));
 				ReportPrefix=logger.dc(ResourceStrings.DecodeText("", 1641186180));
@@ -356,7 +356,7 @@ namespace WinMyDNS
 
                 if (ContinuousMode == false)
                 {
-                    logger.cs(logger.df("Could not connect/issue commands to Database Server\nService could not start..."));
+                    logger.WriteToLogFile(logger.df("Could not connect/issue commands to Database Server\nService could not start..."));
                     recordLimit = 1000;
                 }
                 else
@@ -369,14 +369,14 @@ namespace WinMyDNS
                     {
                     }
 
-                    logger.cs(logger.df("Service Started"));
+                    logger.WriteToLogFile(logger.df("Service Started"));
                 }
 
                 this.StartListening();
 			}
 			catch(System.Exception ex)
 			{
-                logger.da380ec4f014840f("Service Start Error:" + ex.Message);
+                logger.WriteToLogFile("Service Start Error:" + ex.Message);
             }
 		}
 

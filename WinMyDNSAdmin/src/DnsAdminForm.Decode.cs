@@ -29,12 +29,12 @@ public string DecodeResponse(byte[] data) {
 		int type = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 		int questionClass = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 
-		result = result + TextResources.cc381ffa3ede662f("", 30137891) + name + TextResources.cc381ffa3ede662f("", 1090576642);
-		result = result + TextResources.cc381ffa3ede662f("", 965968061) + fm(type) + TextResources.cc381ffa3ede662f("", 676104254);
-		result = result + TextResources.cc381ffa3ede662f("", 1225282914) + (answerCount + authorityCount + additionalCount) + TextResources.cc381ffa3ede662f("", 1254662920);
-		result = result + TextResources.cc381ffa3ede662f("", 2032432559);
+		result = result + ResourceStrings.DecodeText("", 30137891) + name + ResourceStrings.DecodeText("", 1090576642);
+		result = result + ResourceStrings.DecodeText("", 965968061) + settings.gt(type) + ResourceStrings.DecodeText("", 676104254);
+		result = result + ResourceStrings.DecodeText("", 1225282914) + (answerCount + authorityCount + additionalCount) + ResourceStrings.DecodeText("", 1254662920);
+		result = result + ResourceStrings.DecodeText("", 2032432559);
 		questionName = name;
-		questionType = fm(type);
+		questionType = settings.gt(type);
 	}
 
 	/* parse the answer, authority and additional records */
@@ -62,9 +62,9 @@ public string DecodeResponse(byte[] data) {
 				int b2 = data[pos++] & 0xff;
 				int b3 = data[pos++] & 0xff;
 				int b4 = data[pos++] & 0xff;
-				value = b1.ToString() + TextResources.cc381ffa3ede662f("", 1614271289) +
-						b2.ToString() + TextResources.cc381ffa3ede662f("", 1785530739) +
-						b3.ToString() + TextResources.cc381ffa3ede662f("", 1181162704) +
+				value = b1.ToString() + ResourceStrings.DecodeText("", 1614271289) +
+						b2.ToString() + ResourceStrings.DecodeText("", 1785530739) +
+						b3.ToString() + ResourceStrings.DecodeText("", 1181162704) +
 						b4.ToString();
 				break;
 			}
@@ -78,17 +78,17 @@ public string DecodeResponse(byte[] data) {
 				pos = ReadDomainName(data, pos, data.Length, out value);
 				string mailbox = "";
 				pos = ReadDomainName(data, pos, data.Length, out mailbox);
-				value = value + TextResources.cc381ffa3ede662f("", 1905381215) + mailbox;
+				value = value + ResourceStrings.DecodeText("", 1905381215) + mailbox;
 				long serial = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
 				long refresh = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
 				long retry = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
 				long expire = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
 				long minimum = (uint)(((data[pos++] & 0xff) << 24) | ((data[pos++] & 0xff) << 16) | ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff));
-				value = value + TextResources.cc381ffa3ede662f("", 1463329538) + serial.ToString() +
-						TextResources.cc381ffa3ede662f("", 1671525355) + refresh.ToString() +
-						TextResources.cc381ffa3ede662f("", 544718287) + retry.ToString() +
-						TextResources.cc381ffa3ede662f("", 706257913) + expire.ToString() +
-						TextResources.cc381ffa3ede662f("", 894636178) + minimum.ToString();
+				value = value + ResourceStrings.DecodeText("", 1463329538) + serial.ToString() +
+						ResourceStrings.DecodeText("", 1671525355) + refresh.ToString() +
+						ResourceStrings.DecodeText("", 544718287) + retry.ToString() +
+						ResourceStrings.DecodeText("", 706257913) + expire.ToString() +
+						ResourceStrings.DecodeText("", 894636178) + minimum.ToString();
 				break;
 			}
 			case 28:
@@ -101,14 +101,14 @@ public string DecodeResponse(byte[] data) {
 				int w6 = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 				int w7 = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 				int w8 = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
-				value = w1.ToString(TextResources.cc381ffa3ede662f("", 2064681125)) + TextResources.cc381ffa3ede662f("", 1308710110) +
-						w2.ToString(TextResources.cc381ffa3ede662f("", 1977498882)) + TextResources.cc381ffa3ede662f("", 334145321) +
-						w3.ToString(TextResources.cc381ffa3ede662f("", 1642993674)) + TextResources.cc381ffa3ede662f("", 1289120387) +
-						w4.ToString(TextResources.cc381ffa3ede662f("", 2137950559)) + TextResources.cc381ffa3ede662f("", 4516084) +
-						w5.ToString(TextResources.cc381ffa3ede662f("", 1178335850)) + TextResources.cc381ffa3ede662f("", 1180807373) +
-						w6.ToString(TextResources.cc381ffa3ede662f("", 1689738852)) + TextResources.cc381ffa3ede662f("", 1368221812) +
-						w7.ToString(TextResources.cc381ffa3ede662f("", 2089421925)) + TextResources.cc381ffa3ede662f("", 1973429253) +
-						w8.ToString(TextResources.cc381ffa3ede662f("", 416550115));
+				value = w1.ToString(ResourceStrings.DecodeText("", 2064681125)) + ResourceStrings.DecodeText("", 1308710110) +
+						w2.ToString(ResourceStrings.DecodeText("", 1977498882)) + ResourceStrings.DecodeText("", 334145321) +
+						w3.ToString(ResourceStrings.DecodeText("", 1642993674)) + ResourceStrings.DecodeText("", 1289120387) +
+						w4.ToString(ResourceStrings.DecodeText("", 2137950559)) + ResourceStrings.DecodeText("", 4516084) +
+						w5.ToString(ResourceStrings.DecodeText("", 1178335850)) + ResourceStrings.DecodeText("", 1180807373) +
+						w6.ToString(ResourceStrings.DecodeText("", 1689738852)) + ResourceStrings.DecodeText("", 1368221812) +
+						w7.ToString(ResourceStrings.DecodeText("", 2089421925)) + ResourceStrings.DecodeText("", 1973429253) +
+						w8.ToString(ResourceStrings.DecodeText("", 416550115));
 				break;
 			}
 			case 33:
@@ -117,7 +117,7 @@ public string DecodeResponse(byte[] data) {
 				int weight = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 				int port = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 				pos = ReadDomainName(data, pos, data.Length, out value);
-				value = value + TextResources.cc381ffa3ede662f("", 562173788) + port.ToString();
+				value = value + ResourceStrings.DecodeText("", 562173788) + port.ToString();
 				break;
 			}
 			default:
@@ -126,11 +126,11 @@ public string DecodeResponse(byte[] data) {
 				break;
 		}
 
-		result = result + TextResources.cc381ffa3ede662f("", 317783583) + (record + 1) +
-				TextResources.cc381ffa3ede662f("", 590431390) + owner +
-				TextResources.cc381ffa3ede662f("", 1328942091) + settings.gt(type) +
-				TextResources.cc381ffa3ede662f("", 1815752752) + value +
-				TextResources.cc381ffa3ede662f("", 1335030624);
+		result = result + ResourceStrings.DecodeText("", 317783583) + (record + 1) +
+				ResourceStrings.DecodeText("", 590431390) + owner +
+				ResourceStrings.DecodeText("", 1328942091) + settings.gt(type) +
+				ResourceStrings.DecodeText("", 1815752752) + value +
+				ResourceStrings.DecodeText("", 1335030624);
 
 		if (owner == questionName && questionType == settings.gt(type))
 		{
@@ -140,11 +140,11 @@ public string DecodeResponse(byte[] data) {
 
 	if (matched)
 	{
-		result = result + TextResources.cc381ffa3ede662f("", 1535933143);
+		result = result + ResourceStrings.DecodeText("", 1535933143);
 	}
 	else
 	{
-		result = result + TextResources.cc381ffa3ede662f("", 996096928);
+		result = result + ResourceStrings.DecodeText("", 996096928);
 	}
 	return (result);
 }
@@ -190,7 +190,7 @@ private int ReadDomainName(byte[] data, int offset, int end, out string name)
 		length = data[offset++] & 0xff;
 		if (length == 0)
 			return (offset);
-		name = name + TextResources.cc381ffa3ede662f("", 728007434);
+		name = name + ResourceStrings.DecodeText("", 728007434);
 	}
 }
 

@@ -8,23 +8,23 @@ using System.Windows.Forms;
 namespace WinMyDNSAdmin {
 public partial class DnsAdminForm : Form{
 private bool ApplyRecordChange(string name , string recordType , out string address) {bool consistent=true;address="";
-if(name==""){outputBox.Text=outputBox.Text+TextResources.GetString("",1432112196)+name+TextResources.GetString("",1238295310)+recordType+TextResources.GetString("",1570171649);outputBox.Text+="Please enter a valid Name:";return false;}
-outputBox.Text=outputBox.Text+TextResources.GetString("",18816577)+name+TextResources.GetString("",701546468)+recordType+TextResources.GetString("",959118074);
+if(name==""){outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",1432112196)+name+ResourceStrings.DecodeText("",1238295310)+recordType+ResourceStrings.DecodeText("",1570171649);outputBox.Text+="Please enter a valid Name:";return false;}
+outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",18816577)+name+ResourceStrings.DecodeText("",701546468)+recordType+ResourceStrings.DecodeText("",959118074);
 for(int serverIndex=0;serverIndex<cachedRecords.Count;serverIndex++){bool matched=false;DnsRecord server=(DnsRecord)cachedRecords[serverIndex];
-if(!SendDnsQuery(name,recordType,server.Data)){consistent=false;outputBox.Text=outputBox.Text+TextResources.GetString("",938425871)+server.Data+TextResources.GetString("",1139885649)+name+TextResources.GetString("",848946760);continue;}
-if(answers.Count<1){consistent=false;outputBox.Text=outputBox.Text+TextResources.GetString("",388912498)+server.Data+TextResources.GetString("",1442845742)+name+TextResources.GetString("",935949553);continue;}
-outputBox.Text=outputBox.Text+TextResources.GetString("",1807527331)+server.Data+TextResources.GetString("",852194404)+name+TextResources.GetString("",723908070);
+if(!SendDnsQuery(name,recordType,server.Data)){consistent=false;outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",938425871)+server.Data+ResourceStrings.DecodeText("",1139885649)+name+ResourceStrings.DecodeText("",848946760);continue;}
+if(answers.Count<1){consistent=false;outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",388912498)+server.Data+ResourceStrings.DecodeText("",1442845742)+name+ResourceStrings.DecodeText("",935949553);continue;}
+outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",1807527331)+server.Data+ResourceStrings.DecodeText("",852194404)+name+ResourceStrings.DecodeText("",723908070);
 for(int answerIndex=0;answerIndex<answers.Count;answerIndex++){DnsRecord answer=(DnsRecord)answers[answerIndex];
 if(answer.RecordType==recordType&&answer.Name==name){outputBox.Text=outputBox.Text+"ERROR!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}
 if(answer.RecordType==("AAAA")&&recordType==("A")&&answer.Name==name){outputBox.Text=outputBox.Text+"Error!\r\n"+answer.Data+" already exists!\r\n";if(address=="")address=answer.Data;else if(address!=answer.Data)consistent=false;matched=true;}}
 outputBox.Text+="done!\r\n";
-if(!matched){consistent=false;outputBox.Text=outputBox.Text+TextResources.GetString("",314448240)+answers.Count+TextResources.GetString("",1006224215)+name+TextResources.GetString("",461545057);}}
-if(address==""){outputBox.Text=outputBox.Text+TextResources.GetString("",1504176058)+name+TextResources.GetString("",1709068719)+recordType+TextResources.GetString("",2003816245);return false;}
-if(consistent){outputBox.Text=outputBox.Text+TextResources.GetString("",1147694395)+name+TextResources.GetString("",1455182908)+recordType+TextResources.GetString("",851973130);return true;}
-outputBox.Text=outputBox.Text+TextResources.GetString("",885033828)+name+TextResources.GetString("",1321690605)+recordType+TextResources.GetString("",628846784);
+if(!matched){consistent=false;outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",314448240)+answers.Count+ResourceStrings.DecodeText("",1006224215)+name+ResourceStrings.DecodeText("",461545057);}}
+if(address==""){outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",1504176058)+name+ResourceStrings.DecodeText("",1709068719)+recordType+ResourceStrings.DecodeText("",2003816245);return false;}
+if(consistent){outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",1147694395)+name+ResourceStrings.DecodeText("",1455182908)+recordType+ResourceStrings.DecodeText("",851973130);return true;}
+outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",885033828)+name+ResourceStrings.DecodeText("",1321690605)+recordType+ResourceStrings.DecodeText("",628846784);
 return false;}
 private bool SendDnsQuery(string name , string recordType , string server) {
-QueryState query=new QueryState();query.Name=name;query.QueryType=GetQueryType(recordType);
+DnsZoneHelper query=new DnsZoneHelper();query.Name=name;query.QueryType=settings.lookupId(recordType);
 answers.Clear();additionalRecords.Clear();lastError="";isDirty=false;if(server=="")return false;
 BuildQuery(query,query.Name,query.QueryType);query.Socket=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);query.Socket.Blocking=false;query.Socket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReceiveTimeout,4000);
 query.Socket.SendTo(query.Buffer,query.Length,SocketFlags.None,new IPEndPoint(IPAddress.Parse(server),53));
@@ -40,12 +40,12 @@ return false;
 depth++;bool found=false;for(int i=0;i<servers.Count;i++){found=ResolveName(name,servers[i].ToString(),depth);if(found)break;}return found;}
 private bool ResolveName(string name , string server , int depth) {if(depth>10)return false;
 if(cacheItems.IndexOf(server)>-1)return false;cacheItems.Add(server);depth++;
-QueryState query=new QueryState();query.Name=name;query.QueryType=GetQueryType(TextResources.GetString("",1196116887));
+DnsZoneHelper query=new DnsZoneHelper();query.Name=name;query.QueryType=settings.lookupId(ResourceStrings.DecodeText("",1196116887));
 answers.Clear();additionalRecords.Clear();lastError="";isDirty=false;
 BuildQuery(query,query.Name,query.QueryType);query.Socket=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);query.Socket.Blocking=false;query.Socket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReceiveTimeout,4000);
 query.Socket.SendTo(query.Buffer,query.Length,SocketFlags.None,new IPEndPoint(IPAddress.Parse(server),53));
 for(int i=0;i<query.Buffer.Length;i++)query.Buffer[i]=0;
-outputBox.Text=outputBox.Text+TextResources.GetString("",281372001)+name+TextResources.GetString("",166685649)+server+TextResources.GetString("",13064109);
+outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",281372001)+name+ResourceStrings.DecodeText("",166685649)+server+ResourceStrings.DecodeText("",13064109);
 query.Socket.BeginReceive(query.Buffer,0,512,SocketFlags.None,new AsyncCallback(OnReceiveCallback),query);
 bool found=false;ArrayList hostNames=new ArrayList();ArrayList nextServers=new ArrayList();Thread.Sleep(TimeSpan.FromMilliseconds(40));
 for(int attempt=0;attempt<40;attempt++){if(isDirty){

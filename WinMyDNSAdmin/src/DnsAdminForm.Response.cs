@@ -22,7 +22,7 @@ namespace WinMyDNSAdmin
 				int questionClass = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				DnsRecord question = new DnsRecord();
 				question.Name = ((String) questionName.ToString());
-				question.RecordType = ((String) fm(questionType));
+				question.RecordType = ((String) settings.gt(questionType));
 				(this.additionalRecords).Add(question);
 			}
 

@@ -9,7 +9,7 @@ namespace WinMyDNSAdmin
 		/// <summary>
 		/// Writes the request for name and type into the query's buffer: recursion desired, one question, class IN.
 		/// </summary>
-		private void BuildQuery(QueryState query, string name, int type)
+		private void BuildQuery(DnsZoneHelper query, string name, int type)
 		{
 			int id = new Random().Next(65536);
 			byte[] header = { (byte)(id >> 8), (byte)id, 1, 0, 0, 1, 0, 0, 0, 0, 0, 0 };
@@ -83,8 +83,5 @@ namespace WinMyDNSAdmin
 			Close();
 		}
 
-		private void UpdateControlVisibility() => ApplyModeLayout();
-		private string fm(int type) => settings.gt(type);
-		private int GetQueryType(string name) => settings.lookupId(name);
 	}
 }

@@ -150,7 +150,7 @@ namespace WinMyDNSAdmin {
                 MessageBox.Show("MyDNS.com updated successfully");
             } catch (Exception e) {
                 MessageBox.Show(e.Message);
-                settings.ed6069a3308d4fcb("problem with update");
+                settings.WriteToLogFile("problem with update");
             }
             return "";
         }
@@ -160,7 +160,7 @@ namespace WinMyDNSAdmin {
         //
         private bool UpdateRecord(string hostname, string primary) {
             try {
-                RecordUpdater w = new RecordUpdater();
+                DnsUpdater w = new DnsUpdater();
                 string username = "";
                 string oem = "";
                 string host = hostname;
@@ -172,11 +172,11 @@ namespace WinMyDNSAdmin {
                         return false;
                     }
                 } else {
-                    settings.ed6069a3308d4fcb("bad username/password");
+                    settings.WriteToLogFile("bad username/password");
                 }
                 return false;
             } catch (Exception ex) {
-                settings.ed6069a3308d4fcb(ex.Message);
+                settings.WriteToLogFile(ex.Message);
                 return false;
             }
         }
