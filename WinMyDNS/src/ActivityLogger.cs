@@ -24,8 +24,8 @@ namespace WinMyDNS
 		private static readonly string[] typeNames = { "A", "NS", "CNAME", "SOA", "PTR", "MX", "TXT", "AAAA", "SRV", "ANY" };
 		private static readonly int[] typeIds = { 1, 2, 5, 6, 12, 15, 16, 28, 33, 255 };
 
-		public ArrayList go = new ArrayList();					// setting keys waiting for hb()
-		public ArrayList ba1f3e4892f3b15f = new ArrayList();	// their values
+		public ArrayList PendingKeys = new ArrayList();					// setting keys waiting for SaveSettings()
+		public ArrayList PendingValues = new ArrayList();	// their values
 		public ArrayList Addresses = new ArrayList();
 		public ArrayList Records = new ArrayList();
 		public string LastReply = "";
@@ -33,39 +33,39 @@ namespace WinMyDNS
 		public string LogFile { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WinMyDNS.log"); } }
 		public string ZoneDirectory { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "zones"); } }
 		public string dfe421c50ce68afe { get { return Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "WinMyDNS.lic"); } }
-		public string bz { get { return dc("Debug"); } }
+		public string Debug { get { return ReadSetting("Debug"); } }
 
 		// Settings
 
-		public string dc(string key)
+		public string ReadSetting(string key)
 		{
 			object value = Registry.GetValue(SettingsKey, key, "");
 			return value == null ? "" : value.ToString();
 		}
 
-		public long dd(string key, long defaultValue)
+		public long ReadNumber(string key, long defaultValue)
 		{
 			long value;
-			return long.TryParse(dc(key), out value) ? value : defaultValue;
+			return long.TryParse(ReadSetting(key), out value) ? value : defaultValue;
 		}
 
 
-		public void hc(string key, string value)
+		public void AddSetting(string key, string value)
 		{
-			go.Add(key);
-			ba1f3e4892f3b15f.Add(value);
+			PendingKeys.Add(key);
+			PendingValues.Add(value);
 		}
 
-		public void hb()
+		public void SaveSettings()
 		{
-			for (int i = 0; i < go.Count; i++)
-				Registry.SetValue(SettingsKey, (string)go[i], (string)ba1f3e4892f3b15f[i]);
+			for (int i = 0; i < PendingKeys.Count; i++)
+				Registry.SetValue(SettingsKey, (string)PendingKeys[i], (string)PendingValues[i]);
 		}
 
-		public string hf() => dc("UpdateUser");
-		public string hg() => dc("UpdatePassword");
+		public string UpdateUser() => ReadSetting("UpdateUser");
+		public string UpdatePassword() => ReadSetting("UpdatePassword");
 
-		public void gr(string reply)
+		public void KeepReply(string reply)
 		{
 			LastReply = reply;
 			WriteToLogFile("Update server replied: " + reply);
@@ -75,7 +75,7 @@ namespace WinMyDNS
 
 		public DataTable ExecuteQuery(string sql)
 		{
-			string connectionString = dc("ConnectionString");
+			string connectionString = ReadSetting("ConnectionString");
 			DataTable table = new DataTable();
 			using (MySqlConnection connection = new MySqlConnection(connectionString != "" ? connectionString : DefaultConnectionString))
 			using (MySqlDataAdapter adapter = new MySqlDataAdapter(sql, connection))
@@ -122,8 +122,8 @@ namespace WinMyDNS
 		public void cn(string text) => WriteToLogFile(text);
 		public void ed6069a3308d4fcb(string text) => WriteToLogFile(text);
 
-		public void de() => WriteToLogFile("WinMyDNS " + dq() + " starting on " + Dns.GetHostName());
-		public string df(string text) => "WinMyDNS : " + text;
+		public void LogStart() => WriteToLogFile("WinMyDNS " + dq() + " starting on " + Dns.GetHostName());
+		public string StatusMessage(string text) => "WinMyDNS : " + text;
 
 		// This machine
 
@@ -159,14 +159,14 @@ namespace WinMyDNS
 		/// <summary>
 		/// A record type's number (0 for a name it does not know).
 		/// </summary>
-		public int lookupId(string typeName)
+		public int TypeId(string typeName)
 		{
 			int index = Array.IndexOf(typeNames, typeName.Trim().ToUpper());
 			return index < 0 ? 0 : typeIds[index];
 		}
 
 
-		public string gt(int type)
+		public string TypeName(int type)
 		{
 			int index = Array.IndexOf(typeIds, type);
 			return index < 0 ? type.ToString() : typeNames[index];
@@ -177,7 +177,7 @@ namespace WinMyDNS
 		/// <summary>
 		/// Writes the group's records out as a zone file in the zones folder.
 		/// </summary>
-		public void configFile(RecordGroup group)
+		public void WriteZoneFile(RecordGroup group)
 		{
 			Directory.CreateDirectory(ZoneDirectory);
 			using (StreamWriter writer = new StreamWriter(Path.Combine(ZoneDirectory, group.Record.Hostname + ".zone"), false))
@@ -185,7 +185,7 @@ namespace WinMyDNS
 				writer.WriteLine("$ORIGIN " + group.Record.Hostname + ".");
 				foreach (CacheSettings record in group.Entries)
 				{
-					string type = gt(Convert.ToInt32(record.Type));
+					string type = TypeName(Convert.ToInt32(record.Type));
 					string data = type == "MX" ? record.Priority + " " + record.Data : record.Data;
 					writer.WriteLine(record.Name + ".\t" + record.Ttl + "\tIN\t" + type + "\t" + data);
 				}

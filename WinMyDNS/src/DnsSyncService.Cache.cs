@@ -47,7 +47,7 @@ private RecordGroup FindCacheEntry(string domain)
 	/* Looks `domain` up in the cache. If it is not there, the
 	   leftmost label is stripped and the parent domain is tried.
 	*/
-	RecordGroup entry = (RecordGroup)PendingSessions[domain];
+	RecordGroup entry = (RecordGroup)ZoneCache[domain];
 	if (entry != null)
 	{
 		logger.Trace(ResourceStrings.DecodeText("",1055655651) + domain + ResourceStrings.DecodeText("",2690051));
@@ -127,7 +127,7 @@ public String BuildResponse(ClientQuery query, string config)
 }//end function BuildResponse
 
 
-public bool UpdateCache(ClientQuery query, int type, string domain)
+public bool FindAnswers(ClientQuery query, int type, string domain)
 {
 	/* Answers the query from the cached records of the domain (or of its
 	   closest cached parent). Tries exact names first, then wildcard names,
@@ -138,13 +138,13 @@ public bool UpdateCache(ClientQuery query, int type, string domain)
 	RecordGroup group = FindCacheEntry(domain);
 	if (group == null)
 	{
-		RecordGroup cached = (RecordGroup)PendingSessions[ResourceStrings.DecodeText("",1324076146) + type + ResourceStrings.DecodeText("",1994541493) + domain];
+		RecordGroup cached = (RecordGroup)ZoneCache[ResourceStrings.DecodeText("",1324076146) + type + ResourceStrings.DecodeText("",1994541493) + domain];
 		if (cached != null)
 		{
 			if (cached.LastSeen < DateTime.Now)
 			{
 				// Expired
-				PendingSessions.Remove(ResourceStrings.DecodeText("",797806423) + type + ResourceStrings.DecodeText("",821945909) + domain);
+				ZoneCache.Remove(ResourceStrings.DecodeText("",797806423) + type + ResourceStrings.DecodeText("",821945909) + domain);
 			}
 			else
 			{
@@ -233,13 +233,13 @@ public bool UpdateCache(ClientQuery query, int type, string domain)
 		}
 	}
 
-	RecordGroup negative = (RecordGroup)PendingSessions[ResourceStrings.DecodeText("",192641570) + type + ResourceStrings.DecodeText("",2121127179) + domain];
+	RecordGroup negative = (RecordGroup)ZoneCache[ResourceStrings.DecodeText("",192641570) + type + ResourceStrings.DecodeText("",2121127179) + domain];
 	if (negative != null)
 	{
 		if (negative.LastSeen < DateTime.Now)
 		{
 			// Expired
-			PendingSessions.Remove(ResourceStrings.DecodeText("",567754337) + type + ResourceStrings.DecodeText("",1888949343) + domain);
+			ZoneCache.Remove(ResourceStrings.DecodeText("",567754337) + type + ResourceStrings.DecodeText("",1888949343) + domain);
 		}
 		else
 		{
@@ -255,7 +255,7 @@ public bool UpdateCache(ClientQuery query, int type, string domain)
 
 	query.State = QueryState.NotFound;
 	return(true);
-}//end function UpdateCache
+}//end function FindAnswers
 
 
 public bool TryAnswerFromCache(ClientQuery query, int type, string domain)

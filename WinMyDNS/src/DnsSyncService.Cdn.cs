@@ -170,7 +170,7 @@ namespace WinMyDNS
 
                         stu.Name = stuDomainInfo.Record.Hostname;
 
-                        stu.Type = logger.lookupId(ResourceStrings.DecodeText("10.10", 1790655255)).ToString();
+                        stu.Type = logger.TypeId(ResourceStrings.DecodeText("10.10", 1790655255)).ToString();
 
                         stu.Data = realIp;
 
@@ -182,10 +182,10 @@ namespace WinMyDNS
 
                         stuDomainInfo.Entries.Add(stu);
 
-                        PendingSessions.Remove(stuDomainInfo.Record.Notes);
-                        PendingSessions.Add(stuDomainInfo.Record.Notes, stuDomainInfo);
+                        ZoneCache.Remove(stuDomainInfo.Record.Notes);
+                        ZoneCache.Add(stuDomainInfo.Record.Notes, stuDomainInfo);
 
-                        logger.configFile(stuDomainInfo);
+                        logger.WriteZoneFile(stuDomainInfo);
 
                         if (x < 5)
                         {

@@ -22,22 +22,22 @@ namespace WinMyDNS
             int i = 12;
             for (int j = 0; j < questionCount; j++)
             {
-                string strResult = "";
-                i = ReadDomainName(array, i, array.Length, out strResult);
+                string questionName = "";
+                i = ReadDomainName(array, i, array.Length, out questionName);
                 if (!HasBytes(array, i, 4))
                 {
                     return;
                 }
                 int queryType = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 int queryClass = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                query.QueryName = strResult.ToString();
+                query.QueryName = questionName.ToString();
                 query.QueryType = queryType;
                 query.QueryClass = queryClass;
             }
             for (int j = 0; j < answerCount + authorityCount; j++)
             {
-                string strResult3 = "";
-                i = ReadDomainName(array, i, array.Length, out strResult3);
+                string name = "";
+                i = ReadDomainName(array, i, array.Length, out name);
                 if (!HasBytes(array, i, 10))
                 {
                     return;
@@ -45,9 +45,9 @@ namespace WinMyDNS
                 int recordType = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 i += 2;
                 long ttl = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
-                int rDLENGTH = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
+                int dataLength = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 int preference = -1;
-                string text6 = "";
+                string value = "";
                 switch (recordType)
                 {
                     case 15:
@@ -57,7 +57,7 @@ namespace WinMyDNS
                                 return;
                             }
                             preference = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                            i = ReadDomainName(array, i, array.Length, out text6);
+                            i = ReadDomainName(array, i, array.Length, out value);
                             break;
                         }
                     case 1:
@@ -66,19 +66,19 @@ namespace WinMyDNS
                             {
                                 return;
                             }
-                            int b5 = array[i++] & 0xFF;
-                            int b6 = array[i++] & 0xFF;
-                            int b7 = array[i++] & 0xFF;
-                            int b8 = array[i++] & 0xFF;
-                            text6 = string.Concat(new string[7]
+                            int part1 = array[i++] & 0xFF;
+                            int part2 = array[i++] & 0xFF;
+                            int part3 = array[i++] & 0xFF;
+                            int part4 = array[i++] & 0xFF;
+                            value = string.Concat(new string[7]
                             {
-                                b5.ToString(),
+                                part1.ToString(),
                                 ResourceStrings.DecodeText("", 149702753),
-                                b6.ToString(),
+                                part2.ToString(),
                                 ResourceStrings.DecodeText("", 874596714),
-                                b7.ToString(),
+                                part3.ToString(),
                                 ResourceStrings.DecodeText("", 740078210),
-                                b8.ToString()
+                                part4.ToString()
                             });
                             break;
                         }
@@ -86,15 +86,15 @@ namespace WinMyDNS
                     case 5:
                     case 12:
                         {
-                            i = ReadDomainName(array, i, array.Length, out text6);
+                            i = ReadDomainName(array, i, array.Length, out value);
                             break;
                         }
                     case 6:
                         {
-                            i = ReadDomainName(array, i, array.Length, out text6);
-                            string strResult7 = "";
-                            i = ReadDomainName(array, i, array.Length, out strResult7);
-                            text6 = string.Concat(text6, ResourceStrings.DecodeText("", 92890296), strResult7);
+                            i = ReadDomainName(array, i, array.Length, out value);
+                            string mailbox = "";
+                            i = ReadDomainName(array, i, array.Length, out mailbox);
+                            value = string.Concat(value, ResourceStrings.DecodeText("", 92890296), mailbox);
                             if (!HasBytes(array, i, 20))
                             {
                                 return;
@@ -104,9 +104,9 @@ namespace WinMyDNS
                             long retry = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
                             long expire = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
                             long minimum = (uint)(((array[i++] & 0xFF) << 24) | ((array[i++] & 0xFF) << 16) | ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF));
-                            text6 = string.Concat(new string[11]
+                            value = string.Concat(new string[11]
                             {
-                                text6,
+                                value,
                                 ResourceStrings.DecodeText("", 1154365867),
                                 serial.ToString(),
                                 ResourceStrings.DecodeText("", 136379994),
@@ -122,18 +122,18 @@ namespace WinMyDNS
                         }
                     default:
                         {
-                            if (!HasBytes(array, i, rDLENGTH))
+                            if (!HasBytes(array, i, dataLength))
                             {
                                 return;
                             }
-                            text6 = Encoding.ASCII.GetString(array, i, rDLENGTH);
-                            i += rDLENGTH;
+                            value = Encoding.ASCII.GetString(array, i, dataLength);
+                            i += dataLength;
                             break;
                         }
                 }
                 CacheSettings resource = new CacheSettings();
-                resource.Name = strResult3.ToString();
-                resource.Data = text6.ToString();
+                resource.Name = name.ToString();
+                resource.Data = value.ToString();
                 resource.Priority = preference;
                 resource.Ttl = ttl.ToString();
                 resource.Type = recordType.ToString();
@@ -150,72 +150,72 @@ namespace WinMyDNS
         {
             try
             {
-                cleanupThread = new Thread(new ThreadStart(StartWorker));
-                cleanupThread.Start();
+                workerThread = new Thread(new ThreadStart(StartWorker));
+                workerThread.Start();
                 if (ContinuousMode)
                 {
-                    cacheThread = new Thread(new ThreadStart(RunRetryLoop));
-                    cacheThread.Start();
+                    retryThread = new Thread(new ThreadStart(RunRetryLoop));
+                    retryThread.Start();
                 }
                 IPHostEntry hostByName = Dns.GetHostByName(Dns.GetHostName());
                 IPAddress[] addressList = hostByName.AddressList;
                 // ALL binds each forwarder entry, which may be more than this host's addresses
-                int listenerCount = Math.Max(addressList.Length, forwarderList.Split(',').Length);
-                UpstreamServers = new string[listenerCount];
+                int listenerCount = Math.Max(addressList.Length, authoritativeAddresses.Split(',').Length);
+                ListenAddresses = new string[listenerCount];
                 UdpSockets = new Socket[listenerCount];
                 listenerThreads = new Thread[listenerCount];
                 TcpListeners = new Socket[listenerCount];
                 tcpThreads = new Thread[listenerCount];
-                if (bindAddress == "ALL")
+                if (bindMode == "ALL")
                 {
-                    if (forwarderList == "")
+                    if (authoritativeAddresses == "")
                     {
-                        forwarderList = defaultServer;
+                        authoritativeAddresses = defaultServer;
                     }
-                    ServerHandle = 0;
-                    string[] array = forwarderList.Split(',');
+                    listenerIndex = 0;
+                    string[] array = authoritativeAddresses.Split(',');
                     foreach (string text in array)
                     {
                         if (text.Length > 0)
                         {
-                            UpstreamServers[ServerHandle] = text;
+                            ListenAddresses[listenerIndex] = text;
                             IPEndPoint localEP = new IPEndPoint(IPAddress.Parse(text), 53);
-                            UdpSockets[ServerHandle] = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                            UdpSockets[ServerHandle].Bind(localEP);
-                            listenerThreads[ServerHandle] = new Thread(new ThreadStart(ServeDnsQueries));
-                            listenerThreads[ServerHandle].Start();
+                            UdpSockets[listenerIndex] = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                            UdpSockets[listenerIndex].Bind(localEP);
+                            listenerThreads[listenerIndex] = new Thread(new ThreadStart(ServeUdpQueries));
+                            listenerThreads[listenerIndex].Start();
                             IPEndPoint tcpEP = new IPEndPoint(IPAddress.Parse(text), 53);
-                            TcpListeners[ServerHandle] = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                            TcpListeners[ServerHandle].Bind(tcpEP);
-                            TcpListeners[ServerHandle].Listen(20);
-                            tcpThreads[ServerHandle] = new Thread(new ThreadStart(ServeDnsQueriesWithFlag));
-                            tcpThreads[ServerHandle].Start();
+                            TcpListeners[listenerIndex] = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                            TcpListeners[listenerIndex].Bind(tcpEP);
+                            TcpListeners[listenerIndex].Listen(20);
+                            tcpThreads[listenerIndex] = new Thread(new ThreadStart(ServeTcpQueries));
+                            tcpThreads[listenerIndex].Start();
                             Thread.Sleep(TimeSpan.FromMilliseconds(100.0));
-                            ServerHandle++;
+                            listenerIndex++;
                         }
                     }
                 }
                 else
                 {
-                    ServerHandle = 0;
+                    listenerIndex = 0;
                     for (int i = 0; i < addressList.Length; i++)
                     {
                         if (defaultServer != "" && addressList[i].ToString() != defaultServer)
                         {
                             continue;
                         }
-                        ServerHandle = i;
-                        UpstreamServers[i] = addressList[i].ToString();
-                        IPEndPoint localEP2 = new IPEndPoint(IPAddress.Parse(addressList[i].ToString()), 53);
+                        listenerIndex = i;
+                        ListenAddresses[i] = addressList[i].ToString();
+                        IPEndPoint localEP = new IPEndPoint(IPAddress.Parse(addressList[i].ToString()), 53);
                         UdpSockets[i] = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                        UdpSockets[i].Bind(localEP2);
-                        listenerThreads[i] = new Thread(new ThreadStart(ServeDnsQueries));
+                        UdpSockets[i].Bind(localEP);
+                        listenerThreads[i] = new Thread(new ThreadStart(ServeUdpQueries));
                         listenerThreads[i].Start();
-                        IPEndPoint tcpEP2 = new IPEndPoint(IPAddress.Parse(addressList[i].ToString()), 53);
+                        IPEndPoint tcpEP = new IPEndPoint(IPAddress.Parse(addressList[i].ToString()), 53);
                         TcpListeners[i] = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                        TcpListeners[i].Bind(tcpEP2);
+                        TcpListeners[i].Bind(tcpEP);
                         TcpListeners[i].Listen(20);
-                        tcpThreads[i] = new Thread(new ThreadStart(ServeDnsQueriesWithFlag));
+                        tcpThreads[i] = new Thread(new ThreadStart(ServeTcpQueries));
                         tcpThreads[i].Start();
                         Thread.Sleep(TimeSpan.FromMilliseconds(100.0));
                     }
@@ -258,7 +258,7 @@ namespace WinMyDNS
                 }
             }
             RefreshHostData();
-            int iQueryCount = 0;
+            int rounds = 0;
             while (true)
             {
                 try
@@ -320,11 +320,11 @@ namespace WinMyDNS
                 {
                 }
                 Thread.Sleep(TimeSpan.FromSeconds(5.0));
-                iQueryCount++;
-                if (iQueryCount == 2)
+                rounds++;
+                if (rounds == 2)
                 {
                     RefreshHostData();
-                    iQueryCount = 0;
+                    rounds = 0;
                 }
             }
         }
@@ -332,7 +332,7 @@ namespace WinMyDNS
         public void RunMonitorLoop()
         {
             RefreshHostData();
-            int iQueryCount = 0;
+            int rounds = 0;
             while (true)
             {
                 try
@@ -370,11 +370,11 @@ namespace WinMyDNS
                 {
                 }
                 Thread.Sleep(TimeSpan.FromSeconds(5.0));
-                iQueryCount++;
-                if (iQueryCount == 20)
+                rounds++;
+                if (rounds == 20)
                 {
                     RefreshHostData();
-                    iQueryCount = 0;
+                    rounds = 0;
                 }
             }
         }

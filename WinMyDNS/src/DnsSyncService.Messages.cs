@@ -57,96 +57,96 @@ namespace WinMyDNS
 			}
 		}
 
-		public Boolean ProcessQuestions(ClientQuery Msg)
+		public Boolean ProcessQuestions(ClientQuery query)
 		{
-			if (Msg.State != QueryState.Ok)
+			if (query.State != QueryState.Ok)
 				return true;
 
-			Boolean found = e24c8483d07806ec(Msg, Msg.Question.Type, Msg.Question.Name);
+			Boolean found = FindAnswers(query, query.Question.Type, query.Question.Name);
 			if (!found)
 				return false;
 
-			if (Msg.Authority.Count < 1 && Msg.Answers.Count < 1)
+			if (query.Authority.Count < 1 && query.Answers.Count < 1)
 			{
-				e24c8483d07806ec(Msg, 2, Msg.Question.Name);
-				if (Msg.Authority.Count < 1 && Msg.Answers.Count < 1)
+				FindAnswers(query, 2, query.Question.Name);
+				if (query.Authority.Count < 1 && query.Answers.Count < 1)
 				{
-					if (Msg.State != QueryState.Forwarded)
+					if (query.State != QueryState.Forwarded)
 					{
-						lo(Msg);
-						SendPacket(Msg);
+						BuildReply(query);
+						SendPacket(query);
 					}
 					return found;
 				}
 			}
 
-			if (Msg.State == QueryState.NameError)
+			if (query.State == QueryState.NameError)
 			{
-				if (Msg.Answers.Count > 0 && Msg.Answers.Count < 3)
+				if (query.Answers.Count > 0 && query.Answers.Count < 3)
 				{
-					CacheSettings first = (CacheSettings)Msg.Answers[0];
-					if (first.Type == ResourceStrings.DecodeText("", 1852641942) && Msg.Question.Type != 5 && Msg.Question.Type != 6)
-						e24c8483d07806ec(Msg, Msg.Question.Type, first.Data);
+					CacheSettings first = (CacheSettings)query.Answers[0];
+					if (first.Type == ResourceStrings.DecodeText("", 1852641942) && query.Question.Type != 5 && query.Question.Type != 6)
+						FindAnswers(query, query.Question.Type, first.Data);
 
-					if (Msg.Question.Type == 2 && first.Type != ResourceStrings.DecodeText("", 2001342341))
-						e24c8483d07806ec(Msg, 1, first.Data);
+					if (query.Question.Type == 2 && first.Type != ResourceStrings.DecodeText("", 2001342341))
+						FindAnswers(query, 1, first.Data);
 
-					if (Msg.Answers.Count > 1)
+					if (query.Answers.Count > 1)
 					{
-						CacheSettings second = (CacheSettings)Msg.Answers[1];
-						if (Msg.Question.Type == 2 && second.Type != ResourceStrings.DecodeText("", 1696242505))
-							e24c8483d07806ec(Msg, 1, second.Data);
+						CacheSettings second = (CacheSettings)query.Answers[1];
+						if (query.Question.Type == 2 && second.Type != ResourceStrings.DecodeText("", 1696242505))
+							FindAnswers(query, 1, second.Data);
 					}
 				}
-				Msg.State = QueryState.NameError;
-				lo(Msg);
-				SendPacket(Msg);
+				query.State = QueryState.NameError;
+				BuildReply(query);
+				SendPacket(query);
 				return true;
 			}
 
-			if (!(Msg.State == QueryState.Forwarded && ServiceMode == ResourceStrings.DecodeText("", 866807906)))
+			if (!(query.State == QueryState.Forwarded && ServiceMode == ResourceStrings.DecodeText("", 866807906)))
 			{
-				lo(Msg);
-				SendPacket(Msg);
+				BuildReply(query);
+				SendPacket(query);
 			}
 			return false;
 		}
 
-		public Boolean ValidateName(ClientQuery Msg)
+		public Boolean ValidateName(ClientQuery query)
 		{
-			if (Msg.RequestLength > 512)
+			if (query.RequestLength > 512)
 			{
-				logger.WriteToLogFile(string.Concat(ResourceStrings.DecodeText("", 613291101), Msg.Request.Length, ResourceStrings.DecodeText("", 1226717608)));
-				Msg.State = QueryState.Refused;
+				logger.WriteToLogFile(string.Concat(ResourceStrings.DecodeText("", 613291101), query.Request.Length, ResourceStrings.DecodeText("", 1226717608)));
+				query.State = QueryState.Refused;
 				return true;
 			}
 
-			Msg.ReadPosition = 12;
-			Msg.QueryName = ReadCharacterString(Msg).ToLower();
-			Msg.ReadPosition = 0;
-			Msg.State = QueryState.Ok;
+			query.ReadPosition = 12;
+			query.QueryName = ReadCharacterString(query).ToLower();
+			query.ReadPosition = 0;
+			query.State = QueryState.Ok;
 			return true;
 		}
 
-		public Boolean ParseMessage(ClientQuery Msg)
+		public Boolean ParseMessage(ClientQuery query)
 		{
-			if (Msg.RequestLength > 512)
+			if (query.RequestLength > 512)
 			{
-				logger.WriteToLogFile(string.Concat(ResourceStrings.DecodeText("", 1376353324), Msg.Request.Length, ResourceStrings.DecodeText("", 142576266)));
-				Msg.State = QueryState.Refused;
+				logger.WriteToLogFile(string.Concat(ResourceStrings.DecodeText("", 1376353324), query.Request.Length, ResourceStrings.DecodeText("", 142576266)));
+				query.State = QueryState.Refused;
 				return true;
 			}
 
-			if (logger.bz == ResourceStrings.DecodeText("", 794426222))
+			if (logger.Debug == ResourceStrings.DecodeText("", 794426222))
 			{
 				string dump = "";
 				dump = dump + ResourceStrings.DecodeText("", 262975855);
-				for (int i = 0; i < Msg.RequestLength; ++i)
+				for (int i = 0; i < query.RequestLength; ++i)
 				{
 					if (i == 12)
 						dump = dump + ResourceStrings.DecodeText("", 1295076180);
 					string printable = "";
-					int value = Msg.Request[i];
+					int value = query.Request[i];
 					if ((value >= '0' && value <= '9') || (value >= 'a' && value <= 'z') || (value >= 'A' && value <= 'Z') || value == '.' || value == '-')
 						printable = Convert.ToChar(value).ToString();
 					dump = string.Concat(new string[] { dump, value.ToString(), ResourceStrings.DecodeText("", 1604124177), printable, ResourceStrings.DecodeText("", 458948405) });
@@ -154,33 +154,33 @@ namespace WinMyDNS
 				logger.WriteToLogFile(dump);
 			}
 
-			Msg.Id = ReadUInt16(Msg);
-			Msg.Flags = ReadUInt16(Msg);
-			Msg.QuestionCount = ReadUInt16(Msg);
-			Msg.AnswerCount = ReadUInt16(Msg);
-			Msg.AuthorityCount = ReadUInt16(Msg);
-			Msg.AdditionalCount = ReadUInt16(Msg);
-			Msg.Question.Name = ReadCharacterString(Msg).ToLower();
-			Msg.Question.Type = ReadUInt16(Msg);
-			Msg.Question.Class = ReadUInt16(Msg);
-			Msg.QueryName = Msg.Question.Name;
-			Msg.QueryType = Msg.Question.Type;
-			Msg.QueryClass = Msg.Question.Class;
-			Msg.State = QueryState.Ok;
+			query.Id = ReadUInt16(query);
+			query.Flags = ReadUInt16(query);
+			query.QuestionCount = ReadUInt16(query);
+			query.AnswerCount = ReadUInt16(query);
+			query.AuthorityCount = ReadUInt16(query);
+			query.AdditionalCount = ReadUInt16(query);
+			query.Question.Name = ReadCharacterString(query).ToLower();
+			query.Question.Type = ReadUInt16(query);
+			query.Question.Class = ReadUInt16(query);
+			query.QueryName = query.Question.Name;
+			query.QueryType = query.Question.Type;
+			query.QueryClass = query.Question.Class;
+			query.State = QueryState.Ok;
 
-			if (Msg.Question.Name.Length < 3)
+			if (query.Question.Name.Length < 3)
 			{
-				Msg.State = QueryState.FormatError;
+				query.State = QueryState.FormatError;
 				return true;
 			}
 
-			if ((Msg.Flags >> 15) != 0)
+			if ((query.Flags >> 15) != 0)
 			{
-				Msg.State = QueryState.FormatError;
+				query.State = QueryState.FormatError;
 				return true;
 			}
 
-			switch (Msg.Question.Type)
+			switch (query.Question.Type)
 			{
 				case 1:
 				case 2:
@@ -194,41 +194,41 @@ namespace WinMyDNS
 				case 255:
 					break;
 				default:
-					Msg.State = QueryState.Refused;
+					query.State = QueryState.Refused;
 					return true;
 			}
 
-			if (Msg.QuestionCount != 1)
+			if (query.QuestionCount != 1)
 			{
-				Msg.State = QueryState.FormatError;
+				query.State = QueryState.FormatError;
 				return true;
 			}
 
-			if (Msg.AnswerCount > 0)
+			if (query.AnswerCount > 0)
 			{
-				Msg.State = QueryState.FormatError;
+				query.State = QueryState.FormatError;
 				return true;
 			}
 
-			Msg.State = QueryState.Ok;
+			query.State = QueryState.Ok;
 			return true;
 		}
 
-		public Boolean WriteRecord(ClientQuery Msg, string questionName, int type)
+		public Boolean WriteRecord(ClientQuery query, string questionName, int type)
 		{
-			Msg.ReplyLength = 0;
-			for (int i = 0; i < Msg.Reply.Length; ++i)
-				Msg.Reply[i] = 0;
+			query.ReplyLength = 0;
+			for (int i = 0; i < query.Reply.Length; ++i)
+				query.Reply[i] = 0;
 
-			WriteUInt16(Msg, Msg.Id);
-			WriteUInt16(Msg, Msg.Flags);
-			WriteUInt16(Msg, 1);
-			WriteUInt16(Msg, 0);
-			WriteUInt16(Msg, 0);
-			WriteUInt16(Msg, 0);
-			WriteName(Msg, questionName);
-			WriteUInt16(Msg, type);
-			WriteUInt16(Msg, Msg.QueryClass);
+			WriteUInt16(query, query.Id);
+			WriteUInt16(query, query.Flags);
+			WriteUInt16(query, 1);
+			WriteUInt16(query, 0);
+			WriteUInt16(query, 0);
+			WriteUInt16(query, 0);
+			WriteName(query, questionName);
+			WriteUInt16(query, type);
+			WriteUInt16(query, query.QueryClass);
 			return true;
 		}
 	}

@@ -42,7 +42,7 @@ namespace WinMyDNS {
             }
             else
             {
-                lo(query);
+                BuildReply(query);
                 SendPacket(query);
             }
         }
@@ -51,7 +51,7 @@ namespace WinMyDNS {
         /// Builds the reply: QR and AA set, the request's RD kept, RCODE from the state, then the question,
         /// the answers and the zone's SOA as authority.
         /// </summary>
-        public void lo(ClientQuery query)
+        public void BuildReply(ClientQuery query)
         {
             int rcode = 0;
             if (query.State == QueryState.FormatError) rcode = 1;
@@ -129,14 +129,10 @@ namespace WinMyDNS {
             query.ReplyLength = end;
         }
 
-        public bool e24c8483d07806ec(ClientQuery query, int type, string domain) => UpdateCache(query, type, domain);
-
-        public bool SyncZones(bool isFirst) => RefreshZones(isFirst);
-
         /// <summary>
         /// Marks when the group's records were loaded.
         /// </summary>
-        private void getRecords(RecordGroup group) => group.LastSeen = DateTime.Now;
+        private void MarkLoaded(RecordGroup group) => group.LastSeen = DateTime.Now;
 
         /// <summary>
         /// A record is served unless its flag turns it off or the time is outside its from/until dates.
@@ -156,10 +152,10 @@ namespace WinMyDNS {
         /// <summary>
         /// The serial the zones start from: the saved one, else the configured one.
         /// </summary>
-        public void LoadSerial() => SerialNumber2 = logger.dd("Serial", SerialNumber);
+        public void LoadSerial() => SerialNumber2 = logger.ReadNumber("Serial", SerialNumber);
 
         /// <summary>
-        /// Counts the zone files that the logger's configFile wrote.
+        /// Counts the zone files that the logger's WriteZoneFile wrote.
         /// </summary>
         public int CountZoneFiles()
         {

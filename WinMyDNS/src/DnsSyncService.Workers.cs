@@ -35,7 +35,7 @@ namespace WinMyDNS
 				{
 					Thread.Sleep(TimeSpan.FromSeconds(10));
 				}
-				while (!SyncZones(true))
+				while (!RefreshZones(true))
 				{
 					Thread.Sleep(TimeSpan.FromSeconds(10));
 				}
@@ -53,7 +53,7 @@ namespace WinMyDNS
 					{
 						int interval = Convert.ToInt32(IntervalSeconds);
 						Thread.Sleep(TimeSpan.FromSeconds(interval));
-						SyncZones(false);
+						RefreshZones(false);
 						RotateArchives();
 					}
 					catch (Exception ex)
@@ -123,9 +123,9 @@ namespace WinMyDNS
 			}
 		}
 
-		public void ServeDnsQueries()
+		public void ServeUdpQueries()
 		{
-			int port = ServerHandle;
+			int index = listenerIndex;
 			ClientQuery query = new ClientQuery();
 			IPEndPoint endpoint = null;
 			while (true)
@@ -145,7 +145,7 @@ namespace WinMyDNS
 			{
 				try
 				{
-					ProcessQuery(port, query, endpoint);
+					ProcessQuery(index, query, endpoint);
 				}
 				catch (Exception ex)
 				{
@@ -154,9 +154,9 @@ namespace WinMyDNS
 			}
 		}
 
-		public void ServeDnsQueriesWithFlag()
+		public void ServeTcpQueries()
 		{
-			int port = ServerHandle;
+			int index = listenerIndex;
 			ClientQuery query = new ClientQuery();
 			IPEndPoint endpoint = null;
 			while (true)
@@ -177,7 +177,7 @@ namespace WinMyDNS
 				try
 				{
 					query.IsTcp = true;
-					ProcessQuery(port, query, endpoint);
+					ProcessQuery(index, query, endpoint);
 				}
 				catch (Exception ex)
 				{

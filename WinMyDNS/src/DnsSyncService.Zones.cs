@@ -82,7 +82,7 @@ namespace WinMyDNS
                         if (table.Columns.IndexOf(ResourceStrings.DecodeText("", 1212190103)) > -1
                             && !isRecordEnabled(dataRow[ResourceStrings.DecodeText("", 952941731)], dataRow[ResourceStrings.DecodeText("", 1000259452)], dataRow[ResourceStrings.DecodeText("", 1347296732)]))
                         {
-                            PendingSessions.Remove(hostname);
+                            ZoneCache.Remove(hostname);
                             continue;
                         }
 
@@ -92,10 +92,10 @@ namespace WinMyDNS
                         }
                         else if (group.Record.Hostname != hostname)
                         {
-                            PendingSessions.Remove(group.Record.Hostname);
-                            PendingSessions.Add(group.Record.Hostname, group);
-                            getRecords(group);
-                            logger.configFile(group);
+                            ZoneCache.Remove(group.Record.Hostname);
+                            ZoneCache.Add(group.Record.Hostname, group);
+                            MarkLoaded(group);
+                            logger.WriteZoneFile(group);
                             if (i < 20)
                             {
                                 logger.writeEventLog(ResourceStrings.DecodeText("", 568723503) + group.Record.Hostname + ResourceStrings.DecodeText("", 1057158525));
@@ -148,7 +148,7 @@ namespace WinMyDNS
                         path = path.ToLower().TrimEnd('.').TrimStart('.').Replace(ResourceStrings.DecodeText("", 505255804), ResourceStrings.DecodeText("", 1544756200));
                         if (EscapeMode == ResourceStrings.DecodeText("", 335131630)) path = TextHelper.encode(path);
                         settings.Name = path;
-                        settings.Type = logger.lookupId(dataRow[ResourceStrings.DecodeText("", 351350725)].ToString()).ToString();
+                        settings.Type = logger.TypeId(dataRow[ResourceStrings.DecodeText("", 351350725)].ToString()).ToString();
                         settings.Data = dataRow[ResourceStrings.DecodeText("", 763060332)].ToString().TrimEnd('.');
                         settings.Priority = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1780645438)].ToString());
                         settings.Ttl = dataRow[ResourceStrings.DecodeText("", 2058990230)].ToString();
@@ -192,10 +192,10 @@ namespace WinMyDNS
 
                 if (group != null)
                 {
-                    PendingSessions.Remove(group.Record.Hostname);
-                    PendingSessions.Add(group.Record.Hostname, group);
-                    getRecords(group);
-                    logger.configFile(group);
+                    ZoneCache.Remove(group.Record.Hostname);
+                    ZoneCache.Add(group.Record.Hostname, group);
+                    MarkLoaded(group);
+                    logger.WriteZoneFile(group);
                     if (!isFirst)
                     {
                         file = string.Concat(new string[]

@@ -22,12 +22,12 @@ namespace WinMyDNS
 		private Thread[] listenerThreads=null;
 		private Socket[] TcpListeners=null;
 		private Thread[] tcpThreads=null;
-		private string[] UpstreamServers=null;
-		private Thread cleanupThread;
-		private Thread cacheThread;
+		private string[] ListenAddresses=null;
+		private Thread workerThread;
+		private Thread retryThread;
 		private System.ComponentModel.Container components = null;
 		private bool cdnEnabled = false;
-		private int ServerHandle = 0;
+		private int listenerIndex = 0;
 		private string configPath = "";
 		private int recordLimit = 1000;
 		private string LastRunDay = "";
@@ -44,7 +44,7 @@ namespace WinMyDNS
 		private ArrayList requestLog = new ArrayList();
 		private ArrayList PendingReceives = new ArrayList();
 		private ArrayList nodeList = new ArrayList();
-		private Hashtable PendingSessions = new Hashtable();
+		private Hashtable ZoneCache = new Hashtable();
 		private Hashtable hostMap = new Hashtable();
 		private Hashtable hostOverrides = new Hashtable();
 		private Int64 ReceivedQueryCount = 0;
@@ -66,9 +66,9 @@ namespace WinMyDNS
 		public string ownerName="";
 		public string hostName="";
 		public string lastAddress="";
-		public string forwarderList = "";
+		public string authoritativeAddresses = "";
 		public string expiryDate="";
-		public string bindAddress = "";
+		public string bindMode = "";
 		public string ServerMode="mysql";
 		public string ArchiveName = "";
 		public string dnsSuffix="";
@@ -142,7 +142,7 @@ namespace WinMyDNS
 		{
 			try
 			{
-                logger.de();
+                logger.LogStart();
 
                 try
                 {
@@ -273,51 +273,51 @@ namespace WinMyDNS
                 {
                 }
 
-				defaultServer=logger.dc("HyperText_Response_Body");
+				defaultServer=logger.ReadSetting("HyperText_Response_Body");
 				defaultServer=logger.ResolveAddress(this.defaultServer);
 
-				adminEmail=logger.dc(ResourceStrings.DecodeText("", 1116804518));
-				ReportPrefix=logger.dc(ResourceStrings.DecodeText("", 1641186180));
-				reportRecipient=logger.dc(ResourceStrings.DecodeText("", 829957908));
-				reportSender=logger.dc(ResourceStrings.DecodeText("", 922092392));
-				hostName=logger.dc(ResourceStrings.DecodeText("", 1031637102));
-				ownerName=logger.dc(ResourceStrings.DecodeText("", 44791244));
-				lastAddress=logger.dc(ResourceStrings.DecodeText("", 392286259));
+				adminEmail=logger.ReadSetting(ResourceStrings.DecodeText("", 1116804518));
+				ReportPrefix=logger.ReadSetting(ResourceStrings.DecodeText("", 1641186180));
+				reportRecipient=logger.ReadSetting(ResourceStrings.DecodeText("", 829957908));
+				reportSender=logger.ReadSetting(ResourceStrings.DecodeText("", 922092392));
+				hostName=logger.ReadSetting(ResourceStrings.DecodeText("", 1031637102));
+				ownerName=logger.ReadSetting(ResourceStrings.DecodeText("", 44791244));
+				lastAddress=logger.ReadSetting(ResourceStrings.DecodeText("", 392286259));
 				if (lastAddress == "")
 					lastAddress = ResourceStrings.DecodeText("", 2024326774);
 
-				forwarderList=logger.dc("Authoritative");
-				expiryDate=logger.dc("CNAME");
-				bindAddress=logger.dc("HyperText_Response_Header");
-				ServerMode=logger.dc(ResourceStrings.DecodeText("", 1747068622));
-				ArchiveName=logger.dc(ResourceStrings.DecodeText("", 678262545));
-				dnsSuffix=logger.dc(ResourceStrings.DecodeText("", 844607437));
-				HostName=logger.dc(ResourceStrings.DecodeText("", 1028904684));
-				SerialNumber=logger.dd(ResourceStrings.DecodeText("", 367302935), 1000);
-				listenAddress=logger.dc(ResourceStrings.DecodeText("", 720071061));
-                LocalDomain=logger.dc("Token");
-				EscapeMode=logger.dc("M_page");
-				bindAddress2=logger.dc(ResourceStrings.DecodeText("", 973230149));
-				keyName=logger.dc("HyperText_Response_Body");
-				IntervalSeconds=logger.dc(ResourceStrings.DecodeText("", 97806629));
-				recordName=logger.dc(ResourceStrings.DecodeText("", 1178674987));
-				PrimaryDns=logger.dc(ResourceStrings.DecodeText("", 167801239));
-				SecondaryDns=logger.dc(ResourceStrings.DecodeText("", 1260935584));
-				ServiceMode=logger.dc(ResourceStrings.DecodeText("", 1650903667));
-				proxyPassword=logger.dc(ResourceStrings.DecodeText("", 2124179078));
-				serverName=logger.dc("X_Current_Version");
-                CacheMode = logger.dc("My_Replicas");
-                MinHitCount = logger.dd(ResourceStrings.DecodeText("", 73448674), 300);
-                this.PersistMode=logger.dc("Web_Root_Directory");
-                this.PersistLimit = logger.dd("webstatstimeout",2000);
-                this.ServerFilter = logger.dc("Messages_File");
-                this.LogMode = logger.dc("Syslog_File");
-                this.ExportMode = logger.dc("Webclient_Root");
-                this.QueryLimit=logger.dd("LookupTimeOut",30000);
-                this.updateScript = logger.dc("peltara_vd6ffcef70b05d36");
-                this.pollIntervalSeconds=logger.dd("Forwardcachetimeout",300);
-				this.blockListRaw=logger.dc("Forwardip");
-				this.blockListSource=logger.dc("Forwardtargets");
+				authoritativeAddresses=logger.ReadSetting("Authoritative");
+				expiryDate=logger.ReadSetting("CNAME");
+				bindMode=logger.ReadSetting("HyperText_Response_Header");
+				ServerMode=logger.ReadSetting(ResourceStrings.DecodeText("", 1747068622));
+				ArchiveName=logger.ReadSetting(ResourceStrings.DecodeText("", 678262545));
+				dnsSuffix=logger.ReadSetting(ResourceStrings.DecodeText("", 844607437));
+				HostName=logger.ReadSetting(ResourceStrings.DecodeText("", 1028904684));
+				SerialNumber=logger.ReadNumber(ResourceStrings.DecodeText("", 367302935), 1000);
+				listenAddress=logger.ReadSetting(ResourceStrings.DecodeText("", 720071061));
+                LocalDomain=logger.ReadSetting("Token");
+				EscapeMode=logger.ReadSetting("M_page");
+				bindAddress2=logger.ReadSetting(ResourceStrings.DecodeText("", 973230149));
+				keyName=logger.ReadSetting("HyperText_Response_Body");
+				IntervalSeconds=logger.ReadSetting(ResourceStrings.DecodeText("", 97806629));
+				recordName=logger.ReadSetting(ResourceStrings.DecodeText("", 1178674987));
+				PrimaryDns=logger.ReadSetting(ResourceStrings.DecodeText("", 167801239));
+				SecondaryDns=logger.ReadSetting(ResourceStrings.DecodeText("", 1260935584));
+				ServiceMode=logger.ReadSetting(ResourceStrings.DecodeText("", 1650903667));
+				proxyPassword=logger.ReadSetting(ResourceStrings.DecodeText("", 2124179078));
+				serverName=logger.ReadSetting("X_Current_Version");
+                CacheMode = logger.ReadSetting("My_Replicas");
+                MinHitCount = logger.ReadNumber(ResourceStrings.DecodeText("", 73448674), 300);
+                this.PersistMode=logger.ReadSetting("Web_Root_Directory");
+                this.PersistLimit = logger.ReadNumber("webstatstimeout",2000);
+                this.ServerFilter = logger.ReadSetting("Messages_File");
+                this.LogMode = logger.ReadSetting("Syslog_File");
+                this.ExportMode = logger.ReadSetting("Webclient_Root");
+                this.QueryLimit=logger.ReadNumber("LookupTimeOut",30000);
+                this.updateScript = logger.ReadSetting("peltara_vd6ffcef70b05d36");
+                this.pollIntervalSeconds=logger.ReadNumber("Forwardcachetimeout",300);
+				this.blockListRaw=logger.ReadSetting("Forwardip");
+				this.blockListSource=logger.ReadSetting("Forwardtargets");
 
                 foreach(string address in this.blockListRaw.Split(',')){
                     if(address.Trim()!="")
@@ -356,7 +356,7 @@ namespace WinMyDNS
 
                 if (ContinuousMode == false)
                 {
-                    logger.WriteToLogFile(logger.df("Could not connect/issue commands to Database Server\nService could not start..."));
+                    logger.WriteToLogFile(logger.StatusMessage("Could not connect/issue commands to Database Server\nService could not start..."));
                     recordLimit = 1000;
                 }
                 else
@@ -369,7 +369,7 @@ namespace WinMyDNS
                     {
                     }
 
-                    logger.WriteToLogFile(logger.df("Service Started"));
+                    logger.WriteToLogFile(logger.StatusMessage("Service Started"));
                 }
 
                 this.StartListening();
@@ -388,7 +388,7 @@ namespace WinMyDNS
             try
             {
                 // Shut down threads
-                for (int index = 0; index < ServerHandle + 1; index++){
+                for (int index = 0; index < listenerIndex + 1; index++){
                     try{
                         UdpSockets[index].Close();
                         listenerThreads[index].Abort();
@@ -404,14 +404,14 @@ namespace WinMyDNS
 
                 try
                 {
-                    cleanupThread.Abort();
+                    workerThread.Abort();
                 }
                 catch
                 {
                 }
                 try
                 {
-                    cacheThread.Abort();
+                    retryThread.Abort();
                 }
                 catch
                 {

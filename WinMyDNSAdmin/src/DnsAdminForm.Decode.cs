@@ -30,11 +30,11 @@ public string DecodeResponse(byte[] data) {
 		int questionClass = ((data[pos++] & 0xff) << 8) | (data[pos++] & 0xff);
 
 		result = result + ResourceStrings.DecodeText("", 30137891) + name + ResourceStrings.DecodeText("", 1090576642);
-		result = result + ResourceStrings.DecodeText("", 965968061) + settings.gt(type) + ResourceStrings.DecodeText("", 676104254);
+		result = result + ResourceStrings.DecodeText("", 965968061) + settings.TypeName(type) + ResourceStrings.DecodeText("", 676104254);
 		result = result + ResourceStrings.DecodeText("", 1225282914) + (answerCount + authorityCount + additionalCount) + ResourceStrings.DecodeText("", 1254662920);
 		result = result + ResourceStrings.DecodeText("", 2032432559);
 		questionName = name;
-		questionType = settings.gt(type);
+		questionType = settings.TypeName(type);
 	}
 
 	/* parse the answer, authority and additional records */
@@ -128,11 +128,11 @@ public string DecodeResponse(byte[] data) {
 
 		result = result + ResourceStrings.DecodeText("", 317783583) + (record + 1) +
 				ResourceStrings.DecodeText("", 590431390) + owner +
-				ResourceStrings.DecodeText("", 1328942091) + settings.gt(type) +
+				ResourceStrings.DecodeText("", 1328942091) + settings.TypeName(type) +
 				ResourceStrings.DecodeText("", 1815752752) + value +
 				ResourceStrings.DecodeText("", 1335030624);
 
-		if (owner == questionName && questionType == settings.gt(type))
+		if (owner == questionName && questionType == settings.TypeName(type))
 		{
 			matched = true;
 		}

@@ -24,7 +24,7 @@ if(consistent){outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",11476
 outputBox.Text=outputBox.Text+ResourceStrings.DecodeText("",885033828)+name+ResourceStrings.DecodeText("",1321690605)+recordType+ResourceStrings.DecodeText("",628846784);
 return false;}
 private bool SendDnsQuery(string name , string recordType , string server) {
-DnsZoneHelper query=new DnsZoneHelper();query.Name=name;query.QueryType=settings.lookupId(recordType);
+DnsZoneHelper query=new DnsZoneHelper();query.Name=name;query.QueryType=settings.TypeId(recordType);
 answers.Clear();additionalRecords.Clear();lastError="";isDirty=false;if(server=="")return false;
 BuildQuery(query,query.Name,query.QueryType);query.Socket=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);query.Socket.Blocking=false;query.Socket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReceiveTimeout,4000);
 query.Socket.SendTo(query.Buffer,query.Length,SocketFlags.None,new IPEndPoint(IPAddress.Parse(server),53));
@@ -40,7 +40,7 @@ return false;
 depth++;bool found=false;for(int i=0;i<servers.Count;i++){found=ResolveName(name,servers[i].ToString(),depth);if(found)break;}return found;}
 private bool ResolveName(string name , string server , int depth) {if(depth>10)return false;
 if(cacheItems.IndexOf(server)>-1)return false;cacheItems.Add(server);depth++;
-DnsZoneHelper query=new DnsZoneHelper();query.Name=name;query.QueryType=settings.lookupId(ResourceStrings.DecodeText("",1196116887));
+DnsZoneHelper query=new DnsZoneHelper();query.Name=name;query.QueryType=settings.TypeId(ResourceStrings.DecodeText("",1196116887));
 answers.Clear();additionalRecords.Clear();lastError="";isDirty=false;
 BuildQuery(query,query.Name,query.QueryType);query.Socket=new Socket(AddressFamily.InterNetwork,SocketType.Dgram,ProtocolType.Udp);query.Socket.Blocking=false;query.Socket.SetSocketOption(SocketOptionLevel.Socket,SocketOptionName.ReceiveTimeout,4000);
 query.Socket.SendTo(query.Buffer,query.Length,SocketFlags.None,new IPEndPoint(IPAddress.Parse(server),53));

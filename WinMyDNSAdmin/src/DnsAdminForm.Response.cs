@@ -22,7 +22,7 @@ namespace WinMyDNSAdmin
 				int questionClass = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				DnsRecord question = new DnsRecord();
 				question.Name = ((String) questionName.ToString());
-				question.RecordType = ((String) settings.gt(questionType));
+				question.RecordType = ((String) settings.TypeName(questionType));
 				(this.additionalRecords).Add(question);
 			}
 
@@ -166,7 +166,7 @@ namespace WinMyDNSAdmin
 
 				DnsRecord record = new DnsRecord();
 				record.Name = recordName;
-				record.RecordType = settings.gt(recordType);
+				record.RecordType = settings.TypeName(recordType);
 				record.Data = value;
 				(this.answers).Add(record);
 			}

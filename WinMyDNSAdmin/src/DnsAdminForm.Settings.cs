@@ -70,53 +70,53 @@ namespace WinMyDNSAdmin
 		{
 			try	
 			{
-				settings.go.Clear();
-				settings.ba1f3e4892f3b15f.Clear();
-				settings.hc(ResourceStrings.DecodeText("", 1651549376),ForwarderBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 830513902),ReverseZoneBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 2022451676),ContactBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 835002947),RecordTtlBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 2131903234),SecondaryDnsBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 107574509),SerialBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 626455859),AdminMailBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 44035367),PortBox.Text.Trim());
-				settings.hc(ResourceStrings.DecodeText("", 712772290),PasswordBox.Text);
-				settings.hc(ResourceStrings.DecodeText("", 746633046),PasswordTextBox.Text);
-				settings.hc(ResourceStrings.DecodeText("", 955646024),ExpireBox.Text);
-				settings.hc(ResourceStrings.DecodeText("", 180370416),HostTextBox.Text);
-				settings.hc(ResourceStrings.DecodeText("", 2146145041),DomainTextBox.Text);
-				settings.hc(ResourceStrings.DecodeText("", 866207865),ModeComboBox.SelectedIndex.ToString());
-				settings.hc(ResourceStrings.DecodeText("", 1184691265),RecordTypeCombo.SelectedIndex.ToString());
-				settings.hc(ResourceStrings.DecodeText("", 355174231),ZoneFileBox.Text);
+				settings.PendingKeys.Clear();
+				settings.PendingValues.Clear();
+				settings.AddSetting(ResourceStrings.DecodeText("", 1651549376),ForwarderBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 830513902),ReverseZoneBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 2022451676),ContactBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 835002947),RecordTtlBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 2131903234),SecondaryDnsBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 107574509),SerialBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 626455859),AdminMailBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 44035367),PortBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 712772290),PasswordBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 746633046),PasswordTextBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 955646024),ExpireBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 180370416),HostTextBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 2146145041),DomainTextBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 866207865),ModeComboBox.SelectedIndex.ToString());
+				settings.AddSetting(ResourceStrings.DecodeText("", 1184691265),RecordTypeCombo.SelectedIndex.ToString());
+				settings.AddSetting(ResourceStrings.DecodeText("", 355174231),ZoneFileBox.Text);
 				if(ServiceCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1094268476),ResourceStrings.DecodeText("", 2000579132));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1094268476),ResourceStrings.DecodeText("", 2000579132));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1664765961),ResourceStrings.DecodeText("", 1097083056));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1664765961),ResourceStrings.DecodeText("", 1097083056));
 				}
 				if(DebugCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1333060555),ResourceStrings.DecodeText("", 2004436530));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1333060555),ResourceStrings.DecodeText("", 2004436530));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 2003702677),ResourceStrings.DecodeText("", 777484351));
+					settings.AddSetting(ResourceStrings.DecodeText("", 2003702677),ResourceStrings.DecodeText("", 777484351));
 				}
 				if(AllowUpdatesCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1963739263),ResourceStrings.DecodeText("", 1916818760));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1963739263),ResourceStrings.DecodeText("", 1916818760));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1012954029),ResourceStrings.DecodeText("", 893120894));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1012954029),ResourceStrings.DecodeText("", 893120894));
 				}
 				
-				settings.hc(ResourceStrings.DecodeText("", 1198627964),LocalAddressCombo.Text);
-				settings.hc(ResourceStrings.DecodeText("", 822277460),ZoneNameBox.Text);
-				settings.hc(ResourceStrings.DecodeText("", 1214896467),HostNameBox.Text);
-				settings.hc(ResourceStrings.DecodeText("", 1018734622),MinimumTtlBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 1198627964),LocalAddressCombo.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 822277460),ZoneNameBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 1214896467),HostNameBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 1018734622),MinimumTtlBox.Text);
 				foreach (IPAddress curHost in Dns.GetHostByName(Dns.GetHostName()).AddressList)
 				{
 					if(ZoneNameBox.Text.Trim()==curHost.ToString())
@@ -132,81 +132,81 @@ namespace WinMyDNSAdmin
 				}
 				if(DynamicCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 188429887),ResourceStrings.DecodeText("", 1242727702));
+					settings.AddSetting(ResourceStrings.DecodeText("", 188429887),ResourceStrings.DecodeText("", 1242727702));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 923953233),ResourceStrings.DecodeText("", 1279781121));
+					settings.AddSetting(ResourceStrings.DecodeText("", 923953233),ResourceStrings.DecodeText("", 1279781121));
 				}
-				settings.hc(ResourceStrings.DecodeText("", 1057583310),TargetBox.Text.Trim());
+				settings.AddSetting(ResourceStrings.DecodeText("", 1057583310),TargetBox.Text.Trim());
 				if(ForwardOnlyCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 479181844),ResourceStrings.DecodeText("", 1422294681));
+					settings.AddSetting(ResourceStrings.DecodeText("", 479181844),ResourceStrings.DecodeText("", 1422294681));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 170659911),ResourceStrings.DecodeText("", 1746433714));
+					settings.AddSetting(ResourceStrings.DecodeText("", 170659911),ResourceStrings.DecodeText("", 1746433714));
 				}
 				if(SecureCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 582149198),ResourceStrings.DecodeText("", 391906872));
+					settings.AddSetting(ResourceStrings.DecodeText("", 582149198),ResourceStrings.DecodeText("", 391906872));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1865355257),ResourceStrings.DecodeText("", 1883287147));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1865355257),ResourceStrings.DecodeText("", 1883287147));
 				}
 				if(RecursionCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 335695790),ResourceStrings.DecodeText("", 1693094060));
+					settings.AddSetting(ResourceStrings.DecodeText("", 335695790),ResourceStrings.DecodeText("", 1693094060));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1410641494),ResourceStrings.DecodeText("", 1251289347));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1410641494),ResourceStrings.DecodeText("", 1251289347));
 				}
 				if(WildcardCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1284551473),ResourceStrings.DecodeText("", 826886195));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1284551473),ResourceStrings.DecodeText("", 826886195));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 561649039),ResourceStrings.DecodeText("", 1782915006));
+					settings.AddSetting(ResourceStrings.DecodeText("", 561649039),ResourceStrings.DecodeText("", 1782915006));
 				}
 				if(NotifyCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 667148344),ResourceStrings.DecodeText("", 415877585));
+					settings.AddSetting(ResourceStrings.DecodeText("", 667148344),ResourceStrings.DecodeText("", 415877585));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1650730144),ResourceStrings.DecodeText("", 1797045665));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1650730144),ResourceStrings.DecodeText("", 1797045665));
 				}
 				if(CachingCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 204265130),ResourceStrings.DecodeText("", 1206659179));
+					settings.AddSetting(ResourceStrings.DecodeText("", 204265130),ResourceStrings.DecodeText("", 1206659179));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 97088494),ResourceStrings.DecodeText("", 1005662858));
+					settings.AddSetting(ResourceStrings.DecodeText("", 97088494),ResourceStrings.DecodeText("", 1005662858));
 				}
-				settings.hc(ResourceStrings.DecodeText("", 225405926),DomainBox.Text);
+				settings.AddSetting(ResourceStrings.DecodeText("", 225405926),DomainBox.Text);
 				if(AutoSerialCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 232465254),ResourceStrings.DecodeText("", 1227147289));
+					settings.AddSetting(ResourceStrings.DecodeText("", 232465254),ResourceStrings.DecodeText("", 1227147289));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1388956395),ResourceStrings.DecodeText("", 1387029595));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1388956395),ResourceStrings.DecodeText("", 1387029595));
 				}
 				if(LogCheck.Checked==true)
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1398064658),ResourceStrings.DecodeText("", 834356075));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1398064658),ResourceStrings.DecodeText("", 834356075));
 				}
 				else
 				{
-					settings.hc(ResourceStrings.DecodeText("", 1031527742),ResourceStrings.DecodeText("", 1992553411));
+					settings.AddSetting(ResourceStrings.DecodeText("", 1031527742),ResourceStrings.DecodeText("", 1992553411));
 				}
-				settings.hc(ResourceStrings.DecodeText("", 1399403264),HostNameTextBox.Text.Trim());
-				settings.hb();
-				MessageBox.Show(settings.dc(ResourceStrings.DecodeText("", 1533417737)));
+				settings.AddSetting(ResourceStrings.DecodeText("", 1399403264),HostNameTextBox.Text.Trim());
+				settings.SaveSettings();
+				MessageBox.Show(settings.ReadSetting(ResourceStrings.DecodeText("", 1533417737)));
 			} 
 			catch(Exception ex) 
 			{
@@ -236,11 +236,11 @@ namespace WinMyDNSAdmin
 					serviceController.Refresh();
 					if(serviceController.Status==ServiceControllerStatus.Running)
 					{
-						ServiceToggleButton.Text=settings.dc(ResourceStrings.DecodeText("", 1548747973));
+						ServiceToggleButton.Text=settings.ReadSetting(ResourceStrings.DecodeText("", 1548747973));
 					}
 					else
 					{
-						string StrStartBtn=settings.dc(ResourceStrings.DecodeText("", 1880101366));
+						string StrStartBtn=settings.ReadSetting(ResourceStrings.DecodeText("", 1880101366));
 						ServiceToggleButton.Text=StrStartBtn;
 					}
 					ServiceToggleButton.Enabled=true;

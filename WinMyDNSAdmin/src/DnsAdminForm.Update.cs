@@ -97,8 +97,8 @@ namespace WinMyDNSAdmin {
                 }
                 request = request + "HOSTNAME=" + HostNameTextBox.Text.Trim() + "\n";
                 request = request + "ACTION=QUERY\n";
-                request = request + "USER=" + settings.hf() + "\n";
-                request = request + "PASS=" + settings.hg() + "\n";
+                request = request + "USER=" + settings.UpdateUser() + "\n";
+                request = request + "PASS=" + settings.UpdatePassword() + "\n";
 
                 IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(localhost), Convert.ToInt32(dotted_decimal));
                 using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
@@ -146,7 +146,7 @@ namespace WinMyDNSAdmin {
                     MessageBox.Show("Error updating MyDNS entry.");
                     return "";
                 }
-                settings.gr(output);
+                settings.KeepReply(output);
                 MessageBox.Show("MyDNS.com updated successfully");
             } catch (Exception e) {
                 MessageBox.Show(e.Message);

@@ -162,9 +162,9 @@ namespace WinMyDNS.Tests
 			foreach (string field in new[] { "listenerThreads", "tcpThreads" })
 				foreach (Thread thread in Private.Get<Thread[]>(this, field) ?? new Thread[0])
 					thread?.Join();
-			Private.Get<Thread>(this, "cleanupThread")?.Join();
+			Private.Get<Thread>(this, "workerThread")?.Join();
 		}
-		public Hashtable Cache => Private.Get<Hashtable>(this, "PendingSessions");
+		public Hashtable Cache => Private.Get<Hashtable>(this, "ZoneCache");
 	}
 
 	/// <summary>
