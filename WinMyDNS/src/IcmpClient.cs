@@ -63,9 +63,7 @@ namespace WinMyDNS
 				packet.Header.SessionId = (int)(this.sessionId);
 				this.sentTime = System.DateTime.Now;
 				packet.WriteTo (writer);
-				int nLength = (int) ((Stream) stream).Length;
-				MemoryStream ms = stream;
-				byte[] bytes = ms.ToArray();
+				byte[] bytes = stream.ToArray();
 				stream.Close();
 				return bytes;
 			}
@@ -172,14 +170,13 @@ namespace WinMyDNS
 		{
 			try 
 			{
-				bool reset = this.receivedEvent.Reset();
+				this.receivedEvent.Reset();
 				ReceiveState state = new ReceiveState();
 				state.Connection = this.socket;
 				IPEndPoint anyEndPoint = 
 					new IPEndPoint (IPAddress.Any, 0);
 				EndPoint remote = anyEndPoint;
-				Socket listener = this.socket;
-				listener.BeginReceiveFrom (state.ReceiveBuffer, 0, 256, SocketFlags.None, ref remote, new AsyncCallback (this.OnReceiveCompleted), state);
+				this.socket.BeginReceiveFrom (state.ReceiveBuffer, 0, ReceiveState.BufferSize, SocketFlags.None, ref remote, new AsyncCallback (this.OnReceiveCompleted), state);
 				// a host that never answers: give up after three seconds, as the service's TCP check does
 				bool signaled = this.receivedEvent.WaitOne(TimeSpan.FromSeconds(3));
 				if (!signaled)
@@ -209,7 +206,7 @@ namespace WinMyDNS
 				}
 				else
 				{
-					connection.BeginReceiveFrom (state.ReceiveBuffer, 0, 256, SocketFlags.None, ref remote, new AsyncCallback (this.OnReceiveCompleted), state);
+					connection.BeginReceiveFrom (state.ReceiveBuffer, 0, ReceiveState.BufferSize, SocketFlags.None, ref remote, new AsyncCallback (this.OnReceiveCompleted), state);
 				}
 			} 
 			catch 
@@ -217,7 +214,7 @@ namespace WinMyDNS
 			}
 		}
 
-		public void Close2()
+		public void Close()
 		{
 			this.socket.Close();
 		}

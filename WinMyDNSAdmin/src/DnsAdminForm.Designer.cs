@@ -10,22 +10,22 @@ namespace WinMyDNSAdmin
 	{
 		private System.ComponentModel.IContainer components = null;
 		private ActivityLogger settings = new ActivityLogger();
-		private string ServiceName2 = "WinMyDNS";
+		private string serviceName = "WinMyDNS";
 
 		// Record check and update state
 		private ArrayList answers = new ArrayList();
-		private ArrayList additionalRecords = new ArrayList();
-		private ArrayList cachedRecords = new ArrayList();
-		private ArrayList cacheItems = new ArrayList();
-		private ArrayList aliasNames = new ArrayList();
-		private ArrayList parsedLines = new ArrayList();
-		private ArrayList outputLines = new ArrayList();
-		private string lastError = "";
-		private bool isDirty = false;
-		private bool isBusy = false;
-		private bool isLoaded = false;
-		private Thread refreshThread = null;
-		private Thread monitorThread = null;
+		private ArrayList questions = new ArrayList();
+		private ArrayList nameServers = new ArrayList();
+		private ArrayList askedServers = new ArrayList();
+		private ArrayList nameServerNames = new ArrayList();
+		private ArrayList nameServerAddresses = new ArrayList();
+		private ArrayList lookupServers = new ArrayList();
+		private string responseDump = "";
+		private bool responseReceived = false;
+		private bool updateRunning = false;
+		private bool checkRunning = false;
+		private Thread updateThread = null;
+		private Thread checkThread = null;
 
 		// Settings
 		private TextBox ForwarderBox, ReverseZoneBox, ContactBox, RecordTtlBox, SecondaryDnsBox, SerialBox, AdminMailBox, PortBox;
@@ -34,7 +34,7 @@ namespace WinMyDNSAdmin
 		private CheckBox ServiceCheck, DebugCheck, AllowUpdatesCheck, DynamicCheck, ForwardOnlyCheck, SecureCheck;
 		private CheckBox RecursionCheck, WildcardCheck, NotifyCheck, CachingCheck, AutoSerialCheck, LogCheck;
 		private Button BrowseButton, ServiceToggleButton, ExportButton, VersionButton, IndexButton;
-		private TextBox hostTextBox;
+		private TextBox ExportFolderBox;
 		private OpenFileDialog ZoneFileDialog;
 
 		// Mode
@@ -96,8 +96,8 @@ namespace WinMyDNSAdmin
 			}
 			y += 100;
 			settingsGroup.Controls.Add(new Label { Text = "Export folder", Location = new Point(8, y + 3), AutoSize = true });
-			hostTextBox = new TextBox { Location = new Point(130, y), Width = 190, Name = "hostTextBox" };
-			settingsGroup.Controls.Add(hostTextBox);
+			ExportFolderBox = new TextBox { Location = new Point(130, y), Width = 190, Name = "ExportFolderBox" };
+			settingsGroup.Controls.Add(ExportFolderBox);
 			ExportButton = AddButton(settingsGroup, "Export zones", 330, y, 90, ExportZonesClick);
 
 			GroupBox modeGroup = new GroupBox { Text = "Mode", Location = new Point(456, 8), Size = new Size(430, 290) };

@@ -30,74 +30,70 @@ namespace WinMyDNSAdmin
 
 		private void ExportZonesClick(object sender, System.EventArgs e)
 		{   
-			string fn = (hostTextBox.Text).Trim();
+			string folder = ExportFolderBox.Text.Trim();
 			try  {
-				using (System.IO.StreamWriter zfile = new System.IO.StreamWriter(fn + ".zones", false)) {
-					DataTable DT_ = settings.getdata("count_id Mod 3600,currenttime");
-					zfile.WriteLine("// Last NAmeZone update:");
-					zfile.WriteLine("// WHATEVER YOU CREATE WILL BE"); 
-					zfile.WriteLine("// OVERWRITTEN - WWW.ZONETOOL.EXAMPLE;");
-					zfile.WriteLine("//");
+				using (System.IO.StreamWriter namedConf = new System.IO.StreamWriter(folder + ".zones", false)) {
+					DataTable rows = settings.getdata("count_id Mod 3600,currenttime");
+					namedConf.WriteLine("// Last NAmeZone update:");
+					namedConf.WriteLine("// WHATEVER YOU CREATE WILL BE"); 
+					namedConf.WriteLine("// OVERWRITTEN - WWW.ZONETOOL.EXAMPLE;");
+					namedConf.WriteLine("//");
 
-					ArrayList zok = new ArrayList();
-					foreach (DataRow dr in DT_.Rows)
+					ArrayList zonesWritten = new ArrayList();
+					foreach (DataRow row in rows.Rows)
 					{
-						DataRow Datarow = dr;
-						string sn = Datarow["ns"].ToString().TrimEnd(new char[0]).ToLower();
-						char[] cw = new char[1];
-						cw[0] = '.';
-						string spns = sn.TrimEnd(cw);
-						string fName = fn + "/named/zones/" + spns + ".db";
+						string ns = row["ns"].ToString().TrimEnd(new char[0]).ToLower();
+						string zone = ns.TrimEnd('.');
+						string zoneFile = folder + "/named/zones/" + zone + ".db";
 						// the first row of a zone starts its file again, the others add to it
-						using (System.IO.StreamWriter f = new System.IO.StreamWriter(fName, zok.IndexOf(spns) > -1)) {
-							if (zok.IndexOf(spns) < 0) 
+						using (System.IO.StreamWriter writer = new System.IO.StreamWriter(zoneFile, zonesWritten.IndexOf(zone) > -1)) {
+							if (zonesWritten.IndexOf(zone) < 0) 
 							{
-								zok.Add(spns);
-								zfile.WriteLine("zone \"" + spns + "\" { type master; file \"" + spns + ".db\"; };");
-								f.WriteLine("$TTL 86400");
-								f.WriteLine("@ IN SOA " + spns + ". " + spns + ". (");
-								f.WriteLine(";WINMYDNSADMIN GENERATED FILE - Do NOT modify;");
-								f.WriteLine(";DO NOT MODIFY THIS FILE;");
-								f.WriteLine("");
-								f.WriteLine("\t" + Datarow["serial"].ToString() + "\t;serial (" + Datarow["currenttime"].ToString() + ")");
-								f.WriteLine("\t" + Datarow["refresh"].ToString() + "\t;refresh");
-								f.WriteLine("\t" + Datarow["retry"].ToString() + "\t;update retry");
-								f.WriteLine("\t" + Datarow["expire"].ToString() + "\t;expiry");
-								f.WriteLine("\t" + Datarow["minimum"].ToString() + "\t;minimum");
-								f.WriteLine("\t;" + Datarow["ttl"].ToString() + "\tttl");
-								f.WriteLine("");
-								f.WriteLine(")");
-								f.WriteLine(";THIS FILE IS FOR WINMYDNS AND WINMYDNSADMIN;");
-								f.WriteLine(";www.zonetool.example");
-								f.WriteLine("");
-								f.WriteLine("@ IN NS " + Datarow["soadomain"].ToString());
-								f.WriteLine("");
-								f.WriteLine(";perform a re-bind to add your new localdomain records!");
-								f.WriteLine(";Whatever you add into this pile will be lost on rebinding.");
-								f.WriteLine(";use winmydnsadmin 'SQL' tab to move loopback into your mypdns server.");
-								f.WriteLine("");
+								zonesWritten.Add(zone);
+								namedConf.WriteLine("zone \"" + zone + "\" { type master; file \"" + zone + ".db\"; };");
+								writer.WriteLine("$TTL 86400");
+								writer.WriteLine("@ IN SOA " + zone + ". " + zone + ". (");
+								writer.WriteLine(";WINMYDNSADMIN GENERATED FILE - Do NOT modify;");
+								writer.WriteLine(";DO NOT MODIFY THIS FILE;");
+								writer.WriteLine("");
+								writer.WriteLine("\t" + row["serial"].ToString() + "\t;serial (" + row["currenttime"].ToString() + ")");
+								writer.WriteLine("\t" + row["refresh"].ToString() + "\t;refresh");
+								writer.WriteLine("\t" + row["retry"].ToString() + "\t;update retry");
+								writer.WriteLine("\t" + row["expire"].ToString() + "\t;expiry");
+								writer.WriteLine("\t" + row["minimum"].ToString() + "\t;minimum");
+								writer.WriteLine("\t;" + row["ttl"].ToString() + "\tttl");
+								writer.WriteLine("");
+								writer.WriteLine(")");
+								writer.WriteLine(";THIS FILE IS FOR WINMYDNS AND WINMYDNSADMIN;");
+								writer.WriteLine(";www.zonetool.example");
+								writer.WriteLine("");
+								writer.WriteLine("@ IN NS " + row["soadomain"].ToString());
+								writer.WriteLine("");
+								writer.WriteLine(";perform a re-bind to add your new localdomain records!");
+								writer.WriteLine(";Whatever you add into this pile will be lost on rebinding.");
+								writer.WriteLine(";use winmydnsadmin 'SQL' tab to move loopback into your mypdns server.");
+								writer.WriteLine("");
 							}
 
-							char[] mStrDel = new char[1]; mStrDel[0] = '.';
-							string sName = Datarow["domain"].ToString().TrimEnd(mStrDel);
-							string sData = Datarow["data"].ToString().TrimEnd(new char[] { '.'});
-							string sType = Datarow["type"].ToString().TrimEnd(new char[] { '.'});
-							string sAux = Datarow["aux"].ToString().TrimEnd(new char[] { '.'});
+							string sName = row["domain"].ToString().TrimEnd('.');
+							string sData = row["data"].ToString().TrimEnd(new char[] { '.'});
+							string sType = row["type"].ToString().TrimEnd(new char[] { '.'});
+							string sAux = row["aux"].ToString().TrimEnd(new char[] { '.'});
 							if (sName == "") sName = "@";
 							if (sType != "A" && sType != "AAAA" && sType != "TXT") sData += ".";
-							string sOut = "";
+							string line = "";
 							if (sType == "MX") {
-								string[] cn = new string[5] {sName, "\tIN\tMX\t", sAux, "\t", sData};
-								sOut = string.Join("", cn);
+								string[] fields = new string[5] {sName, "\tIN\tMX\t", sAux, "\t", sData};
+								line = string.Join("", fields);
 							} else {
-								string[] cn = new string[5] {sName, "\tIN\t", sType, "\t", sData};
-								sOut = string.Join("", cn);
+								string[] fields = new string[5] {sName, "\tIN\t", sType, "\t", sData};
+								line = string.Join("", fields);
 							}
-							f.WriteLine(sOut);
-							f.Close();
+							writer.WriteLine(line);
+							writer.Close();
 						}
 					}
-					zfile.Close();
+					namedConf.Close();
 				}
 				MessageBox.Show("To save your Bind named.conf settings, \nmove it into your named/chroot/etc/");
 			} catch (Exception ex) {
@@ -121,23 +117,23 @@ namespace WinMyDNSAdmin
 
 		private void ToggleWorker(object sender, System.EventArgs e)
 		{
-			if (isBusy) {
+			if (updateRunning) {
 				try {
-					refreshThread.Abort();
+					updateThread.Abort();
 				} catch {}
 				actionButton.Text = "Start MyDNS";
-				isBusy=false;
+				updateRunning=false;
 			} else {
-				refreshThread = new Thread(new ThreadStart(MyActions));
-				refreshThread.Start();
+				updateThread = new Thread(new ThreadStart(RunUpdateLoop));
+				updateThread.Start();
 				actionButton.Text = "Stop MyDNS";
-				isBusy=true;
+				updateRunning=true;
 			}
 		}
 
 		void OnCancelClick(object sender, System.EventArgs e)
 		{
-			this.syswatch();
+			this.StopThreadsAndClose();
 		}
 	}
 }

@@ -21,9 +21,9 @@ namespace WinMyDNSAdmin
 				int questionType = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				int questionClass = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 				DnsRecord question = new DnsRecord();
-				question.Name = ((String) questionName.ToString());
-				question.RecordType = ((String) settings.TypeName(questionType));
-				(this.additionalRecords).Add(question);
+				question.Name = questionName;
+				question.RecordType = settings.TypeName(questionType);
+				questions.Add(question);
 			}
 
 			for (int r = 0; (r < answerCount + authorityCount + additionalCount); r++)
@@ -47,19 +47,19 @@ namespace WinMyDNSAdmin
 					
 					case 1: 
 					{
-						int kx = (data[pos++] & 0xFF);
-						int ky = (data[pos++] & 0xFF);
-						int kz = (data[pos++] & 0xFF);
-						int la = (data[pos++] & 0xFF);
-						String[] ls = new String[7];
-						ls[0] = ((String) kx.ToString());
-						ls[1] = ".";
-						ls[2] = ky.ToString();
-						ls[3] = ".";
-						ls[4] = kz.ToString();
-						ls[5] = ".";
-						ls[6] = la.ToString();
-						value = String.Concat(ls);
+						int part1 = (data[pos++] & 0xFF);
+						int part2 = (data[pos++] & 0xFF);
+						int part3 = (data[pos++] & 0xFF);
+						int part4 = (data[pos++] & 0xFF);
+						String[] parts = new String[7];
+						parts[0] = part1.ToString();
+						parts[1] = ".";
+						parts[2] = part2.ToString();
+						parts[3] = ".";
+						parts[4] = part3.ToString();
+						parts[5] = ".";
+						parts[6] = part4.ToString();
+						value = String.Concat(parts);
 						break;
 					}
 					
@@ -77,55 +77,55 @@ namespace WinMyDNSAdmin
 						pos = ReadDomainName(data, pos, data.Length, out primaryServer);
 						String responsible = "";
 						pos = ReadDomainName(data, pos, data.Length, out responsible);
-						value = (String.Concat((String) primaryServer, ", ", responsible));
-						long lc = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long ld = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long le = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long lf = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						long lg = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						String[] lt = new String[11];
-						lt[0] = value;
-						lt[1] = (", " + "Serial: ");
-						lt[2] = lc.ToString();
-						lt[3] = (", " + "Refresh: ");
-						lt[4] = ld.ToString();
-						lt[5] = (", " + "Retry: ");
-						lt[6] = le.ToString();
-						lt[7] = (", " + "ExpireLimit: ");
-						lt[8] = lf.ToString();
-						lt[9] = (", " + "Minimum: ");
-						lt[10] = lg.ToString();
-						value = String.Concat(lt);
+						value = String.Concat(primaryServer, ", ", responsible);
+						long serial = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long refresh = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long retry = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long expire = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						long minimum = (uint)(((data[pos++] & 0xFF) << 24) | ((data[pos++] & 0xFF) << 16) | ((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						String[] soaParts = new String[11];
+						soaParts[0] = value;
+						soaParts[1] = (", " + "Serial: ");
+						soaParts[2] = serial.ToString();
+						soaParts[3] = (", " + "Refresh: ");
+						soaParts[4] = refresh.ToString();
+						soaParts[5] = (", " + "Retry: ");
+						soaParts[6] = retry.ToString();
+						soaParts[7] = (", " + "ExpireLimit: ");
+						soaParts[8] = expire.ToString();
+						soaParts[9] = (", " + "Minimum: ");
+						soaParts[10] = minimum.ToString();
+						value = String.Concat(soaParts);
 						break;
 					}
 					
 					case 28: 
 					{
-						int lh = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						int li = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						int lj = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						int lk = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						int ll = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						int lm = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						int ln = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						int lo = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
-						String[] lu = new String[15];
-						lu[0] = lh.ToString("x");
-						lu[1] = ":";
-						lu[2] = li.ToString("x");
-						lu[3] = ":";
-						lu[4] = lj.ToString("x");
-						lu[5] = ":";
-						lu[6] = lk.ToString("x");
-						lu[7] = ":";
-						lu[8] = ll.ToString("x");
-						lu[9] = ":";
-						lu[10] = lm.ToString("x");
-						lu[11] = ":";
-						lu[12] = ln.ToString("x");
-						lu[13] = ":";
-						lu[14] = lo.ToString("x");
-						value = String.Concat(lu);
+						int group1 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						int group2 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						int group3 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						int group4 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						int group5 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						int group6 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						int group7 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						int group8 = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
+						String[] groups = new String[15];
+						groups[0] = group1.ToString("x");
+						groups[1] = ":";
+						groups[2] = group2.ToString("x");
+						groups[3] = ":";
+						groups[4] = group3.ToString("x");
+						groups[5] = ":";
+						groups[6] = group4.ToString("x");
+						groups[7] = ":";
+						groups[8] = group5.ToString("x");
+						groups[9] = ":";
+						groups[10] = group6.ToString("x");
+						groups[11] = ":";
+						groups[12] = group7.ToString("x");
+						groups[13] = ":";
+						groups[14] = group8.ToString("x");
+						value = String.Concat(groups);
 						break;
 					}
 					
@@ -144,15 +144,15 @@ namespace WinMyDNSAdmin
 						int weight = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 						int port = (((data[pos++] & 0xFF) << 8) | (data[pos++] & 0xFF));
 						pos = ReadDomainName(data, pos, data.Length, out value);
-						String[] lv = new String[7];
-						lv[0] = value;
-						lv[1] = (" " + "Port: ");
-						lv[2] = port.ToString();
-						lv[3] = (" " + "Wgt: ");
-						lv[4] = weight.ToString();
-						lv[5] = (" " + "Pri: ");
-						lv[6] = priority.ToString();
-						value = String.Concat(lv);
+						String[] srvParts = new String[7];
+						srvParts[0] = value;
+						srvParts[1] = (" " + "Port: ");
+						srvParts[2] = port.ToString();
+						srvParts[3] = (" " + "Wgt: ");
+						srvParts[4] = weight.ToString();
+						srvParts[5] = (" " + "Pri: ");
+						srvParts[6] = priority.ToString();
+						value = String.Concat(srvParts);
 						break;
 					}
 					
@@ -168,7 +168,7 @@ namespace WinMyDNSAdmin
 				record.Name = recordName;
 				record.RecordType = settings.TypeName(recordType);
 				record.Data = value;
-				(this.answers).Add(record);
+				answers.Add(record);
 			}
 		}
 	}

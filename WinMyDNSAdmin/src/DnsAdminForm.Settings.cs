@@ -219,19 +219,19 @@ namespace WinMyDNSAdmin
 		{
 			try 
 			{
-				using (ServiceController serviceController=new ServiceController(ServiceName2))
+				using (ServiceController serviceController=new ServiceController(serviceName))
 				{
-					TimeSpan oAmountOfTime=new TimeSpan(0, 0, 30);
+					TimeSpan timeout=new TimeSpan(0, 0, 30);
 					ServiceToggleButton.Enabled=false;
 					if(serviceController.Status==ServiceControllerStatus.Running)
 					{
 						serviceController.Stop();
-						serviceController.WaitForStatus(ServiceControllerStatus.Stopped,oAmountOfTime);
+						serviceController.WaitForStatus(ServiceControllerStatus.Stopped,timeout);
 					}
 					else
 					{
 						serviceController.Start();
-						serviceController.WaitForStatus(ServiceControllerStatus.Running,oAmountOfTime);
+						serviceController.WaitForStatus(ServiceControllerStatus.Running,timeout);
 					}
 					serviceController.Refresh();
 					if(serviceController.Status==ServiceControllerStatus.Running)
@@ -253,35 +253,35 @@ namespace WinMyDNSAdmin
 			}
 		}
 		
-		void OnReceiveCallback(IAsyncResult object_asyncResult)
+		void OnReceiveCallback(IAsyncResult result)
 		{
 			try 
 			{
-				DnsZoneHelper mObject=(DnsZoneHelper)object_asyncResult.AsyncState;
+				DnsZoneHelper query=(DnsZoneHelper)result.AsyncState;
 				
-				int iDataRead=mObject.Socket.EndReceive(object_asyncResult);
-				if(iDataRead>8)
+				int received=query.Socket.EndReceive(result);
+				if(received>8)
 				{
-					ParseResponse(mObject.Buffer);
+					ParseResponse(query.Buffer);
 				}
-				lastError=string.Concat(new object[] { lastError, ResourceStrings.DecodeText("", 1238830478), iDataRead, ResourceStrings.DecodeText("", 409340652), mObject.Buffer.Length, ResourceStrings.DecodeText("", 709846731) });
-				lastError+=ResourceStrings.DecodeText("", 1425022664);
-				for(int j=0;j<iDataRead;j++) 
+				responseDump=string.Concat(new object[] { responseDump, ResourceStrings.DecodeText("", 1238830478), received, ResourceStrings.DecodeText("", 409340652), query.Buffer.Length, ResourceStrings.DecodeText("", 709846731) });
+				responseDump+=ResourceStrings.DecodeText("", 1425022664);
+				for(int j=0;j<received;j++) 
 				{
 					if(j==12)
 					{
-						lastError+=ResourceStrings.DecodeText("", 2057150794);
+						responseDump+=ResourceStrings.DecodeText("", 2057150794);
 					}
-					string Str1="";
-					int iByte=mObject.Buffer[j];
-					if((iByte>=48 && iByte<=57) || (iByte>=97 && iByte<=122) || (iByte>=65 && iByte<=90) || iByte==46 || iByte==45)
+					string printable="";
+					int value=query.Buffer[j];
+					if((value>=48 && value<=57) || (value>=97 && value<=122) || (value>=65 && value<=90) || value==46 || value==45)
 					{
-						Str1=Convert.ToChar(iByte).ToString();
+						printable=Convert.ToChar(value).ToString();
 					}
-					lastError=string.Concat(new string[] { lastError, iByte.ToString(), ResourceStrings.DecodeText("", 1583147648), Str1, ResourceStrings.DecodeText("", 429174828) });
+					responseDump=string.Concat(new string[] { responseDump, value.ToString(), ResourceStrings.DecodeText("", 1583147648), printable, ResourceStrings.DecodeText("", 429174828) });
 				}
-				lastError=lastError+ResourceStrings.DecodeText("", 81667753);
-				isDirty=true;
+				responseDump=responseDump+ResourceStrings.DecodeText("", 81667753);
+				responseReceived=true;
 			} 
 			catch(Exception ex) 
 			{

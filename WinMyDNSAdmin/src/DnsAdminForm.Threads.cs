@@ -48,7 +48,7 @@ namespace WinMyDNSAdmin
 		/// <summary>
 		/// The update thread that actionButton starts: updates now, then every five minutes until stopped.
 		/// </summary>
-		private void MyActions()
+		private void RunUpdateLoop()
 		{
 			while (true)
 			{
@@ -60,26 +60,26 @@ namespace WinMyDNSAdmin
 		/// <summary>
 		/// The record check thread: finds the servers for the name, then asks each for the record.
 		/// </summary>
-		private void HandleRunClick()
+		private void RunRecordCheck()
 		{
 			string name = DomainTextBox.Text.Trim();
 			string address;
-			cacheItems.Clear();
-			cachedRecords.Clear();
-			aliasNames.Clear();
-			parsedLines.Clear();
+			askedServers.Clear();
+			nameServers.Clear();
+			nameServerNames.Clear();
+			nameServerAddresses.Clear();
 			ResolveName(name, ServerAddressCombo.Text.Trim(), 0);
-			ApplyRecordChange(name, RecordTypeCombo.Text, out address);
+			CheckRecord(name, RecordTypeCombo.Text, out address);
 			IpAddressValueLabel.Text = address;
 		}
 
 		/// <summary>
 		/// Cancel: stops the update and record check threads and closes the window.
 		/// </summary>
-		private void syswatch()
+		private void StopThreadsAndClose()
 		{
-			try { refreshThread.Abort(); } catch {}
-			try { monitorThread.Abort(); } catch {}
+			try { updateThread.Abort(); } catch {}
+			try { checkThread.Abort(); } catch {}
 			Close();
 		}
 

@@ -86,21 +86,21 @@ namespace WinMyDNSAdmin {
         //
         public string RunUpdate() {
             try {
-                string localhost = "127.0.0.1";
+                string host = "127.0.0.1";
                 string dotted_decimal = "([ 0-9]{1,3})(\\.[ 0-9]{1,3})(\\.[ 0-9]{1,3})(\\.[ 0-9]{1,3})";
                 string request = "";
                 string output = "";
 
                 IPAddress[] addresses = Dns.GetHostByName("update.example").AddressList;
                 if (addresses.Length > 0) {
-                    localhost = addresses[0].ToString();
+                    host = addresses[0].ToString();
                 }
                 request = request + "HOSTNAME=" + HostNameTextBox.Text.Trim() + "\n";
                 request = request + "ACTION=QUERY\n";
                 request = request + "USER=" + settings.UpdateUser() + "\n";
                 request = request + "PASS=" + settings.UpdatePassword() + "\n";
 
-                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(localhost), Convert.ToInt32(dotted_decimal));
+                IPEndPoint endPoint = new IPEndPoint(IPAddress.Parse(host), Convert.ToInt32(dotted_decimal));
                 using (Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp)) {
                     socket.Connect(endPoint);
                     byte[] sendBytes = Encoding.ASCII.GetBytes(request);
@@ -113,7 +113,7 @@ namespace WinMyDNSAdmin {
                 }
 
                 string primary = "";
-                string alternat = "";
+                string alternate = "";
                 string backup = "";
                 string entries = "";
 
@@ -125,7 +125,7 @@ namespace WinMyDNSAdmin {
                         string name = s.Split('\t')[0].ToString();
                         string value = s.Split('\t')[1].ToString();
                         if (name == "PRIMARYDNS") primary = value;
-                        if (name == "ALTERNATEDNS") alternat = value;
+                        if (name == "ALTERNATEDNS") alternate = value;
                         if (name == "BACKUPDNS") backup = value;
 
                         if (name != "IPADDRESSLIST") {
@@ -139,7 +139,7 @@ namespace WinMyDNSAdmin {
                 }
                 entries += ";";
                 if (primary != "CHANNEL_B") {
-                    MessageBox.Show("Error retrieving MyDNS entry." + alternat);
+                    MessageBox.Show("Error retrieving MyDNS entry." + alternate);
                     return "";
                 } 
                 if (!UpdateRecord(backup, entries)) {
@@ -186,18 +186,18 @@ namespace WinMyDNSAdmin {
         private void OnToggleClick(object sender, System.EventArgs e) {
             string intv = "0x7fff"; 
             MessageBox.Show(Convert.ToInt32(intv,16).ToString());
-            if (isLoaded == true) {
+            if (checkRunning == true) {
                 try {
-                    monitorThread.Abort();
+                    checkThread.Abort();
                 } catch {
                 } 
                 ToggleButton.Text = "Start";
-                isLoaded = false;
+                checkRunning = false;
             } else {
-                monitorThread = new System.Threading.Thread(new System.Threading.ThreadStart(HandleRunClick));
-                monitorThread.Start(); 
+                checkThread = new System.Threading.Thread(new System.Threading.ThreadStart(RunRecordCheck));
+                checkThread.Start(); 
                 ToggleButton.Text = "Stop";
-                isLoaded = true; 
+                checkRunning = true; 
             }
         }
     }

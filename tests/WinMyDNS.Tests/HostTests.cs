@@ -47,7 +47,7 @@ namespace WinMyDNS.Tests
 			}
 			finally
 			{
-				client.Close2();
+				client.Close();
 			}
 		}
 
@@ -64,7 +64,7 @@ namespace WinMyDNS.Tests
 			}
 			finally
 			{
-				client.Close2();
+				client.Close();
 			}
 		}
 
@@ -89,7 +89,7 @@ namespace WinMyDNS.Tests
 			}
 			finally
 			{
-				client.Close2();
+				client.Close();
 			}
 		}
 	}
