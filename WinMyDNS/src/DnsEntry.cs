@@ -11,7 +11,7 @@ namespace WinMyDNS {
 		/// <summary>
 		/// Start step in "mysql" mode: checks the database and keeps its version in Text.
 		/// </summary>
-		public void ad(ActivityLogger logger)
+		public void CheckDatabase(ActivityLogger logger)
 		{
 			try
 			{

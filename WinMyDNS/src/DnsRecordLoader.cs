@@ -8,7 +8,7 @@ namespace WinMyDNS
 	/// </summary>
 	public class DnsRecordLoader
 	{
-		public void ac(ActivityLogger logger)
+		public void LogRecordCounts(ActivityLogger logger)
 		{
 			try
 			{

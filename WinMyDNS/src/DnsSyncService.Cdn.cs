@@ -55,10 +55,10 @@ namespace WinMyDNS
 
                                      ZoneAuthority stuUpdate = new ZoneAuthority();
 
-                                     stuUpdate.Network = Convert.ToInt64(list[0].ToString());
-                                     stuUpdate.PrefixLength = Convert.ToInt32(list[1].ToString());
-                                     stuUpdate.View = Convert.ToInt32(list[2].ToString());
-                                     stuUpdate.Address = list[3].ToString();
+                                     stuUpdate.Network = Convert.ToInt64(list[0]);
+                                     stuUpdate.PrefixLength = Convert.ToInt32(list[1]);
+                                     stuUpdate.View = Convert.ToInt32(list[2]);
+                                     stuUpdate.Address = list[3];
 
                                      nodeList.Add(stuUpdate);
                                      x = x + 1;

@@ -30,7 +30,7 @@ namespace WinMyDNS
                 }
                 int queryType = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
                 int queryClass = ((array[i++] & 0xFF) << 8) | (array[i++] & 0xFF);
-                query.QueryName = questionName.ToString();
+                query.QueryName = questionName;
                 query.QueryType = queryType;
                 query.QueryClass = queryClass;
             }
@@ -132,8 +132,8 @@ namespace WinMyDNS
                         }
                 }
                 CacheSettings resource = new CacheSettings();
-                resource.Name = name.ToString();
-                resource.Data = value.ToString();
+                resource.Name = name;
+                resource.Data = value;
                 resource.Priority = preference;
                 resource.Ttl = ttl.ToString();
                 resource.Type = recordType.ToString();

@@ -59,20 +59,20 @@ namespace WinMyDNS
 
 		public void RefreshHostData()
 		{
-			ArrayList arrayList = new ArrayList();
+			ArrayList listedAddresses = new ArrayList();
 			try
 			{
 				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1214325321)));
-				string empty = "";
+				string offlineList = "";
 				for (int i = 0; i < addresses.Count; i++)
 				{
-					if (empty == "")
+					if (offlineList == "")
 					{
-						empty = string.Intern(ResourceStrings.DecodeText("", 586018602)) + addresses[i].ToString() + string.Intern(ResourceStrings.DecodeText("", 713182607));
+						offlineList = string.Intern(ResourceStrings.DecodeText("", 586018602)) + addresses[i].ToString() + string.Intern(ResourceStrings.DecodeText("", 713182607));
 					}
 					else
 					{
-						empty = empty + string.Intern(ResourceStrings.DecodeText("", 1962174190)) + addresses[i].ToString() + string.Intern(ResourceStrings.DecodeText("", 786355850));
+						offlineList = offlineList + string.Intern(ResourceStrings.DecodeText("", 1962174190)) + addresses[i].ToString() + string.Intern(ResourceStrings.DecodeText("", 786355850));
 					}
 				}
 				string message = string.Intern(ResourceStrings.DecodeText("", 770238808));
@@ -83,9 +83,9 @@ namespace WinMyDNS
 				catch
 				{
 				}
-				if (empty != "")
+				if (offlineList != "")
 				{
-					message = string.Intern(ResourceStrings.DecodeText("", 1441175613)) + empty + string.Intern(ResourceStrings.DecodeText("", 1672312214));
+					message = string.Intern(ResourceStrings.DecodeText("", 1441175613)) + offlineList + string.Intern(ResourceStrings.DecodeText("", 1672312214));
 					try
 					{
 						if (ServerMode == string.Intern(ResourceStrings.DecodeText("", 123608033))) logger.WriteConsole(message); else logger.WriteLog(message);
@@ -111,7 +111,7 @@ namespace WinMyDNS
 						IPEndPoint ipEndPoint = new IPEndPoint(IPAddress.Parse(logger.ResolveAddress(dataTable.Rows[j][string.Intern(ResourceStrings.DecodeText("", 162981183))].ToString())), Convert.ToInt32(dataTable.Rows[j][string.Intern(ResourceStrings.DecodeText("", 997425572))].ToString()));
 						endPoints.Add(ipEndPoint);
 						hostNames.Add(dataTable.Rows[j][string.Intern(ResourceStrings.DecodeText("", 1427355619))].ToString());
-						arrayList.Add(dataTable.Rows[j][string.Intern(ResourceStrings.DecodeText("", 302405133))].ToString());
+						listedAddresses.Add(dataTable.Rows[j][string.Intern(ResourceStrings.DecodeText("", 302405133))].ToString());
 					}
 					catch (Exception ex)
 					{
@@ -120,7 +120,7 @@ namespace WinMyDNS
 				}
 				for (int k = addresses.Count - 1; k > -1; k--)
 				{
-					if (arrayList.IndexOf(addresses[k]) < 0)
+					if (listedAddresses.IndexOf(addresses[k]) < 0)
 					{
 						addresses.RemoveAt(k);
 					}
@@ -179,7 +179,7 @@ namespace WinMyDNS
 					while ((line = streamReader.ReadLine()) != null)
 					{
 						string[] array = line.Split('|');
-						addresses.Add(array[0].ToString());
+						addresses.Add(array[0]);
 						count++;
 					}
 					streamReader.Close();
@@ -262,11 +262,11 @@ namespace WinMyDNS
 							break;
 						}
 						ZoneAuthority zoneAuthority = new ZoneAuthority();
-						string[] array2 = array[1].ToString().Split('.');
+						string[] array2 = array[1].Split('.');
 						zoneAuthority.Network = (Convert.ToInt64(array2[0]) << 24) | (Convert.ToInt64(array2[1]) << 16) | (Convert.ToInt64(array2[2]) << 8) | Convert.ToInt64(array2[3]);
-						zoneAuthority.PrefixLength = Convert.ToInt32(array[2].ToString());
-						zoneAuthority.View = Convert.ToInt32(array[3].ToString());
-						zoneAuthority.Address = array[1].ToString();
+						zoneAuthority.PrefixLength = Convert.ToInt32(array[2]);
+						zoneAuthority.View = Convert.ToInt32(array[3]);
+						zoneAuthority.Address = array[1];
 						nodeList.Add(zoneAuthority);
 						count++;
 					}

@@ -98,7 +98,7 @@ namespace WinMyDNS
 					try
 					{
 						int file_count = Directory.GetFiles(log_directory).Length;
-						if (file_count > Convert.ToInt32(7))
+						if (file_count > 7)
 						{
 							string[] files = Directory.GetFiles(log_directory);
 							for (int i = 0; i < files.Length; i++)
@@ -106,7 +106,7 @@ namespace WinMyDNS
 								String filename = files[i];
 								DateTime lastWriteTime = File.GetLastWriteTime(filename);
 								DateTime now = DateTime.Now;
-								if (lastWriteTime < now.AddDays(-Convert.ToInt32(7)) && filename.IndexOf("_log") > 5)
+								if (lastWriteTime < now.AddDays(-7) && filename.IndexOf("_log") > 5)
 									File.Delete(filename);
 							}
 						}
@@ -138,7 +138,7 @@ namespace WinMyDNS
 				catch (Exception ex)
 				{
 					logger.WriteToLogFile("Error in MainWorkerCore() create service endpoint = " + ex.Message);
-					Thread.Sleep((int)(TimeSpan.FromSeconds(2).TotalMilliseconds));
+					Thread.Sleep(TimeSpan.FromSeconds(2));
 				}
 			}
 			while (true)
@@ -169,7 +169,7 @@ namespace WinMyDNS
 				catch (Exception ex)
 				{
 					logger.WriteToLogFile("Error in LocalhostWorker() create service endpoint = " + ex.Message);
-					Thread.Sleep((int)(TimeSpan.FromSeconds(2).TotalMilliseconds));
+					Thread.Sleep(TimeSpan.FromSeconds(2));
 				}
 			}
 			while (true)

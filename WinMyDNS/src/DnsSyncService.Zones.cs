@@ -9,22 +9,21 @@ namespace WinMyDNS
         public bool RefreshZones(bool isFirst)
         {
             string sql;
-            string file;
-            int i;
+            string statements;
+            int recordCount;
             string zone;
             DataTable table;
             RecordGroup group;
             int index;
             string hostname;
-            CacheSettings settings;
+            CacheSettings record;
             string path;
-            bool ret;
 
             try
             {
                 sql = "";
-                file = "";
-                i = 0;
+                statements = "";
+                recordCount = 0;
 
                 logger.writeEventLog(ResourceStrings.DecodeText("", 50872889));
                 zone = EscapeSqlValue(ZoneName);
@@ -96,16 +95,16 @@ namespace WinMyDNS
                             ZoneCache.Add(group.Record.Hostname, group);
                             MarkLoaded(group);
                             logger.WriteZoneFile(group);
-                            if (i < 20)
+                            if (recordCount < 20)
                             {
                                 logger.writeEventLog(ResourceStrings.DecodeText("", 568723503) + group.Record.Hostname + ResourceStrings.DecodeText("", 1057158525));
                             }
 
                             if (!isFirst)
                             {
-                                file = string.Concat(new string[]
+                                statements = string.Concat(new string[]
                                 {
-                                    file,
+                                    statements,
                                     ResourceStrings.DecodeText("", 234968076),
                                     zone,
                                     ResourceStrings.DecodeText("", 1538864933),
@@ -116,8 +115,8 @@ namespace WinMyDNS
                                 });
                             }
 
-                            i += group.Entries.Count;
-                            if (i > recordLimit)
+                            recordCount += group.Entries.Count;
+                            if (recordCount > recordLimit)
                             {
                                 logger.writeEventLog(ResourceStrings.DecodeText("", 451558193) + recordLimit + ResourceStrings.DecodeText("", 1885850995));
                                 return true;
@@ -142,44 +141,44 @@ namespace WinMyDNS
                             continue;
                         }
 
-                        settings = new CacheSettings();
+                        record = new CacheSettings();
                         path = dataRow[ResourceStrings.DecodeText("", 1812047207)].ToString() + ResourceStrings.DecodeText("", 1387229915) + hostname;
                         path = path.TrimStart('@');
                         path = path.ToLower().TrimEnd('.').TrimStart('.').Replace(ResourceStrings.DecodeText("", 505255804), ResourceStrings.DecodeText("", 1544756200));
                         if (EscapeMode == ResourceStrings.DecodeText("", 335131630)) path = TextHelper.encode(path);
-                        settings.Name = path;
-                        settings.Type = logger.TypeId(dataRow[ResourceStrings.DecodeText("", 351350725)].ToString()).ToString();
-                        settings.Data = dataRow[ResourceStrings.DecodeText("", 763060332)].ToString().TrimEnd('.');
-                        settings.Priority = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1780645438)].ToString());
-                        settings.Ttl = dataRow[ResourceStrings.DecodeText("", 2058990230)].ToString();
+                        record.Name = path;
+                        record.Type = logger.TypeId(dataRow[ResourceStrings.DecodeText("", 351350725)].ToString()).ToString();
+                        record.Data = dataRow[ResourceStrings.DecodeText("", 763060332)].ToString().TrimEnd('.');
+                        record.Priority = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1780645438)].ToString());
+                        record.Ttl = dataRow[ResourceStrings.DecodeText("", 2058990230)].ToString();
 
                         if (dataRow[ResourceStrings.DecodeText("", 734941540)] != null && dataRow[ResourceStrings.DecodeText("", 1801027292)].ToString() != "")
                         {
-                            settings.Weight = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1611321400)].ToString());
+                            record.Weight = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1611321400)].ToString());
                         }
 
                         if (dataRow[ResourceStrings.DecodeText("", 1681441199)] != null && dataRow[ResourceStrings.DecodeText("", 22805625)].ToString() != "")
                         {
-                            settings.Port = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1105457182)].ToString());
+                            record.Port = Convert.ToInt32(dataRow[ResourceStrings.DecodeText("", 1105457182)].ToString());
                         }
 
-                        group.Entries.Add(settings);
-                        if (i < 20)
+                        group.Entries.Add(record);
+                        if (recordCount < 20)
                         {
                             logger.writeDebugLog(string.Concat(new object[]
                             {
                                 ResourceStrings.DecodeText("", 822580870),
-                                settings.Name,
+                                record.Name,
                                 ResourceStrings.DecodeText("", 927840514),
                                 group.Record.Hostname,
                                 ResourceStrings.DecodeText("", 466463876),
-                                settings.Type,
+                                record.Type,
                                 ResourceStrings.DecodeText("", 661105026),
-                                settings.Priority,
+                                record.Priority,
                                 ResourceStrings.DecodeText("", 1736709553),
-                                settings.Ttl,
+                                record.Ttl,
                                 ResourceStrings.DecodeText("", 124953241),
-                                settings.Data,
+                                record.Data,
                                 ResourceStrings.DecodeText("", 1227750251)
                             }));
                         }
@@ -198,9 +197,9 @@ namespace WinMyDNS
                     logger.WriteZoneFile(group);
                     if (!isFirst)
                     {
-                        file = string.Concat(new string[]
+                        statements = string.Concat(new string[]
                         {
-                            file,
+                            statements,
                             ResourceStrings.DecodeText("", 294266817),
                             zone,
                             ResourceStrings.DecodeText("", 1475076901),
@@ -214,10 +213,10 @@ namespace WinMyDNS
 
                 logger.writeEventLog(ResourceStrings.DecodeText("", 1912257607) + table.Rows.Count + ResourceStrings.DecodeText("", 262636389));
 
-                if (!isFirst && file != "")
+                if (!isFirst && statements != "")
                 {
-                    logger.writeEventLog(ResourceStrings.DecodeText("", 1625151393) + file + ResourceStrings.DecodeText("", 918022069));
-                    foreach (var tempfile in file.Split(';'))
+                    logger.writeEventLog(ResourceStrings.DecodeText("", 1625151393) + statements + ResourceStrings.DecodeText("", 918022069));
+                    foreach (var tempfile in statements.Split(';'))
                     {
                         if (tempfile.Trim() != "")
                         {
@@ -229,11 +228,9 @@ namespace WinMyDNS
             catch (Exception ex)
             {
                 logger.writeEventLog("Unable to create bind files" + ex.Message);
-                ret = false;
-                return ret;
+                return false;
             }
-            ret = true;
-            return ret;
+            return true;
         }
 
         private static string EscapeSqlValue(string value)

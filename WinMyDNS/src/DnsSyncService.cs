@@ -332,7 +332,7 @@ namespace WinMyDNS
 
                 if (this.ServerMode == "mysql") {
                     DnsEntry entry = new DnsEntry();
-                    entry.ad(logger);
+                    entry.CheckDatabase(logger);
                 }
 
                 if (this.ServerMode == ResourceStrings.DecodeText("", 471613842))
@@ -344,7 +344,7 @@ namespace WinMyDNS
                 if (ServerMode == "mysql")
                 {
                     DnsRecordLoader loader = new DnsRecordLoader();
-                    loader.ac(logger);
+                    loader.LogRecordCounts(logger);
                 }
 
                 this.ContinuousMode = false;

@@ -122,8 +122,8 @@ namespace WinMyDNSAdmin {
                 {
                     if (s.IndexOf('\t') >= 0)
                     {
-                        string name = s.Split('\t')[0].ToString();
-                        string value = s.Split('\t')[1].ToString();
+                        string name = s.Split('\t')[0];
+                        string value = s.Split('\t')[1];
                         if (name == "PRIMARYDNS") primary = value;
                         if (name == "ALTERNATEDNS") alternate = value;
                         if (name == "BACKUPDNS") backup = value;
