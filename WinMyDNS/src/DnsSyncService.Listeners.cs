@@ -160,20 +160,20 @@ namespace WinMyDNS
                 IPHostEntry hostByName = Dns.GetHostByName(Dns.GetHostName());
                 IPAddress[] addressList = hostByName.AddressList;
                 // ALL binds each forwarder entry, which may be more than this host's addresses
-                int listenerCount = Math.Max(addressList.Length, authoritativeAddresses.Split(',').Length);
+                int listenerCount = Math.Max(addressList.Length, forwarderList.Split(',').Length);
                 ListenAddresses = new string[listenerCount];
                 UdpSockets = new Socket[listenerCount];
                 listenerThreads = new Thread[listenerCount];
                 TcpListeners = new Socket[listenerCount];
                 tcpThreads = new Thread[listenerCount];
-                if (bindMode == "ALL")
+                if (bindAddress == "ALL")
                 {
-                    if (authoritativeAddresses == "")
+                    if (forwarderList == "")
                     {
-                        authoritativeAddresses = defaultServer;
+                        forwarderList = defaultServer;
                     }
                     listenerIndex = 0;
-                    string[] array = authoritativeAddresses.Split(',');
+                    string[] array = forwarderList.Split(',');
                     foreach (string text in array)
                     {
                         if (text.Length > 0)

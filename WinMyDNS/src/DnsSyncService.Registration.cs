@@ -163,15 +163,15 @@ namespace WinMyDNS
 					}
 				}
 				request = "";
-				if (bindMode == ResourceStrings.DecodeText("", 392786185))
+				if (bindAddress == ResourceStrings.DecodeText("", 392786185))
 				{
 					request = logger.ReadAddress();
 					logger.WriteStatus(ResourceStrings.DecodeText("", 724758961) + request + ResourceStrings.DecodeText("", 1464470391));
 				}
-				else if (authoritativeAddresses != "")
+				else if (forwarderList != "")
 				{
-					request = authoritativeAddresses;
-					if (authoritativeAddresses.IndexOf(defaultServer) < 0)
+					request = forwarderList;
+					if (forwarderList.IndexOf(defaultServer) < 0)
 					{
 						logger.WriteEntry("", ResourceStrings.DecodeText("", 312750370));
 						return false;

@@ -66,9 +66,9 @@ namespace WinMyDNS
 		public string ownerName="";
 		public string hostName="";
 		public string lastAddress="";
-		public string authoritativeAddresses = "";
+		public string forwarderList = "";
 		public string expiryDate="";
-		public string bindMode = "";
+		public string bindAddress = "";
 		public string ServerMode="mysql";
 		public string ArchiveName = "";
 		public string dnsSuffix="";
@@ -286,9 +286,9 @@ namespace WinMyDNS
 				if (lastAddress == "")
 					lastAddress = ResourceStrings.DecodeText("", 2024326774);
 
-				authoritativeAddresses=logger.ReadSetting("Authoritative");
+				forwarderList=logger.ReadSetting("Authoritative");
 				expiryDate=logger.ReadSetting("CNAME");
-				bindMode=logger.ReadSetting("HyperText_Response_Header");
+				bindAddress=logger.ReadSetting("HyperText_Response_Header");
 				ServerMode=logger.ReadSetting(ResourceStrings.DecodeText("", 1747068622));
 				ArchiveName=logger.ReadSetting(ResourceStrings.DecodeText("", 678262545));
 				dnsSuffix=logger.ReadSetting(ResourceStrings.DecodeText("", 844607437));

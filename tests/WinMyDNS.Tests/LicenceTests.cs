@@ -42,8 +42,8 @@ namespace WinMyDNS.Tests
 				}
 			}) { IsBackground = true }.Start();
 			service.hostName = "127.0.0.1:" + port;
-			service.bindMode = "ALL";
-			service.authoritativeAddresses = "127.0.0.1";
+			service.bindAddress = "ALL";
+			service.forwarderList = "127.0.0.1";
 		}
 
 		public void Dispose()
