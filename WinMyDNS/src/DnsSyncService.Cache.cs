@@ -94,22 +94,22 @@ public String BuildResponse(ClientQuery query, string config)
 				if ((clientAddress >> (32 - zone.PrefixLength)) != (zone.Network >> (32 - zone.PrefixLength)))
 					continue;
 
-				fallbackView = zone.View;
-				logger.Log(ResourceStrings.DecodeText("",718150564) + zone.Address + ResourceStrings.DecodeText("",781958996) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1987790070) + zone.View + ResourceStrings.DecodeText("",770058997));
+				fallbackView = zone.ViewId;
+				logger.Log(ResourceStrings.DecodeText("",718150564) + zone.Address + ResourceStrings.DecodeText("",781958996) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1987790070) + zone.ViewId + ResourceStrings.DecodeText("",770058997));
 
 				if (isMatched)
 				{
-					replyData = replyData + ResourceStrings.DecodeText("",571437088) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1868357422) + zone.Address + ResourceStrings.DecodeText("",1527756453) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",136920922) + zone.View + ResourceStrings.DecodeText("",1114028826);
+					replyData = replyData + ResourceStrings.DecodeText("",571437088) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1868357422) + zone.Address + ResourceStrings.DecodeText("",1527756453) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",136920922) + zone.ViewId + ResourceStrings.DecodeText("",1114028826);
 				}
 				else
 				{
 					isMatched = true;
-					replyData = ResourceStrings.DecodeText("",1770884790) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1310318938) + zone.Address + ResourceStrings.DecodeText("",580049708) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1904652942) + zone.View + ResourceStrings.DecodeText("",220188913);
+					replyData = ResourceStrings.DecodeText("",1770884790) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1310318938) + zone.Address + ResourceStrings.DecodeText("",580049708) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1904652942) + zone.ViewId + ResourceStrings.DecodeText("",220188913);
 				}
 
-				if (config.IndexOf(ResourceStrings.DecodeText("",1896486171) + zone.View.ToString() + ResourceStrings.DecodeText("",925279232)) > -1)
+				if (config.IndexOf(ResourceStrings.DecodeText("",1896486171) + zone.ViewId.ToString() + ResourceStrings.DecodeText("",925279232)) > -1)
 				{
-					query.ViewId = zone.View;
+					query.ViewId = zone.ViewId;
 					break;
 				}
 			}// end for

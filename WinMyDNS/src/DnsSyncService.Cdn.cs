@@ -28,15 +28,15 @@ namespace WinMyDNS
                     
                      logger.WriteToLogFile(ResourceStrings.DecodeText("开始加载以前的记录文件", 1259212117));
 
-                     int x = 0;
-                     string y = AppDomain.CurrentDomain.BaseDirectory + ResourceStrings.DecodeText("tmp_record.sys", 870417086);
+                     int count = 0;
+                     string nodeFile = AppDomain.CurrentDomain.BaseDirectory + ResourceStrings.DecodeText("tmp_record.sys", 870417086);
 
-                     if (File.Exists(y))
+                     if (File.Exists(nodeFile))
                      {
                          try
                          {
 
-                             using (StreamReader reader = new StreamReader(y))
+                             using (StreamReader reader = new StreamReader(nodeFile))
                              {
                                  string line = null;
                                  char cDelimiter = '|';
@@ -53,15 +53,15 @@ namespace WinMyDNS
 
                                      if (list.Length < 4) break;
 
-                                     ZoneAuthority stuUpdate = new ZoneAuthority();
+                                     ZoneAuthority view = new ZoneAuthority();
 
-                                     stuUpdate.Network = Convert.ToInt64(list[0]);
-                                     stuUpdate.PrefixLength = Convert.ToInt32(list[1]);
-                                     stuUpdate.View = Convert.ToInt32(list[2]);
-                                     stuUpdate.Address = list[3];
+                                     view.Network = Convert.ToInt64(list[0]);
+                                     view.PrefixLength = Convert.ToInt32(list[1]);
+                                     view.ViewId = Convert.ToInt32(list[2]);
+                                     view.Address = list[3];
 
-                                     nodeList.Add(stuUpdate);
-                                     x = x + 1;
+                                     nodeList.Add(view);
+                                     count = count + 1;
 
                                  }
                                  reader.Close();
@@ -81,7 +81,7 @@ namespace WinMyDNS
                          return true;
                      }
 
-                     this.logger.WriteToLogFile(ResourceStrings.DecodeText("加载以前的记录文件完成,共有[", 1203616582) + x.ToString() + ResourceStrings.DecodeText("]条记录", 604500611));
+                     this.logger.WriteToLogFile(ResourceStrings.DecodeText("加载以前的记录文件完成,共有[", 1203616582) + count.ToString() + ResourceStrings.DecodeText("]条记录", 604500611));
 
                      break;
                  }
@@ -140,63 +140,63 @@ namespace WinMyDNS
 
                 string sql = " select a.domainname,c.realip,d.ip,d.netid,d.next_nodeid,e.ip as ip_next from CDN_CDN_Domains a left join CDN_CDN_Nodes  b on a.cdnid=b.cdnid left join CDN_CDN c on b.cdnid=c.id left join CDN_Nodes d on b.nodeid=d.id  left join CDN_Nodes e on d.next_nodeid=e.id ";
 
-                DataTable dt = this.logger.ExecuteQuery(sql);
+                DataTable table = this.logger.ExecuteQuery(sql);
                         
-                for (int x = 0; x < dt.Rows.Count; x++)
+                for (int x = 0; x < table.Rows.Count; x++)
                 {
 
                     try
                     {
 
-                        RecordGroup stuDomainInfo = new RecordGroup();
+                        RecordGroup group = new RecordGroup();
 
-                        DnsRecord stuR1 = stuDomainInfo.Record;
+                        DnsRecord zone = group.Record;
 
-                        stuR1.Hostname = dt.Rows[x]["domainname"].ToString().TrimEnd(' ').TrimEnd(new char[]{'.' });
+                        zone.Hostname = table.Rows[x]["domainname"].ToString().TrimEnd(' ').TrimEnd(new char[]{'.' });
 
-                        stuR1.Notes = stuR1.Hostname + "=cdn=" + dt.Rows[x][ResourceStrings.DecodeText("ip", 1285655781)].ToString();
+                        zone.Notes = zone.Hostname + "=cdn=" + table.Rows[x][ResourceStrings.DecodeText("ip", 1285655781)].ToString();
 
-                        string realIp = dt.Rows[x]["realip"].ToString().TrimEnd(new char[] { '.' });
+                        string realIp = table.Rows[x]["realip"].ToString().TrimEnd(new char[] { '.' });
 
-                        if (dt.Rows[x]["next_nodeid"] != DBNull.Value && Convert.ToInt32(dt.Rows[x]["next_nodeid"].ToString()) > 0)
+                        if (table.Rows[x]["next_nodeid"] != DBNull.Value && Convert.ToInt32(table.Rows[x]["next_nodeid"].ToString()) > 0)
                         {
-                            if (dt.Rows[x]["ip_next"] != null && dt.Rows[x]["ip_next"].ToString() != "")
+                            if (table.Rows[x]["ip_next"] != null && table.Rows[x]["ip_next"].ToString() != "")
                             {
-                                realIp = dt.Rows[x]["ip_next"].ToString();
+                                realIp = table.Rows[x]["ip_next"].ToString();
                             }
                         }
 
-                        CacheSettings stu = new CacheSettings();
+                        CacheSettings record = new CacheSettings();
 
-                        stu.Name = stuDomainInfo.Record.Hostname;
+                        record.Name = group.Record.Hostname;
 
-                        stu.Type = logger.TypeId(ResourceStrings.DecodeText("10.10", 1790655255)).ToString();
+                        record.Type = logger.TypeId(ResourceStrings.DecodeText("10.10", 1790655255)).ToString();
 
-                        stu.Data = realIp;
+                        record.Data = realIp;
 
-                        stu.Priority = 10;
+                        record.Priority = 10;
 
-                        stu.Ttl = ResourceStrings.DecodeText("", 734230943);
+                        record.Ttl = ResourceStrings.DecodeText("", 734230943);
                          
-                        stu.Weight = 0;
+                        record.Weight = 0;
 
-                        stuDomainInfo.Entries.Add(stu);
+                        group.Entries.Add(record);
 
-                        ZoneCache.Remove(stuDomainInfo.Record.Notes);
-                        ZoneCache.Add(stuDomainInfo.Record.Notes, stuDomainInfo);
+                        ZoneCache.Remove(group.Record.Notes);
+                        ZoneCache.Add(group.Record.Notes, group);
 
-                        logger.WriteZoneFile(stuDomainInfo);
+                        logger.WriteZoneFile(group);
 
                         if (x < 5)
                         {
-                            logger.WriteToLogFile("load CDN domain[" + stuDomainInfo.Record.Hostname + ResourceStrings.DecodeText("].skip[10.10].", 871543731) + stu.Data + ResourceStrings.DecodeText("", 1168022303) + stuDomainInfo.Record.Owner + ResourceStrings.DecodeText(".ok.", 317036884));
+                            logger.WriteToLogFile("load CDN domain[" + group.Record.Hostname + ResourceStrings.DecodeText("].skip[10.10].", 871543731) + record.Data + ResourceStrings.DecodeText("", 1168022303) + group.Record.Owner + ResourceStrings.DecodeText(".ok.", 317036884));
                         }
 
                     }
                     catch (Exception ex)
                     {
 
-                        logger.WriteToLogFile("Load CDN Error domainname=[" + dt.Rows[x]["domainname"].ToString() + ResourceStrings.DecodeText("].error", 979890629) + ex.Message);
+                        logger.WriteToLogFile("Load CDN Error domainname=[" + table.Rows[x]["domainname"].ToString() + ResourceStrings.DecodeText("].error", 979890629) + ex.Message);
                         continue;
                     }
 

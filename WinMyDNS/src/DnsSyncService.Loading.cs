@@ -217,7 +217,7 @@ namespace WinMyDNS
 						string[] array = dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 1343380359))].ToString().Split('.');
 						zoneAuthority.Network = (Convert.ToInt64(array[0]) << 24) | (Convert.ToInt64(array[1]) << 16) | (Convert.ToInt64(array[2]) << 8) | Convert.ToInt64(array[3]);
 						zoneAuthority.PrefixLength = Convert.ToInt32(dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 2066605916))].ToString());
-						zoneAuthority.View = Convert.ToInt32(dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 1191083495))].ToString());
+						zoneAuthority.ViewId = Convert.ToInt32(dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 1191083495))].ToString());
 						zoneAuthority.Address = dataTable.Rows[i][string.Intern(ResourceStrings.DecodeText("", 820998522))].ToString();
 						nodeList.Add(zoneAuthority);
 					}
@@ -265,7 +265,7 @@ namespace WinMyDNS
 						string[] array2 = array[1].Split('.');
 						zoneAuthority.Network = (Convert.ToInt64(array2[0]) << 24) | (Convert.ToInt64(array2[1]) << 16) | (Convert.ToInt64(array2[2]) << 8) | Convert.ToInt64(array2[3]);
 						zoneAuthority.PrefixLength = Convert.ToInt32(array[2]);
-						zoneAuthority.View = Convert.ToInt32(array[3]);
+						zoneAuthority.ViewId = Convert.ToInt32(array[3]);
 						zoneAuthority.Address = array[1];
 						nodeList.Add(zoneAuthority);
 						count++;

@@ -1,3 +1,3 @@
 using Microsoft.VisualBasic;
 
-namespace WinMyDNS{public class ZoneAuthority{public long Network;public int PrefixLength;public int View;public string Address;}}
+namespace WinMyDNS{public class ZoneAuthority{public long Network;public int PrefixLength;public int ViewId;public string Address;}}

@@ -15,17 +15,17 @@ namespace WinMyDNSAdmin
 	{   
 		private string NormalizeName(string s)
 		{
-			string tv = s;
-			tv = tv.Replace("\\", "\\\\");   
-			tv = tv.Replace("\"", "\\\"");   
-			tv = tv.Replace("'","\\'");   
-			tv = tv.Replace("\r","\\r");   
-			tv = tv.Replace("\n","\\n");   
-			tv = tv.Replace("\f","\\f");   
-			tv = tv.Replace("\t","\\t");   
-			tv = tv.Replace("\b","\\b");   
-			tv = tv.Replace("\v","\\v");   
-			return tv;
+			string escaped = s;
+			escaped = escaped.Replace("\\", "\\\\");   
+			escaped = escaped.Replace("\"", "\\\"");   
+			escaped = escaped.Replace("'","\\'");   
+			escaped = escaped.Replace("\r","\\r");   
+			escaped = escaped.Replace("\n","\\n");   
+			escaped = escaped.Replace("\f","\\f");   
+			escaped = escaped.Replace("\t","\\t");   
+			escaped = escaped.Replace("\b","\\b");   
+			escaped = escaped.Replace("\v","\\v");   
+			return escaped;
 		}
 
 		private void ExportZonesClick(object sender, System.EventArgs e)

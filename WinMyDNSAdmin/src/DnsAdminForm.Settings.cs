@@ -240,8 +240,7 @@ namespace WinMyDNSAdmin
 					}
 					else
 					{
-						string StrStartBtn=settings.ReadSetting(ResourceStrings.DecodeText("", 1880101366));
-						ServiceToggleButton.Text=StrStartBtn;
+						ServiceToggleButton.Text=settings.ReadSetting(ResourceStrings.DecodeText("", 1880101366));
 					}
 					ServiceToggleButton.Enabled=true;
 				}
