@@ -87,7 +87,7 @@ namespace WinMyDNS
 		/// <summary>
 		/// The zone rows to export, with the extra fields asked for.
 		/// </summary>
-		public DataTable getdata(string fields) => ExecuteQuery("select *, " + fields + " from mydns order by ns, id");
+		public DataTable ZoneRows(string fields) => ExecuteQuery("select *, " + fields + " from mydns order by ns, id");
 
 		// Log
 
@@ -100,24 +100,11 @@ namespace WinMyDNS
 					stream.Write(line, 0, line.Length);
 		}
 
-		public void ALog(string text) => WriteToLogFile(text);
-		public void AddLog(string text) => WriteToLogFile(text);
-		public void AppendLog(string text) => WriteToLogFile(text);
-		public void Log(string text) => WriteToLogFile(text);
-		public void LogError(string text) => WriteToLogFile(text);
-		public void LogInfo(string text) => WriteToLogFile(text);
-		public void Trace(string text) => WriteToLogFile(text);
-		public void WriteConsole(string text) => WriteToLogFile(text);
 		public void WriteEntry(string text) => WriteToLogFile(text);
 		public void WriteEntry(string source, string text) => WriteToLogFile((source + " " + text).Trim());
-		public void WriteEventLog(string text) => WriteToLogFile(text);
-		public void writeEventLog(string text) => WriteToLogFile(text);
-		public void WriteLog(string text) => WriteToLogFile(text);
 		public void WriteStatus(string text) => WriteToLogFile(text);
-		public void WriteToSystemLogFile(string text) => WriteToLogFile(text);
-		public void WriteTrace(string text) => WriteToLogFile(text);
-		public void writeDebugLog(string text) => WriteToLogFile(text);
 		public void RecordEvent(string text, long line) => WriteToLogFile(text + " (" + line + ")");
+		// the names the licence check calls the log by
 		public void cs(string text) => WriteToLogFile(text);
 		public void cn(string text) => WriteToLogFile(text);
 		public void ed6069a3308d4fcb(string text) => WriteToLogFile(text);

@@ -17,11 +17,11 @@ namespace WinMyDNS {
 			{
 				DataTable table = logger.ExecuteQuery("select version();");
 				Text = table.Rows[0][0].ToString();
-				logger.Log("Database server " + Text);
+				logger.WriteToLogFile("Database server " + Text);
 			}
 			catch (Exception ex)
 			{
-				logger.WriteEventLog("Database check failed: " + ex.Message);
+				logger.WriteToLogFile("Database check failed: " + ex.Message);
 			}
 		}
 	}

@@ -14,12 +14,12 @@ namespace WinMyDNS
 			{
 				DataTable table = logger.ExecuteQuery("select type, count(*) as records from mydns where State = 'ON' group by type order by type;");
 				foreach (DataRow row in table.Rows)
-					logger.Log("Loaded " + row["records"] + " " + row["type"] + " records.");
-				logger.Log("Record types loaded: " + table.Rows.Count);
+					logger.WriteToLogFile("Loaded " + row["records"] + " " + row["type"] + " records.");
+				logger.WriteToLogFile("Record types loaded: " + table.Rows.Count);
 			}
 			catch (Exception ex)
 			{
-				logger.WriteEventLog("Loading records failed: " + ex.Message);
+				logger.WriteToLogFile("Loading records failed: " + ex.Message);
 			}
 		}
 	}

@@ -50,11 +50,11 @@ private RecordGroup FindCacheEntry(string domain)
 	RecordGroup entry = (RecordGroup)ZoneCache[domain];
 	if (entry != null)
 	{
-		logger.Trace(ResourceStrings.DecodeText("",1055655651) + domain + ResourceStrings.DecodeText("",2690051));
+		logger.WriteToLogFile(ResourceStrings.DecodeText("",1055655651) + domain + ResourceStrings.DecodeText("",2690051));
 		return(entry);
 	}
 
-	logger.Trace(ResourceStrings.DecodeText("",931121091) + domain + ResourceStrings.DecodeText("",767648695));
+	logger.WriteToLogFile(ResourceStrings.DecodeText("",931121091) + domain + ResourceStrings.DecodeText("",767648695));
 	if (domain.IndexOf('.') > -1)
 		return(FindCacheEntry(domain.Substring(domain.IndexOf('.') + 1)));
 
@@ -95,7 +95,7 @@ public String BuildResponse(ClientQuery query, string config)
 					continue;
 
 				fallbackView = zone.ViewId;
-				logger.Log(ResourceStrings.DecodeText("",718150564) + zone.Address + ResourceStrings.DecodeText("",781958996) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1987790070) + zone.ViewId + ResourceStrings.DecodeText("",770058997));
+				logger.WriteToLogFile(ResourceStrings.DecodeText("",718150564) + zone.Address + ResourceStrings.DecodeText("",781958996) + zone.PrefixLength.ToString() + ResourceStrings.DecodeText("",1987790070) + zone.ViewId + ResourceStrings.DecodeText("",770058997));
 
 				if (isMatched)
 				{
@@ -117,9 +117,9 @@ public String BuildResponse(ClientQuery query, string config)
 			if (query.ViewId < 0 && fallbackView > 0)
 				query.ViewId = fallbackView;
 
-			logger.Log(ResourceStrings.DecodeText("",1685533549) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1598551008) + query.ViewId + ResourceStrings.DecodeText("",331256559) + clientAddress + ResourceStrings.DecodeText("",1379547608));
+			logger.WriteToLogFile(ResourceStrings.DecodeText("",1685533549) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1598551008) + query.ViewId + ResourceStrings.DecodeText("",331256559) + clientAddress + ResourceStrings.DecodeText("",1379547608));
 		} catch (Exception e) {
-			logger.Log("Error in resolve(DNSListenerInfo) -- " + e.Message + ResourceStrings.DecodeText("",880212606));
+			logger.WriteToLogFile("Error in resolve(DNSListenerInfo) -- " + e.Message + ResourceStrings.DecodeText("",880212606));
 			replyData = ResourceStrings.DecodeText("",712027498) + query.RemoteEndPoint.Address + ResourceStrings.DecodeText("",1992416033) + e.Message + ResourceStrings.DecodeText("",1953337339);
 		}
 
@@ -325,7 +325,7 @@ public void SendPacket(ClientQuery query)
 	   if (LocalDomain==ResourceStrings.DecodeText("",1485473525)) HandleDatagram(query.Reply,query.RemoteEndPoint);
 
        if (query.IsTcp) {
-           logger.Log("Sent packet to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ResourceStrings.DecodeText("",115658892));
+           logger.WriteToLogFile("Sent packet to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ResourceStrings.DecodeText("",115658892));
 
 		   try {
 			   int packetLength = query.ReplyLength;
@@ -338,12 +338,12 @@ public void SendPacket(ClientQuery query)
 
 			   query.TcpSocket.SendTo(query.Reply,query.ReplyLength,SocketFlags.None,query.RemoteEndPoint);
 		   } catch (Exception ex) {
-			   logger.Log("Error sending TCP reply to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ": " + ex.Message);
+			   logger.WriteToLogFile("Error sending TCP reply to " + query.RemoteEndPoint.Address + "@" + query.RemoteEndPoint.Port + ": " + ex.Message);
 		   } finally {
 			   query.TcpSocket.Close();
 		   }
        } else {
-		   logger.Log("Sending response to "+query.RemoteEndPoint.Address+"@"+query.RemoteEndPoint.Port+ResourceStrings.DecodeText("",911629798));
+		   logger.WriteToLogFile("Sending response to "+query.RemoteEndPoint.Address+"@"+query.RemoteEndPoint.Port+ResourceStrings.DecodeText("",911629798));
 
 		   Socket udpSock = UdpSockets[query.SocketIndex];
 		   udpSock.SendTo(query.Reply,query.ReplyLength,SocketFlags.None,query.RemoteEndPoint);

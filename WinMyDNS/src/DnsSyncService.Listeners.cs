@@ -223,7 +223,7 @@ namespace WinMyDNS
             }
             catch (Exception ex)
             {
-                logger.WriteToSystemLogFile("WinMyDNS :  [WMDNSStart]: " + ex.Message);
+                logger.WriteToLogFile("WinMyDNS :  [WMDNSStart]: " + ex.Message);
             }
         }
 
@@ -394,15 +394,15 @@ namespace WinMyDNS
                 string strLogtext = string.Concat(array);
                 if (ServerMode == ResourceStrings.DecodeText("", 1981446048))
                 {
-                    logger.ALog(strLogtext);
+                    logger.WriteToLogFile(strLogtext);
                 }
                 else if (ServerMode == ResourceStrings.DecodeText("", 1352434863))
                 {
-                    logger.AddLog(strLogtext);
+                    logger.WriteToLogFile(strLogtext);
                 }
                 else
                 {
-                    logger.AppendLog(strLogtext);
+                    logger.WriteToLogFile(strLogtext);
                 }
                 return true;
             }

@@ -18,11 +18,11 @@ namespace WinMyDNS
 				string mode = string.Intern(ResourceStrings.DecodeText("", 1593526866));
 				if (ServerMode == mode)
 				{
-					logger.WriteConsole(string.Intern(ResourceStrings.DecodeText("", 242918343)) + text + string.Intern(ResourceStrings.DecodeText("", 1506361542)) + source + string.Intern(ResourceStrings.DecodeText("", 901526370)) + line + string.Intern(ResourceStrings.DecodeText("", 515195933)) + time + string.Intern(ResourceStrings.DecodeText("", 744706798)));
+					logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 242918343)) + text + string.Intern(ResourceStrings.DecodeText("", 1506361542)) + source + string.Intern(ResourceStrings.DecodeText("", 901526370)) + line + string.Intern(ResourceStrings.DecodeText("", 515195933)) + time + string.Intern(ResourceStrings.DecodeText("", 744706798)));
 				}
 				else
 				{
-					logger.WriteLog(string.Intern(ResourceStrings.DecodeText("", 1346477888)) + text + string.Intern(ResourceStrings.DecodeText("", 550370795)) + source + string.Intern(ResourceStrings.DecodeText("", 1087478442)) + line + string.Intern(ResourceStrings.DecodeText("", 1818424094)));
+					logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1346477888)) + text + string.Intern(ResourceStrings.DecodeText("", 550370795)) + source + string.Intern(ResourceStrings.DecodeText("", 1087478442)) + line + string.Intern(ResourceStrings.DecodeText("", 1818424094)));
 				}
 				result = true;
 			}
@@ -42,11 +42,11 @@ namespace WinMyDNS
 				string mode = string.Intern(ResourceStrings.DecodeText("", 1547206682));
 				if (ServerMode == mode)
 				{
-					logger.WriteConsole(string.Intern(ResourceStrings.DecodeText("", 1875207606)) + text + string.Intern(ResourceStrings.DecodeText("", 536853231)) + source + string.Intern(ResourceStrings.DecodeText("", 591139196)) + line + string.Intern(ResourceStrings.DecodeText("", 1394009131)) + time + string.Intern(ResourceStrings.DecodeText("", 1437129146)));
+					logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1875207606)) + text + string.Intern(ResourceStrings.DecodeText("", 536853231)) + source + string.Intern(ResourceStrings.DecodeText("", 591139196)) + line + string.Intern(ResourceStrings.DecodeText("", 1394009131)) + time + string.Intern(ResourceStrings.DecodeText("", 1437129146)));
 				}
 				else
 				{
-					logger.WriteLog(string.Intern(ResourceStrings.DecodeText("", 1255608740)) + text + string.Intern(ResourceStrings.DecodeText("", 1778081688)) + source + string.Intern(ResourceStrings.DecodeText("", 704511967)) + line + string.Intern(ResourceStrings.DecodeText("", 571188097)));
+					logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1255608740)) + text + string.Intern(ResourceStrings.DecodeText("", 1778081688)) + source + string.Intern(ResourceStrings.DecodeText("", 704511967)) + line + string.Intern(ResourceStrings.DecodeText("", 571188097)));
 				}
 				result = true;
 			}
@@ -62,7 +62,7 @@ namespace WinMyDNS
 			ArrayList listedAddresses = new ArrayList();
 			try
 			{
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1214325321)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1214325321)));
 				string offlineList = "";
 				for (int i = 0; i < addresses.Count; i++)
 				{
@@ -78,7 +78,7 @@ namespace WinMyDNS
 				string message = string.Intern(ResourceStrings.DecodeText("", 770238808));
 				try
 				{
-					if (ServerMode == string.Intern(ResourceStrings.DecodeText("", 450601548))) logger.WriteConsole(message); else logger.WriteLog(message);
+					if (ServerMode == string.Intern(ResourceStrings.DecodeText("", 450601548))) logger.WriteToLogFile(message); else logger.WriteToLogFile(message);
 				}
 				catch
 				{
@@ -88,7 +88,7 @@ namespace WinMyDNS
 					message = string.Intern(ResourceStrings.DecodeText("", 1441175613)) + offlineList + string.Intern(ResourceStrings.DecodeText("", 1672312214));
 					try
 					{
-						if (ServerMode == string.Intern(ResourceStrings.DecodeText("", 123608033))) logger.WriteConsole(message); else logger.WriteLog(message);
+						if (ServerMode == string.Intern(ResourceStrings.DecodeText("", 123608033))) logger.WriteToLogFile(message); else logger.WriteToLogFile(message);
 					}
 					catch
 					{
@@ -115,7 +115,7 @@ namespace WinMyDNS
 					}
 					catch (Exception ex)
 					{
-						logger.LogError(string.Intern(ResourceStrings.DecodeText("", 1687517388)) + dataTable.Rows[j][string.Intern(ResourceStrings.DecodeText("", 315740352))].ToString() + string.Intern(ResourceStrings.DecodeText("", 1669645498)) + ex.Message);
+						logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1687517388)) + dataTable.Rows[j][string.Intern(ResourceStrings.DecodeText("", 315740352))].ToString() + string.Intern(ResourceStrings.DecodeText("", 1669645498)) + ex.Message);
 					}
 				}
 				for (int k = addresses.Count - 1; k > -1; k--)
@@ -126,11 +126,11 @@ namespace WinMyDNS
 					}
 				}
 				logger.UpdateAddresses(addresses);
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 798721722)) + endPoints.Count + string.Intern(ResourceStrings.DecodeText("", 13572737)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 798721722)) + endPoints.Count + string.Intern(ResourceStrings.DecodeText("", 13572737)));
 			}
 			catch (Exception ex2)
 			{
-				logger.LogError(string.Intern(ResourceStrings.DecodeText("", 840262012)) + ex2.Message);
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 840262012)) + ex2.Message);
 			}
 		}
 
@@ -138,7 +138,7 @@ namespace WinMyDNS
 		{
 			try
 			{
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1733235845)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1733235845)));
 				DataTable dataTable = logger.ExecuteQuery(string.Intern(ResourceStrings.DecodeText("", 802406816)));
 				addresses.Clear();
 				for (int j = 0; j < dataTable.Rows.Count; j++)
@@ -147,11 +147,11 @@ namespace WinMyDNS
 					addresses.Add(s);
 				}
 				logger.UpdateAddresses(addresses);
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 822855008)) + dataTable.Rows.Count + string.Intern(ResourceStrings.DecodeText("", 608905273)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 822855008)) + dataTable.Rows.Count + string.Intern(ResourceStrings.DecodeText("", 608905273)));
 			}
 			catch (Exception ex)
 			{
-				logger.LogError(string.Intern(ResourceStrings.DecodeText("", 587436917)) + ex.Message);
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 587436917)) + ex.Message);
 			}
 		}
 
@@ -163,12 +163,12 @@ namespace WinMyDNS
 				{
 					return true;
 				}
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 522602906)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 522602906)));
 				int count = 0;
 				string text = AppDomain.CurrentDomain.BaseDirectory + string.Intern(ResourceStrings.DecodeText("", 1169595672));
 				if (!File.Exists(text))
 				{
-					logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1624710904)));
+					logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1624710904)));
 					return true;
 				}
 				try
@@ -187,11 +187,11 @@ namespace WinMyDNS
 				catch
 				{
 				}
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 959789844)) + count.ToString() + string.Intern(ResourceStrings.DecodeText("", 834256606)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 959789844)) + count.ToString() + string.Intern(ResourceStrings.DecodeText("", 834256606)));
 			}
 			catch (Exception ex)
 			{
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1813864618)) + ex.Message);
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1813864618)) + ex.Message);
 				return false;
 			}
 			return true;
@@ -205,7 +205,7 @@ namespace WinMyDNS
 				{
 					return true;
 				}
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 2074661638)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 2074661638)));
 				nodeList.Clear();
 				string query = string.Intern(ResourceStrings.DecodeText("", 993034082));
 				DataTable dataTable = logger.ExecuteQuery(query);
@@ -223,14 +223,14 @@ namespace WinMyDNS
 					}
 					catch (Exception ex)
 					{
-						logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 599121237)) + ex.Message + string.Intern(ResourceStrings.DecodeText("", 2053493125)));
+						logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 599121237)) + ex.Message + string.Intern(ResourceStrings.DecodeText("", 2053493125)));
 					}
 				}
 				logger.UpdateRecords(nodeList);
 			}
 			catch (Exception ex2)
 			{
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 106031069)) + ex2.Message);
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 106031069)) + ex2.Message);
 				return false;
 			}
 			return true;
@@ -246,7 +246,7 @@ namespace WinMyDNS
 				{
 					return false;
 				}
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1327480140)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1327480140)));
 				long count = 0;
 				using (StreamReader streamReader = new StreamReader(text))
 				{
@@ -272,12 +272,12 @@ namespace WinMyDNS
 					}
 					streamReader.Close();
 				}
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1289189004)) + count.ToString() + string.Intern(ResourceStrings.DecodeText("", 1897981028)));
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1289189004)) + count.ToString() + string.Intern(ResourceStrings.DecodeText("", 1897981028)));
 				result = true;
 			}
 			catch (Exception ex)
 			{
-				logger.LogInfo(string.Intern(ResourceStrings.DecodeText("", 1822922177)) + ex.Message);
+				logger.WriteToLogFile(string.Intern(ResourceStrings.DecodeText("", 1822922177)) + ex.Message);
 				result = false;
 			}
 			return result;

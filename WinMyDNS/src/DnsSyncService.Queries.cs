@@ -160,7 +160,7 @@ namespace WinMyDNS {
         public int CountZoneFiles()
         {
             int count = Directory.Exists(logger.ZoneDirectory) ? Directory.GetFiles(logger.ZoneDirectory, "*.zone").Length : 0;
-            logger.LogInfo("Zone files: " + count);
+            logger.WriteToLogFile("Zone files: " + count);
             return count;
         }
     }

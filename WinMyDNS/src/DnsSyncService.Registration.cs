@@ -142,7 +142,7 @@ namespace WinMyDNS
 					+ ResourceStrings.DecodeText("", 73030107);
 			}
 			logger.WriteEntry("", message);
-			logger.WriteTrace(message + ResourceStrings.DecodeText("", 1101361758));
+			logger.WriteToLogFile(message + ResourceStrings.DecodeText("", 1101361758));
 		}
 
 		private bool RefreshRecords()

@@ -25,7 +25,7 @@ namespace WinMyDNS
                 statements = "";
                 recordCount = 0;
 
-                logger.writeEventLog(ResourceStrings.DecodeText("", 50872889));
+                logger.WriteToLogFile(ResourceStrings.DecodeText("", 50872889));
                 zone = EscapeSqlValue(ZoneName);
                 if (isFirst)
                 {
@@ -97,7 +97,7 @@ namespace WinMyDNS
                             logger.WriteZoneFile(group);
                             if (recordCount < 20)
                             {
-                                logger.writeEventLog(ResourceStrings.DecodeText("", 568723503) + group.Record.Hostname + ResourceStrings.DecodeText("", 1057158525));
+                                logger.WriteToLogFile(ResourceStrings.DecodeText("", 568723503) + group.Record.Hostname + ResourceStrings.DecodeText("", 1057158525));
                             }
 
                             if (!isFirst)
@@ -118,7 +118,7 @@ namespace WinMyDNS
                             recordCount += group.Entries.Count;
                             if (recordCount > recordLimit)
                             {
-                                logger.writeEventLog(ResourceStrings.DecodeText("", 451558193) + recordLimit + ResourceStrings.DecodeText("", 1885850995));
+                                logger.WriteToLogFile(ResourceStrings.DecodeText("", 451558193) + recordLimit + ResourceStrings.DecodeText("", 1885850995));
                                 return true;
                             }
 
@@ -165,7 +165,7 @@ namespace WinMyDNS
                         group.Entries.Add(record);
                         if (recordCount < 20)
                         {
-                            logger.writeDebugLog(string.Concat(new object[]
+                            logger.WriteToLogFile(string.Concat(new object[]
                             {
                                 ResourceStrings.DecodeText("", 822580870),
                                 record.Name,
@@ -185,7 +185,7 @@ namespace WinMyDNS
                     }
                     catch (Exception ex)
                     {
-                        logger.writeEventLog(ResourceStrings.DecodeText("", 1252820496) + index.ToString() + ResourceStrings.DecodeText("", 1669572356) + ex.Message);
+                        logger.WriteToLogFile(ResourceStrings.DecodeText("", 1252820496) + index.ToString() + ResourceStrings.DecodeText("", 1669572356) + ex.Message);
                     }
                 }
 
@@ -211,11 +211,11 @@ namespace WinMyDNS
                     }
                 }
 
-                logger.writeEventLog(ResourceStrings.DecodeText("", 1912257607) + table.Rows.Count + ResourceStrings.DecodeText("", 262636389));
+                logger.WriteToLogFile(ResourceStrings.DecodeText("", 1912257607) + table.Rows.Count + ResourceStrings.DecodeText("", 262636389));
 
                 if (!isFirst && statements != "")
                 {
-                    logger.writeEventLog(ResourceStrings.DecodeText("", 1625151393) + statements + ResourceStrings.DecodeText("", 918022069));
+                    logger.WriteToLogFile(ResourceStrings.DecodeText("", 1625151393) + statements + ResourceStrings.DecodeText("", 918022069));
                     foreach (var tempfile in statements.Split(';'))
                     {
                         if (tempfile.Trim() != "")
@@ -227,7 +227,7 @@ namespace WinMyDNS
             }
             catch (Exception ex)
             {
-                logger.writeEventLog("Unable to create bind files" + ex.Message);
+                logger.WriteToLogFile("Unable to create bind files" + ex.Message);
                 return false;
             }
             return true;

@@ -20,11 +20,11 @@ namespace WinMyDNS
                 String message = "";
                 DataTable table = logger.ExecuteQuery("select dns_id from dns LIMIT 1;");
                 if (table.Rows.Count < 1)
-                    logger.Log("No DNS entries found.");
+                    logger.WriteToLogFile("No DNS entries found.");
 
                 table = logger.ExecuteQuery("select zone_id from dns LIMIT 1;");
                 if (table.Rows.Count < 1)
-                    logger.Log("No zones found.");
+                    logger.WriteToLogFile("No zones found.");
 
                 DataTable hosts = logger.ExecuteQuery("select zone_id from dns where host = '" + EscapeSql(entry) + "';");
 
@@ -33,14 +33,14 @@ namespace WinMyDNS
                 if (count < 1)
                 {
                     message = "Refreshing host record differences...";
-                    logger.Log(message);
-                    logger.WriteEventLog(message);
+                    logger.WriteToLogFile(message);
+                    logger.WriteToLogFile(message);
 
                     message = "Updating Host Entries...";
-                    logger.Log(message);
+                    logger.WriteToLogFile(message);
 
                     message = "Host Entries updated.";
-                    logger.Log(message);
+                    logger.WriteToLogFile(message);
                 }
 
                 DataTable entries = logger.ExecuteQuery("select zone_id from dns where dns_id = '" + EscapeSql(entry) + "';");
@@ -50,12 +50,12 @@ namespace WinMyDNS
                 if (n < 1)
                 {
                     message = "DNS entry has been deleted.";
-                    logger.Log(message);
+                    logger.WriteToLogFile(message);
                 }
             }
             catch (Exception f)
             {
-                logger.WriteEventLog(f.Message);
+                logger.WriteToLogFile(f.Message);
             }
         }
 

@@ -33,7 +33,7 @@ namespace WinMyDNSAdmin
 			string folder = ExportFolderBox.Text.Trim();
 			try  {
 				using (System.IO.StreamWriter namedConf = new System.IO.StreamWriter(folder + ".zones", false)) {
-					DataTable rows = settings.getdata("count_id Mod 3600,currenttime");
+					DataTable rows = settings.ZoneRows("count_id Mod 3600,currenttime");
 					namedConf.WriteLine("// Last NAmeZone update:");
 					namedConf.WriteLine("// WHATEVER YOU CREATE WILL BE"); 
 					namedConf.WriteLine("// OVERWRITTEN - WWW.ZONETOOL.EXAMPLE;");
