@@ -24,7 +24,7 @@ namespace WinMyDNS
 		private static readonly string[] typeNames = { "A", "NS", "CNAME", "SOA", "PTR", "MX", "TXT", "AAAA", "SRV", "ANY" };
 		private static readonly int[] typeIds = { 1, 2, 5, 6, 12, 15, 16, 28, 33, 255 };
 
-		public ArrayList PendingKeys = new ArrayList();					// setting keys waiting for SaveSettings()
+		public ArrayList PendingKeys = new ArrayList();		// setting keys waiting for SaveSettings()
 		public ArrayList PendingValues = new ArrayList();	// their values
 		public ArrayList Addresses = new ArrayList();
 		public ArrayList Records = new ArrayList();
@@ -48,7 +48,6 @@ namespace WinMyDNS
 			long value;
 			return long.TryParse(ReadSetting(key), out value) ? value : defaultValue;
 		}
-
 
 		public void AddSetting(string key, string value)
 		{
@@ -82,7 +81,6 @@ namespace WinMyDNS
 				adapter.Fill(table);
 			return table;
 		}
-
 
 		/// <summary>
 		/// The zone rows to export, with the extra fields asked for.
@@ -142,7 +140,6 @@ namespace WinMyDNS
 			return "";
 		}
 
-
 		/// <summary>
 		/// A record type's number (0 for a name it does not know).
 		/// </summary>
@@ -151,7 +148,6 @@ namespace WinMyDNS
 			int index = Array.IndexOf(typeNames, typeName.Trim().ToUpper());
 			return index < 0 ? 0 : typeIds[index];
 		}
-
 
 		public string TypeName(int type)
 		{
@@ -178,7 +174,6 @@ namespace WinMyDNS
 				}
 			}
 		}
-
 
 		public void UpdateAddresses(ArrayList list) => Addresses = new ArrayList(list);
 		public void UpdateRecords(ArrayList list) => Records = new ArrayList(list);

@@ -82,6 +82,5 @@ namespace WinMyDNSAdmin
 			try { checkThread.Abort(); } catch {}
 			Close();
 		}
-
 	}
 }
