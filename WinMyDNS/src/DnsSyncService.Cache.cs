@@ -62,10 +62,10 @@ private RecordGroup FindCacheEntry(string domain)
 }//end function FindCacheEntry
 
 
-public void QueueResponse(ClientQuery query, string config)
+public void ChooseView(ClientQuery query, string config)
 {
-	BuildResponse(query, config);
-}//end function QueueResponse
+	FindView(query, config);
+}//end function ChooseView
 
 
 /*
@@ -74,7 +74,7 @@ public void QueueResponse(ClientQuery query, string config)
  *  Every configured subnet that contains the client's address is logged; the first
  *  one that is listed in `config` decides the view, otherwise the last match does.
 */
-public String BuildResponse(ClientQuery query, string config)
+public String FindView(ClientQuery query, string config)
 {
 		bool isMatched = false;
 		String replyData = "\r\nQuery " + query.RemoteEndPoint.Address + "\r\n";
@@ -124,7 +124,7 @@ public String BuildResponse(ClientQuery query, string config)
 		}
 
 		return(replyData);
-}//end function BuildResponse
+}//end function FindView
 
 
 public bool FindAnswers(ClientQuery query, int type, string domain)

@@ -98,7 +98,7 @@ namespace WinMyDNS
 
          }
 
-        public  void LogStatus()
+        public  void UpdateCdnTraffic()
          {
 
              this.logger.WriteToLogFile(ResourceStrings.DecodeText("", 1508058014) + DateTime.Now.ToString() + ResourceStrings.DecodeText("", 1669582759) + DateTime.Now.Millisecond + ResourceStrings.DecodeText("", 1912503727));

@@ -122,7 +122,7 @@ namespace WinMyDNS
 			}
 
 			query.ReadPosition = 12;
-			query.QueryName = ReadCharacterString(query).ToLower();
+			query.QueryName = ReadName(query).ToLower();
 			query.ReadPosition = 0;
 			query.State = QueryState.Ok;
 			return true;
@@ -160,7 +160,7 @@ namespace WinMyDNS
 			query.AnswerCount = ReadUInt16(query);
 			query.AuthorityCount = ReadUInt16(query);
 			query.AdditionalCount = ReadUInt16(query);
-			query.Question.Name = ReadCharacterString(query).ToLower();
+			query.Question.Name = ReadName(query).ToLower();
 			query.Question.Type = ReadUInt16(query);
 			query.Question.Class = ReadUInt16(query);
 			query.QueryName = query.Question.Name;
@@ -214,7 +214,7 @@ namespace WinMyDNS
 			return true;
 		}
 
-		public Boolean WriteRecord(ClientQuery query, string questionName, int type)
+		public Boolean WriteHeaderAndQuestion(ClientQuery query, string questionName, int type)
 		{
 			query.ReplyLength = 0;
 			for (int i = 0; i < query.Reply.Length; ++i)

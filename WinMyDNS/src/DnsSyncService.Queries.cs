@@ -60,7 +60,7 @@ namespace WinMyDNS {
             query.Flags = 0x8400 | (query.Flags & 0x0100) | rcode;
             query.WrittenNames.Clear();
             query.WrittenOffsets.Clear();
-            WriteRecord(query, query.Question.Name, query.Question.Type);
+            WriteHeaderAndQuestion(query, query.Question.Name, query.Question.Type);
             if (query.Question.Name == "")
             {
                 // Nothing was asked: the header goes back alone.

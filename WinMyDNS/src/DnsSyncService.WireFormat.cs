@@ -11,7 +11,7 @@ namespace WinMyDNS
 			return high | (((int) query.Request[query.ReadPosition++]) & 255);
 		}
 
-		public string ReadCharacterString(ClientQuery query)
+		public string ReadName(ClientQuery query)
 		{
 			string text = "";
 			query.ReadPosition = this.ReadDomainName(query.Request, query.ReadPosition, query.Request.Length, out text);
