@@ -30,26 +30,26 @@ namespace WinMyDNS
 		//NOTE: The following procedure is required by the Component Designer
 		//It can be modified using the Component Designer.
 		//Do not modify it using the code editor.
-		private ServiceProcessInstaller spi;
-		private ServiceInstaller si;
+		private ServiceProcessInstaller processInstaller;
+		private ServiceInstaller serviceInstaller;
 		private Container components = null;
 
 		private void InitializeComponent()
 		{
 			// Instantiate installers for process and services.
-			spi = new ServiceProcessInstaller();
-			si = new ServiceInstaller();
+			processInstaller = new ServiceProcessInstaller();
+			serviceInstaller = new ServiceInstaller();
 
 			// The service runs under the system account.
-			spi.Account = ServiceAccount.LocalSystem;
+			processInstaller.Account = ServiceAccount.LocalSystem;
 
-			spi.Username = null;
-			spi.Password = null;
-			si.ServiceName = string.Intern("WinMyDNS");
-			si.StartType = ServiceStartMode.Automatic;
+			processInstaller.Username = null;
+			processInstaller.Password = null;
+			serviceInstaller.ServiceName = "WinMyDNS";
+			serviceInstaller.StartType = ServiceStartMode.Automatic;
 
 			// Add installers to collection. Order is not important.
-			Installers.AddRange(new Installer[] { spi, si });
+			Installers.AddRange(new Installer[] { processInstaller, serviceInstaller });
 		}
 	}
 

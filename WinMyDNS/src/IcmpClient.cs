@@ -105,8 +105,8 @@ namespace WinMyDNS
 		 }
 
 		 int ttl = (int) (packet[8]);
-		 string source = "" + packet[12] + string.Intern(".") + packet[13] + string.Intern(".") + packet[14] + string.Intern(".") + packet[15];
-		 string destination = "" + packet[16] + string.Intern(".") + packet[17] + string.Intern(".") + packet[18] + string.Intern(".") + packet[19];
+		 string source = "" + packet[12] + "." + packet[13] + "." + packet[14] + "." + packet[15];
+		 string destination = "" + packet[16] + "." + packet[17] + "." + packet[18] + "." + packet[19];
 		 if (packet[20] != 0)
 		 {
 		  return false;
