@@ -56,7 +56,16 @@ namespace WinMyDNS.Tests
 					saved[name] = key.GetValue(name);
 		}
 
-		public void Set(string name, string value) => Registry.SetValue(ActivityLogger.SettingsKey, name, value);
+		/// <summary>
+		/// Sets the value and writes the key to disk at once: Mono writes a change some seconds later, and a process
+		/// that a test starts reads the key from disk.
+		/// </summary>
+		public void Set(string name, string value)
+		{
+			Registry.SetValue(ActivityLogger.SettingsKey, name, value);
+			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SubKey))
+				key.Flush();
+		}
 
 		public void Dispose()
 		{
