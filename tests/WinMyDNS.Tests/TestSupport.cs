@@ -62,9 +62,11 @@ namespace WinMyDNS.Tests
 		/// </summary>
 		public void Set(string name, string value)
 		{
-			Registry.SetValue(ActivityLogger.SettingsKey, name, value);
-			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(SubKey))
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(SubKey))
+			{
+				key.SetValue(name, value);
 				key.Flush();
+			}
 		}
 
 		public void Dispose()
